@@ -1,0 +1,17 @@
+namespace Norvitro.DataPlatform.API.Services
+{
+    public static class ImageServiceExt
+    {
+        
+        public static string CombineLocalPath(this string path, params string[] thesePaths)
+        {
+            string ret = path;
+            foreach (var p in thesePaths)
+            {
+                ret += (p.StartsWith(@"\") ? "" : @"\") + p;
+            }
+            return ret;
+        }
+
+    }//eof class
+}//eof namespace

@@ -1,0 +1,8 @@
+namespace Norvitro.DataPlatform.API.Types
+{
+    public interface IServiceHasInit
+    {
+        void InitService();
+    }
+
+}

@@ -1,0 +1,11 @@
+using System.Xml.Serialization;
+
+namespace Norvitro.DataPlatform.API.Types
+{
+    /// <summary>
+    /// Adds nothing to the framework serializer.
+    /// </summary>
+    public class MyXMLSerializer : System.Xml.Serialization.XmlSerializer
+    {
+    }
+}

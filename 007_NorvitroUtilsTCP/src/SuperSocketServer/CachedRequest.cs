@@ -1,0 +1,32 @@
+#region Usings
+
+using System;
+using System.Net.Sockets;
+using System.Timers;
+using System.Collections.Generic;
+
+using ServiceStack.Logging;
+
+using SuperSocket.SocketBase;
+using SuperSocket.SocketBase.Command;
+using SuperSocket.SocketBase.Config;
+using SuperSocket.SocketBase.Logging;
+using SuperSocket.SocketBase.Protocol;
+using SuperSocket.SocketBase.Metadata;
+#endregion
+
+namespace Norvitro.Utils.TCP.SuperSocketServer {
+    public class CachedRequest : ICloneable
+    {
+        public object Clone()
+            {
+            CachedRequest cr = new CachedRequest(){Key = this.Key,
+                                                   Requests = new Dictionary<string,string>(this.Requests)
+                                                   };
+            return cr;
+            }
+
+        public string Key { get; set; }
+        public Dictionary<string, string> Requests = new Dictionary<string, string>();
+    }
+    }
