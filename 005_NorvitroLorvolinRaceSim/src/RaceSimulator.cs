@@ -314,14 +314,14 @@ namespace Norvitro.Lorvolin.RaceSim
             else
             {
                 // A RaceFile that is not a path on disk is tried relative to DatalogPath,
-                // defaulting to the datalog folder; the backslash join assumes Windows paths.
+                // defaulting to the datalog folder.
                 if (!File.Exists(filePath))
                 {
                     if (!DatalogPath.HasValue())
                     {
                         DatalogPath = AppDomain.CurrentDomain.BaseDirectory + "datalog";
                     }
-                    string filePath2 = DatalogPath + @"\" + filePath;
+                    string filePath2 = Path.Combine(DatalogPath, filePath);
 
                     if (File.Exists(filePath2))
                     {
@@ -536,7 +536,7 @@ namespace Norvitro.Lorvolin.RaceSim
                                         //auto is buggy as some records end with a carriage return.
                                         if (line.StartsWith("$") || line.StartsWith("<"))
                                             isNewlineTerminated = true;
-                                        else if (line.StartsWith("\x02"))
+                                        else if (line.StartsWith("\x02", StringComparison.Ordinal))
                                             isNewlineTerminated = false;
                                         else
                                             isNewlineTerminated = true;
@@ -587,7 +587,7 @@ namespace Norvitro.Lorvolin.RaceSim
                                         //auto is buggy as some records end with a carriage return.
                                         if (line.StartsWith("$") || line.StartsWith("<"))
                                             isNewlineTerminated = true;
-                                        else if (line.StartsWith("\x02"))
+                                        else if (line.StartsWith("\x02", StringComparison.Ordinal))
                                             isNewlineTerminated = false;
                                         else
                                             isNewlineTerminated = true;

@@ -291,7 +291,21 @@ namespace Norvitro.Utils.TCP
             // if not, keep saving bytes in the buffer until the
             // terminating character is there.
             TorrozaTCPstate state = result.AsyncState as TorrozaTCPstate;
-            String tempString = Encoding.ASCII.GetString(state.buffer);
+            int read = 0;
+            try
+                {
+                read = state.client.GetStream().EndRead(result);
+                }
+            catch (Exception)
+                {
+                }
+            if (read == 0)
+                {
+                // the client is gone
+                state.Clear();
+                return;
+                }
+            String tempString = Encoding.ASCII.GetString(state.buffer, 0, read);
 
             if (tempString.Trim(trimZero) == String.Empty)
                 {
@@ -300,7 +314,7 @@ namespace Norvitro.Utils.TCP
             else
                 {
                 // we have incoming data, look for the terminating character
-                FindMessage(state, state.buffer);
+                FindMessage(state, state.buffer.Take(read).ToArray());
                 }
             //Start reading again to check for more incoming bytes
             //Note:this means that between incoming messages, we may do a lot of empty reads
