@@ -29,6 +29,7 @@ namespace Norvitro.Lorvolin.RaceSim
             {
                 DebugMode = false,                
             };
+            SetConfig(config);
 
         }
 

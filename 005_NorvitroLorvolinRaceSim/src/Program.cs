@@ -13,8 +13,8 @@ namespace Norvitro.Lorvolin.RaceSim
     {
 
         /// <summary>
-        /// Reads settings, optionally starts the race replay, then starts the HTTP host and blocks
-        /// forever.
+        /// Reads settings, optionally starts the race and Cosworth replays, then starts the HTTP host
+        /// and blocks forever.
         /// </summary>
         static void Main(string[] args)
         {
@@ -50,9 +50,20 @@ namespace Norvitro.Lorvolin.RaceSim
                     race.IsNewlineTerminated = appSettings.Get<string>("isNewLineTerminated", "auto");
                     race.IgnoreTelem = appSettings.Get<bool>("ignoretelem", false);
                     race.MessageSent += race_MessageSent;
-                    // Start replays the file on this thread, so the HTTP host below only starts
-                    // once replay returns; with looping it may never return.
-                    race.Start();
+                    // The replay runs on its own thread, so the HTTP host below starts beside it.
+                    new Thread(() => race.Start()) { IsBackground = true }.Start();
+                    appHost.Container.Register(race);
+                }
+
+                if (appSettings.Get<bool>("cosworth:enable", false))
+                {
+                    CosworthSimulator cosworth = new CosworthSimulator();
+                    cosworth.Port = appSettings.Get<int>("portCosworthSim", 59001);
+                    cosworth.PlaybackRate = playbackRate;
+                    cosworth.LoopFile = loopFile;
+                    cosworth.RaceFile = appSettings.Get<string>("cosworth:datalog_file", "");
+                    cosworth.MessageSent += race_CosworthSimulatorMessageSent;
+                    new Thread(() => cosworth.Start()) { IsBackground = true }.Start();
                 }
 
                 appHost.Init(); // Initialize ServiceStack

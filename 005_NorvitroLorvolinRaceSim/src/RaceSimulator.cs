@@ -42,12 +42,11 @@ namespace Norvitro.Lorvolin.RaceSim
 
         TorrozaTCPServer server = null;
 
-        /// <summary>
-        /// Start does not create the server, so a file run through this path reaches
-        /// server.SendMessage with server null; that exception is swallowed in RunFile.
-        /// </summary>
         public void Start(string path = "")
         {
+            server = new TorrozaTCPServer("/api", 0x400, 0x4000) { Port = Port };
+
+            server.Start();
             string filePath = RaceFile;
             if (string.IsNullOrEmpty(RaceFile))
             {
@@ -87,9 +86,8 @@ namespace Norvitro.Lorvolin.RaceSim
                     
                 }
 
-                // Only runs when RaceFile is empty; a set RaceFile is never played by Start.
-                StartRunFile(filePath);
             }
+            StartRunFile(filePath);
         }
 
         public void StartRunFile(string path)
@@ -160,9 +158,9 @@ namespace Norvitro.Lorvolin.RaceSim
 
                         // Sends whatever is left after the last marker when the file ends.
                         Byte[] tmpFinal = new Byte[count];
-                        buffer.CopyTo(tmpFinal, 0);
+                        Array.Copy(buffer, tmpFinal, count);
                         server.SendMessage(tmpFinal);
-                        OnSend(msDelay, tmpFinal.ToString());
+                        OnSend(msDelay, BitConverter.ToString(tmpFinal));
                         // Rewinds so the do-while replays the file from the start when LoopFile is
                         // set.
                         fs.Position = 0;
@@ -245,6 +243,12 @@ namespace Norvitro.Lorvolin.RaceSim
         }
 
         TorrozaTCPServer server = null;
+        ManualResetEvent playing = new ManualResetEvent(true);
+        bool restart = false;
+
+        public void Pause() { playing.Reset(); }
+        public void Resume() { playing.Set(); }
+        public void Restart() { restart = true; }
 
         public void Start(string path = "")
         {
@@ -395,6 +399,13 @@ namespace Norvitro.Lorvolin.RaceSim
                 bool applyNewlinelogic = true;
                 while (!raceFile.EndOfStream)
                 {
+                    playing.WaitOne();
+                    if (restart)
+                    {
+                        restart = false;
+                        raceFile.DiscardBufferedData();
+                        raceFile.BaseStream.Position = 0;
+                    }
                     try
                     {
                         line = raceFile.ReadLine();

@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
 using System.Threading;
 using Norvitro.Lorvolin.RaceSim;
 using Xunit;
@@ -67,6 +70,75 @@ namespace Norvitro.Tests
 
             sent = Replay("115959.000 >>> $A early\n", r => { r.IgnoreUntil = 1200; r.LoopFile = true; });
             Assert.Contains("All lines skipped. (1) 1200/", sent);
+        }
+    
+        [Fact]
+        public void HttpRoutesPauseResumeRestartAndAnswerTheSettings()
+        {
+            int tcpPort = Net.FreePort(), httpPort = Net.FreePort();
+            string file = Net.TempFile(string.Join("\n", Enumerable.Range(1, 40).Select(i => "L" + i)) + "\n");
+            var race = new RaceSimulator { Port = tcpPort, LoopFile = false, RaceFile = file };
+            var appHost = new AppHost();
+            appHost.Init();
+            appHost.Container.Register(race);
+            appHost.Start("http://*:" + httpPort + "/");
+            var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + httpPort) };
+            try
+            {
+                new Thread(() => race.Start()) { IsBackground = true }.Start();
+                using (var client = Net.Connect(tcpPort))
+                {
+                    Thread.Sleep(100);
+                    Assert.Contains("L3\n", Net.ReadUntil(client, "L3\n"));
+                    Assert.Equal(HttpStatusCode.NoContent, http.GetAsync("/pause").Result.StatusCode);
+                    Net.ReadUntil(client, "-", 300);
+                    Assert.Equal("", Net.ReadUntil(client, "-", 500));
+
+                    http.GetAsync("/play").Result.EnsureSuccessStatusCode();
+                    Assert.Matches("^L\\d+\n", Net.ReadUntil(client, "\n", 1000));
+
+                    http.GetAsync("/restart").Result.EnsureSuccessStatusCode();
+                    Assert.Contains("L1\nL2\n", Net.ReadUntil(client, "L1\nL2\n", 2000));
+                }
+                string json = http.GetStringAsync("/settings").Result;
+                Assert.Contains("\"racefile\":\"" + file + "\"", json);
+                Assert.Contains("\"port\":\"" + tcpPort + "\"", json);
+                Assert.Contains("\"playbackrate\":1", json);
+            }
+            finally
+            {
+                appHost.Stop();
+            }
+        }
+
+        [Fact]
+        public void CosworthLogReachesAClientFrameByFrame()
+        {
+            byte[] marker = { 0x6D, 0x5D, 0x0A, 0x82 };
+            byte[] log = marker.Concat(new byte[] { 0, 3, 0xAA, 0xBB, 0xCC }).Concat(marker).Concat(new byte[] { 0, 2, 0xDD, 0xEE })
+                .Concat(marker).Concat(new byte[] { 0, 1, 0xFF }).ToArray();
+            string file = Path.GetTempFileName();
+            File.WriteAllBytes(file, log);
+            int port = Net.FreePort();
+            var cosworth = new CosworthSimulator { Port = port, LoopFile = false, RaceFile = file, PlaybackRate = 10 };
+            var connected = new ManualResetEvent(false);
+            var sent = new List<string>();
+            cosworth.MessageSent += (s, e) => { connected.WaitOne(5000); sent.Add(e.message); };
+            var replay = new Thread(() => cosworth.Start()) { IsBackground = true };
+            replay.Start();
+            using (var client = Net.Connect(port))
+            {
+                Thread.Sleep(200);
+                connected.Set();
+                var received = new byte[log.Length];
+                int total = 0;
+                client.ReceiveTimeout = 5000;
+                while (total < log.Length)
+                    total += client.GetStream().Read(received, total, log.Length - total);
+                Assert.Equal(log, received);
+            }
+            replay.Join(5000);
+            Assert.Equal(new[] { "6D-5D-0A-82-00-03-AA-BB-CC", "6D-5D-0A-82-00-02-DD-EE", "6D-5D-0A-82-00-01-FF" }, sent.Skip(4).ToArray());
         }
     }
 }

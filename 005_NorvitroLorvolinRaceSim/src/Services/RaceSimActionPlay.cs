@@ -3,7 +3,7 @@ using ServiceStack;
 namespace Norvitro.Lorvolin.RaceSim.Services
 {
     /// <summary>
-    /// Play, pause and restart routes whose handlers have empty bodies.
+    /// Play, pause and restart routes of the running replay.
     /// </summary>
     [Route("/play")]
     [Route("/resume")]
@@ -19,24 +19,28 @@ namespace Norvitro.Lorvolin.RaceSim.Services
     {
         public void Any(RaceSimActionPlay request)
         {
-
+            TryResolve<RaceSimulator>().Resume();
         }
         public void Any(RaceSimActionPause request)
         {
-
+            TryResolve<RaceSimulator>().Pause();
         }
         public void Any(RaceSimActionRestart request)
         {
-
+            TryResolve<RaceSimulator>().Restart();
+        }
+        public RaceSimSettings Any(RaceSimSettings request)
+        {
+            RaceSimulator race = TryResolve<RaceSimulator>();
+            return new RaceSimSettings { racefileFolder = race.DatalogPath, racefile = race.RaceFile, port = race.Port.ToString(), playbackrate = (int)race.PlaybackRate };
         }
     }
 
     /// <summary>
-    /// Route DTO for settings; as a non-public class with no handler it is not served by
-    /// RaceSimSettingsService.
+    /// Route DTO for settings, answered with the running replay's settings.
     /// </summary>
     [Route("/settings")]
-    class RaceSimSettings
+    public class RaceSimSettings
     {
         public string racefileFolder { get; set; }
         public string racefile { get; set; }
