@@ -253,6 +253,7 @@ namespace Norvitro.Utils.TCP
         private void ReadMore(IAsyncResult result)
         {
             NetworkStream ns;
+            int read;
             try
             {
                 if (!tcp.Connected)
@@ -261,20 +262,28 @@ namespace Norvitro.Utils.TCP
                     Reconnect();
                 }
                 ns = tcp.GetStream();
+                read = ns.EndRead(result);
             }
             catch
             {
                 LogStatus("(" + port + ") Error doing GetStream");
                 return;
             }
+            if (read == 0)
+            {
+                LogStatus("(" + port + ") Connection closed.");
+                if (AttemptReconnect)
+                    Reconnect();
+                return;
+            }
 
             //incoming bytes 
             byte[] buffer = result.AsyncState as byte[];
-            bufferIncoming.AddRange(buffer);
+            bufferIncoming.AddRange(buffer.Take(read));
 
             bool empty = true;
 
-            DataLogWrite(buffer);
+            DataLogWrite(buffer.Take(read).ToArray());
             FindMessage();
             try
             {
@@ -297,14 +306,15 @@ namespace Norvitro.Utils.TCP
 
 
         /// <summary>
-        /// Handles at most one record per call. The layout is 4 marker bytes, then a 2-byte length,
+        /// Raises each complete record buffered. The layout is 4 marker bytes, then a 2-byte length,
         /// then the payload. For example, a length field of 10 means 16 bytes are taken from the
         /// front of bufferIncoming.
         /// </summary>
         private void FindMessage()
         {
 
-            if (bufferIncoming == null || bufferIncoming.Count == 0)
+            // a header split across reads waits for its remaining bytes
+            if (bufferIncoming == null || bufferIncoming.Count < 6)
                 return;
             string returnstring = string.Empty;
 
@@ -340,6 +350,7 @@ namespace Norvitro.Utils.TCP
                     bufferIncoming.CopyTo(0, message, 0, msglength+6);
                     bufferIncoming.RemoveRange(0, msglength + 6);
                     this.OnMessageArrived("", message);
+                    FindMessage();
                 }
             }
         }
@@ -437,6 +448,7 @@ namespace Norvitro.Utils.TCP
                 TcpClient client = tcp;
                 if (client != null && client.Connected)
                 {
+                    client.GetStream().Write(message, 0, message.Length);
                 }
             }
             catch (IOException)
@@ -447,7 +459,7 @@ namespace Norvitro.Utils.TCP
 
         /// <summary>
         /// Closes any open log before opening the next. The path has the form
-        /// DataLogPath\yyyyMMdd\prefix.port.HHmm.race. For example, port 5000 at 14:07 gives
+        /// DataLogPath/yyyyMMdd/prefix.port.HHmm.race. For example, port 5000 at 14:07 gives
         /// tcplog.5000.1407.race. The file is opened in append mode.
         /// </summary>
         private FileStream GetDataLog()
@@ -467,9 +479,9 @@ namespace Norvitro.Utils.TCP
                 AppDomain.CurrentDomain.BaseDirectory + "datalog"
                 : DataLogPath;
 
-            dataLogActiveFile = string.Format(@"{0}\{5}\{1}.{2}.{3}.{4}", DataLogPath, DataLogPrefix, port,
-                DateTime.Now.ToString("HHmm"), DataLogSuffix, DataLogCurrentDay.ToString("yyyyMMdd"));
-            Directory.CreateDirectory(string.Format(@"{0}\{1}", DataLogPath, DateTime.Now.ToString("yyyyMMdd")));
+            dataLogActiveFile = Path.Combine(DataLogPath, DataLogCurrentDay.ToString("yyyyMMdd"), string.Format("{1}.{2}.{3}.{4}", DataLogPath, DataLogPrefix, port,
+                DateTime.Now.ToString("HHmm"), DataLogSuffix, DataLogCurrentDay.ToString("yyyyMMdd")));
+            Directory.CreateDirectory(Path.Combine(DataLogPath, DateTime.Now.ToString("yyyyMMdd")));
             dataLog = new FileStream(dataLogActiveFile, FileMode.Append);
             return dataLog;
         }
@@ -493,14 +505,14 @@ namespace Norvitro.Utils.TCP
                     AppDomain.CurrentDomain.BaseDirectory + "logs"
                     : DataLogPath;
 
-                string dataLogActiveFile = string.Format(@"{0}\{5}\{1}.{2}.{4}",
+                string dataLogActiveFile = Path.Combine(DataLogPath, DateTime.Today.ToString("yyyyMMdd"), string.Format("{1}.{2}.{4}",
                     DataLogPath,
                     DataLogPrefix,
                     port,
                     DateTime.Now.ToString("HHmmss"),
                     "log",
-                    DateTime.Today.ToString("yyyyMMdd"));
-                Directory.CreateDirectory(string.Format(@"{0}\{1}", DataLogPath, DateTime.Now.ToString("yyyyMMdd")));
+                    DateTime.Today.ToString("yyyyMMdd")));
+                Directory.CreateDirectory(Path.Combine(DataLogPath, DateTime.Now.ToString("yyyyMMdd")));
                 if (!File.Exists(dataLogActiveFile))
                 {
                     File.WriteAllText(dataLogActiveFile, DateTime.Now.ToLongTimeString() + "\t" + message, Encoding.ASCII);
@@ -824,6 +836,7 @@ namespace Norvitro.Utils.TCP
         private void ReadMore(IAsyncResult result)
         {
             NetworkStream ns;
+            int read;
             try
             {
                 if (!tcp.Connected)
@@ -832,28 +845,36 @@ namespace Norvitro.Utils.TCP
                     Reconnect();
                 }
                 ns = tcp.GetStream();
+                read = ns.EndRead(result);
             }
             catch
             {
                 LogStatus("(" + port + ") Error doing GetStream");
                 return;
             }
+            if (read == 0)
+            {
+                LogStatus("(" + port + ") Connection closed.");
+                if (AttemptReconnect)
+                    Reconnect();
+                return;
+            }
 
             //incoming bytes 
             byte[] buffer = result.AsyncState as byte[];
+            byte[] bytes = buffer.Take(read).ToArray();
 
             bool empty = true;
 
-            // Because the buffer is cleared before each read, a buffer that is all zeros means
-            // nothing was received. Such a buffer is neither logged nor parsed.
-            if (true && Encoding.ASCII.GetString(buffer).Trim('\0') == String.Empty)
+            // A chunk of zeros only is neither logged nor parsed.
+            if (true && Encoding.ASCII.GetString(bytes).Trim('\0') == String.Empty)
             {
             }
             else {
-                DataLogWrite(buffer);
+                DataLogWrite(bytes);
                 try
                 {
-                    FindMessage(buffer);
+                    FindMessage(bytes);
                 }
                 catch (StackOverflowException)
                 {
@@ -926,7 +947,8 @@ namespace Norvitro.Utils.TCP
                 {
                     try
                     {
-                        bufferIncoming.AddRange(bytes.Take(i - 1));
+                        // a two-byte end of record leaves its first byte before i
+                        bufferIncoming.AddRange(bytes.Take(IsSingleByte || EndOfRecord[0] == 0 ? i : i - 1));
                         // Trailing zero, CR and LF characters are removed before the check for an
                         // empty line.
                         string line = this.TextEncoding.GetString(bufferIncoming.ToArray(), 0, bufferIncoming.Count).TrimEnd(trim);
@@ -1043,6 +1065,7 @@ namespace Norvitro.Utils.TCP
                 TcpClient client = tcp;
                 if (client != null && client.Connected)
                 {
+                    client.GetStream().Write(message, 0, message.Length);
                 }
             }
             catch (IOException)
@@ -1070,9 +1093,9 @@ namespace Norvitro.Utils.TCP
                 AppDomain.CurrentDomain.BaseDirectory + "datalog"
                 : DataLogPath;
 
-            dataLogActiveFile = string.Format(@"{0}\{5}\{1}.{2}.{3}.{4}", DataLogPath, DataLogPrefix, port,
-                DateTime.Now.ToString("HHmmss"), DataLogSuffix, DataLogCurrentDay.ToString("yyyyMMdd"));
-            Directory.CreateDirectory(string.Format(@"{0}\{1}", DataLogPath, DateTime.Now.ToString("yyyyMMdd")));
+            dataLogActiveFile = Path.Combine(DataLogPath, DataLogCurrentDay.ToString("yyyyMMdd"), string.Format("{1}.{2}.{3}.{4}", DataLogPath, DataLogPrefix, port,
+                DateTime.Now.ToString("HHmmss"), DataLogSuffix, DataLogCurrentDay.ToString("yyyyMMdd")));
+            Directory.CreateDirectory(Path.Combine(DataLogPath, DateTime.Now.ToString("yyyyMMdd")));
             dataLog = new StreamWriter(dataLogActiveFile);
             return dataLog;
         }
@@ -1089,14 +1112,14 @@ namespace Norvitro.Utils.TCP
                     AppDomain.CurrentDomain.BaseDirectory + "logs"
                     : DataLogPath;
 
-                string dataLogActiveFile = string.Format(@"{0}\{5}\{1}.{2}.{4}",
+                string dataLogActiveFile = Path.Combine(DataLogPath, DateTime.Today.ToString("yyyyMMdd"), string.Format("{1}.{2}.{4}",
                     DataLogPath,
                     DataLogPrefix,
                     port,
                     DateTime.Now.ToString("HHmm"),
                     "log",
-                    DateTime.Today.ToString("yyyyMMdd"));
-                Directory.CreateDirectory(string.Format(@"{0}\{1}", DataLogPath, DateTime.Now.ToString("yyyyMMdd")));
+                    DateTime.Today.ToString("yyyyMMdd")));
+                Directory.CreateDirectory(Path.Combine(DataLogPath, DateTime.Now.ToString("yyyyMMdd")));
                 // The lock keeps the check for an existing file and the write together for all
                 // instances.
                 lock (locklog)

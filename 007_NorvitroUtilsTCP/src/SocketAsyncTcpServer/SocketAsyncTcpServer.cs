@@ -15,7 +15,7 @@ namespace Norvitro.Utils.TCP.SocketAsyncTcpServer
     /// <summary>
     /// Delegate type matching the signature of SocketAsyncToken.ProcessData.
     /// </summary>
-    internal delegate void ProcessData(SocketAsyncEventArgs args);
+    internal delegate bool ProcessData(SocketAsyncEventArgs args);
 
     /// <summary>
     /// Represents a connection with a client.
@@ -106,22 +106,23 @@ namespace Norvitro.Utils.TCP.SocketAsyncTcpServer
         /// Handles the processing of the token's buffer space after a completion event.
         /// </summary>
         /// <param name="args">The SocketAsyncEventArgs associated with the completion event.</param>
-        public void ProcessData(SocketAsyncEventArgs args)
+        /// <returns>True when complete lines were answered and the answers bound as the send buffer.</returns>
+        public bool ProcessData(SocketAsyncEventArgs args)
         {
-            // The buffered text is taken and the buffer cleared before splitting, so leftover
-            // partial lines appended below are cleared again at the end of the method.
+            // The buffered text is taken and the buffer cleared before splitting; a partial line
+            // is appended back below to wait for the rest of it.
             string UserSentString = _sb.ToString();
 
             _sb.Length = 0;
             _currentIndex = 0;
+            StringBuilder answers = new StringBuilder();
 
             if(UserSentString.HasValue())
             {
                 string[] splits = Regex.Split(UserSentString, _searchPattern);
                 for (int i = 0; i <= splits.Length - 1; i++)
                 {
-                    // Only pieces ending in the terminator are answered; each answer replaces the
-                    // send buffer, so with several lines in one read only the last answer is sent.
+                    // Only pieces ending in the terminator are answered, in their order.
                     if(splits[i].HasValue() && splits[i].Contains(_terminatingString))
                     {
                         splits[i] = splits[i].Replace(_terminatingString, string.Empty);
@@ -149,10 +150,7 @@ namespace Norvitro.Utils.TCP.SocketAsyncTcpServer
                         Console.WriteLine("Received: \"{0}\". The server has read {1} bytes.",
                                 splits[i].ToString(), splits[i].Length);
 
-                        // Answers are encoded with the configured encoding, while SetData decodes
-                        // incoming bytes as ASCII.
-                        byte[] outgoingBytes = _encoding.GetBytes(outgoing);
-                        args.SetBuffer(outgoingBytes, 0, outgoingBytes.Length);
+                        answers.Append(outgoing);
                     }
                     else if (splits[i].HasValue())
                     {
@@ -160,8 +158,13 @@ namespace Norvitro.Utils.TCP.SocketAsyncTcpServer
                     }
                 }
             }
-            _sb.Length = 0;
-            _currentIndex = 0;
+            if (answers.Length == 0)
+                return false;
+            // Answers are encoded with the configured encoding, while SetData decodes
+            // incoming bytes as ASCII.
+            byte[] outgoingBytes = _encoding.GetBytes(answers.ToString());
+            args.SetBuffer(outgoingBytes, 0, outgoingBytes.Length);
+            return true;
         }
 
         private CacheItemPolicy GetCachePolicy()
@@ -591,11 +594,17 @@ namespace Norvitro.Utils.TCP.SocketAsyncTcpServer
                     {
                         // Check if the sent message is terminated. If yes, then bind the outgoing buffer.
                         // Outgoing buffer is stored on the event args allowing us to capture our answer.
-                        token.ProcessData(e);
-
+                        if (!token.ProcessData(e))
+                        {
+                            // No complete line yet. Continue receive.
+                            if (!socket.ReceiveAsync(e))
+                            {
+                                this.ProcessReceive(e);
+                            }
+                        }
                         // The send uses the buffer that ProcessData set; the same args object then
                         // goes on to the next receive.
-                        if (!socket.SendAsync(e))
+                        else if (!socket.SendAsync(e))
                         {
                             this.ProcessSend(e);
                         }
@@ -633,7 +642,8 @@ namespace Norvitro.Utils.TCP.SocketAsyncTcpServer
             {
                 SocketAsyncToken token = e.UserToken as SocketAsyncToken;
 
-                // read the next bit of data sent from the client
+                // read the next bit of data sent from the client, into a receive buffer again
+                e.SetBuffer(new byte[_bufferSize], 0, _bufferSize);
                 if (!token.Connection.ReceiveAsync(e))
                 {
                     this.ProcessReceive(e);

@@ -8,11 +8,9 @@ using System.Collections.Generic;
 using ServiceStack.Logging;
 
 using SuperSocket.SocketBase;
-using SuperSocket.SocketBase.Command;
 using SuperSocket.SocketBase.Config;
 using SuperSocket.SocketBase.Logging;
 using SuperSocket.SocketBase.Protocol;
-using SuperSocket.SocketBase.Metadata;
 #endregion
 
 namespace Norvitro.Utils.TCP.SuperSocketServer {

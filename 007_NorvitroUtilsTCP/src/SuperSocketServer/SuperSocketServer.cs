@@ -106,7 +106,7 @@ namespace Norvitro.Utils.TCP.SuperSocketServer
                         // local group is returned below, so this caller answers from its own fresh
                         // result.
                         _cachedRequests.GetOrAdd(requestSymbol, group);
-                        if (!_cachedRequestTimings.TryGetValue(requestSymbol, out lastExecuted))
+                        if (!_cachedRequestTimings.TryGetValue(request, out lastExecuted))
                         {
                             _cachedRequestTimings.GetOrAdd(request, DateTime.Now);
                         }

@@ -10,7 +10,6 @@ using System.Timers;
 
 using ServiceStack.Logging;
 using ServiceStack;
-using ServiceStack.Messaging;
 
 using System.Runtime.Caching;
 
