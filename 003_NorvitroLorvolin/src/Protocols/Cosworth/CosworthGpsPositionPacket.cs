@@ -1,5 +1,4 @@
 using Norvitro.Lorvolin.Protocols.Cosworth;
-using ServiceStack.Text;
 
 namespace Norvitro.Lorvolin.Protocols.Cosworth
 {

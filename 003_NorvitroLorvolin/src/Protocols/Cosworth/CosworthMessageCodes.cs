@@ -1,9 +1,8 @@
 namespace Norvitro.Lorvolin.Protocols.Cosworth
 {
     /// <summary>
-    /// Values are decimal forms of the hex IDs in the names, except from x7D0 on: x7D0 is stored as
-    /// 1994 and x7E1 as 1995, not their hex values. The value must match CosworthMessageTypes for a
-    /// cast between the two.
+    /// Values are decimal forms of the hex IDs in the names. The value must match
+    /// CosworthMessageTypes for a cast between the two.
     /// </summary>
     public enum CosworthMessageCodes
     {
@@ -18,11 +17,11 @@ namespace Norvitro.Lorvolin.Protocols.Cosworth
         x7C7 = 1991, // ACCEL_GPSSPEED
         x7C8 = 1992, // GPSTIME_ALTITUDE
         x7C9 = 1993, // GPS_LATLONG
-        x7D0 = 1994, // TIMING_LOOP
+        x7D0 = 0x7D0, // TIMING_LOOP
         /// <summary>
         /// Has no partner in CosworthMessageTypes.
         /// </summary>
-        x7E1 = 1995,
+        x7E1 = 0x7E1,
     }
 
     public enum CosworthMessageTypes
@@ -38,6 +37,6 @@ namespace Norvitro.Lorvolin.Protocols.Cosworth
         ACCEL_GPSSPEED = 1991,
         GPSTIME_ALTITUDE = 1992,
         GPS_LATLONG = 1993,
-        TIMING_LOOP = 1994,
+        TIMING_LOOP = 0x7D0,
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using ServiceStack.Text;
 
 namespace Norvitro.Lorvolin.Protocols.RMon
 {

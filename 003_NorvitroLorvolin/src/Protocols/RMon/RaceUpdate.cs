@@ -34,14 +34,13 @@ namespace Norvitro.Lorvolin.Protocols.RMon
     }
 
     /// <summary>
-    /// These hide the base methods instead of overriding them, so calls through Id or an
-    /// RMonMessage reference reach RMonMessage.GetId and return MessageID.
+    /// The position is the record's id, through Id and IRMonMessage alike.
     /// </summary>
-    public string GetId()
+    public override string GetId()
     {
       return Position.ToString();
     }
-    public void SetId(string value)
+    public override void SetId(string value)
     {
       int num = 0;
       this.Position = int.TryParse(value, out num) ? num : 0;

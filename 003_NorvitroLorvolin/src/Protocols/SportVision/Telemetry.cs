@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using ServiceStack.Text;
 
 namespace Norvitro.Lorvolin.Protocols.SportVision
 {

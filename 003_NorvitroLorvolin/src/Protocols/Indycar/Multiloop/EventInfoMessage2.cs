@@ -1,4 +1,3 @@
-using ServiceStack.Text;
 using System;
 
 namespace Norvitro.Lorvolin.Protocols.Indycar.Multiloop
@@ -58,9 +57,8 @@ namespace Norvitro.Lorvolin.Protocols.Indycar.Multiloop
             }
             set
             {
-                // Stores the enum name, such as "Green", whose first letter maps back to the same
-                // value.
-                this.CurrentFlag = value.ToString();
+                // Stores the flag's letter, its Description, such as "k" for Checkered.
+                this.CurrentFlag = Utils.GetEnumDescription(value);
             }
         }
 

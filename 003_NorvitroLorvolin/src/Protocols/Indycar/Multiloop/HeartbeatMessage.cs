@@ -1,4 +1,3 @@
-using ServiceStack.Text;
 using System;
 
 namespace Norvitro.Lorvolin.Protocols.Indycar.Multiloop
@@ -47,7 +46,7 @@ namespace Norvitro.Lorvolin.Protocols.Indycar.Multiloop
             }
             set
             {
-                this.flag = value.ToString();
+                this.flag = Utils.GetEnumDescription(value);
             }
         }
 

@@ -1,4 +1,3 @@
-using ServiceStack.Text;
 
 namespace Norvitro.Lorvolin.Protocols.Indycar.Multiloop
 {
@@ -17,7 +16,7 @@ namespace Norvitro.Lorvolin.Protocols.Indycar.Multiloop
 
         override public void SetId(string value)
         {
-            this.Id = value;
+            this.MessageID = value;
         }
     }
 }

@@ -15,11 +15,7 @@ namespace Norvitro.Lorvolin.Protocols.Indycar.Multiloop
         /// Holds the number already converted from hex, in ten-thousandths of a second.
         /// </summary>
         public int elapsedTime10ThouSec { get; set; }
-        /// <summary>
-        /// The decimal value is passed back through the hex-to-time converter, so the number is
-        /// read again as hex.
-        /// </summary>
-        public string elapsedTime { get { return Utils.FromHexToTimeSpanString(elapsedTime10ThouSec.ToString(), true); } }
+        public string elapsedTime { get { return Utils.FromHexToTimeSpanString(elapsedTime10ThouSec.ToString("X"), true); } }
         public int leadChangeIndex { get; set; }
         public LapProgressMessage() : base() { }
         public LapProgressMessage(string[] fields) : base(fields)

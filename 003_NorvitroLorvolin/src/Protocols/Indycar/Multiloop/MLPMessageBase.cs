@@ -22,12 +22,28 @@ namespace Norvitro.Lorvolin.Protocols.Indycar.Multiloop
         public List<string> Data { get; set; }
         public string Message { get; set; }
 
+        /// <summary>
+        /// The record letters on the wire, as MLPMessageType's summaries give them.
+        /// </summary>
+        static readonly Dictionary<string, MLPMessageType> LETTERS = new Dictionary<string, MLPMessageType>
+        {
+            { "H", MLPMessageType.Heartbeat }, { "C", MLPMessageType.CompletedLapResults }, { "S", MLPMessageType.Section },
+            { "L", MLPMessageType.LineCrossing }, { "F", MLPMessageType.Flag }, { "I", MLPMessageType.InvalidatedLap },
+            { "N", MLPMessageType.NewLeader }, { "E", MLPMessageType.CurrentEntry }, { "R", MLPMessageType.Run },
+            { "T", MLPMessageType.Track }, { "V", MLPMessageType.Version }, { "X", MLPMessageType.RpHeartbeat },
+            { "O", MLPMessageType.RpMessageO }, { "Q", MLPMessageType.RpMessageQ }, { "M", MLPMessageType.RpMessageM },
+            { "U", MLPMessageType.RpMessageU }, { "W", MLPMessageType.RpTemperature }, { "P", MLPMessageType.RpTelemetry },
+            { "D", MLPMessageType.Unknown }
+        };
+
         public MLPMessageType MLPType
         {
             get {
 
                 MLPMessageType idt = MLPMessageType.undefined;
-                // Case-insensitive parse; any MessageID that is not an enum name gives undefined
+                if (this.MessageID != null && LETTERS.TryGetValue(this.MessageID, out idt))
+                    return idt;
+                // Else a case-insensitive parse of the enum name; anything else gives undefined
                 // rather than throwing.
                 bool ok = Enum.TryParse<MLPMessageType>(this.MessageID, true, out idt);
 

@@ -1,4 +1,3 @@
-using ServiceStack.Text;
 
 namespace Norvitro.Lorvolin.Protocols.Indycar.Multiloop
 {

@@ -1,4 +1,3 @@
-using ServiceStack.Text;
 using System;
 
 namespace Norvitro.Lorvolin.Protocols.Indycar.Multiloop

@@ -1,4 +1,3 @@
-using ServiceStack.Text;
 using System;
 using System.Collections.Generic;
 
