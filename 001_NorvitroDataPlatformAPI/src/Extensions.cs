@@ -194,7 +194,7 @@ namespace Norvitro.DataPlatform.API
             // Kind must be Unspecified here, because DateTimeOffset throws for a Utc-kind value
             // paired with a non-zero offset.
             var newDateTime = DateTime.SpecifyKind(utcDateTime.Add(offset), DateTimeKind.Unspecified);
-            return new DateTimeOffset(newDateTime, offset);
+            return new DateTimeOffset(newDateTime, TimeSpan.Zero);
         }
 
         /// <summary>
@@ -216,7 +216,7 @@ namespace Norvitro.DataPlatform.API
             TimeZoneInfo fromTimeZone = null;
             try
             {
-                fromTimeZone = TimeZoneInfo.FindSystemTimeZoneById(fromTimeZoneId);
+                fromTimeZone = TimeZoneInfo.FindSystemTimeZoneById(zone);
             }
             catch (Exception)
             {
@@ -225,7 +225,7 @@ namespace Norvitro.DataPlatform.API
 
             var offset = fromTimeZone.GetUtcOffset(dateTime);
             var newDateTime = DateTime.SpecifyKind(dateTime.Add(-offset), DateTimeKind.Unspecified);
-            return new DateTimeOffset(newDateTime, offset);
+            return new DateTimeOffset(newDateTime, TimeSpan.Zero);
         }
 
         /// <summary>

@@ -10,6 +10,7 @@ namespace ServiceStack.Logging
         void Warn(object message);
         void Error(object message);
         void Error(object message, Exception exception);
+        void ErrorFormat(string format, params object[] args);
     }
 
     public interface ILogFactory
@@ -42,6 +43,7 @@ namespace ServiceStack.Logging
             public void Warn(object message) { }
             public void Error(object message) { }
             public void Error(object message, Exception exception) { }
+            public void ErrorFormat(string format, params object[] args) { }
         }
     }
 
@@ -66,6 +68,7 @@ namespace ServiceStack.Logging
             public void Warn(object message) { Write("WARN", message); }
             public void Error(object message) { Write("ERROR", message); }
             public void Error(object message, Exception exception) { Write("ERROR", message, exception); }
+            public void ErrorFormat(string format, params object[] args) { Write("ERROR", string.Format(format, args)); }
         }
     }
 }

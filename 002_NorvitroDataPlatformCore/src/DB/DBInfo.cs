@@ -1,7 +1,6 @@
 using System;
 using System.Data.SqlClient;
 
-using Norvitro.DataPlatform.Core.Exceptions;
 
 namespace Norvitro.DataPlatform.Core.DB
 {

@@ -249,7 +249,7 @@ namespace Norvitro.DataPlatform.Core.DB
         {
             // IDENT_CURRENT gives the table's latest identity value; it is aliased to the key
             // property name so it can be read back by that name.
-            SqlMapper.FastExpando dapperIdReturn = (SqlMapper.FastExpando)connection.Query
+            var dapperIdReturn = (IDictionary<string, object>)connection.Query
                 (string.Format("SELECT IDENT_CURRENT('{0}') as {1}", (_tableName.TableName), (_keyColumnProperty)))
             .First();
 
@@ -257,7 +257,7 @@ namespace Norvitro.DataPlatform.Core.DB
 
             // IDENT_CURRENT comes back as a decimal, so it is narrowed to the key property's type
             // before assignment, e.g. 42m becomes 42L for a long key.
-            object id = ConvertKeyValue(dapperIdReturn.GetObject(_keyColumnProperty));
+            object id = ConvertKeyValue(dapperIdReturn[_keyColumnProperty]);
 
             propValue.GetProperty(_keyColumnProperty)
                 .SetValue(objectToSetId, id, BindingFlags.SetProperty, null, null, CultureInfo.InvariantCulture);

@@ -6,7 +6,6 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using Norvitro.DataPlatform.Core.Types;
-using Norvitro.DataPlatform.Core.Exceptions;
 
 using Norvitro.DataPlatform.Core.Helpers;
 using Norvitro.DataPlatform.Core.Extensions;

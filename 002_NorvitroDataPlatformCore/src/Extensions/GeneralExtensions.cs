@@ -217,9 +217,7 @@ namespace Norvitro.DataPlatform.Core.Extensions
             TimeZoneInfo timeZoneInfo = null;
             try
             {
-                // This looks up fromTimeZoneId, not the defaulted timeZoneId, so a null id throws
-                // ArgumentNullException and reaches the UTC fallback that way.
-                timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById(fromTimeZoneId);
+                timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById(timeZoneId);
             }
             catch (Exception)
             {
@@ -227,11 +225,9 @@ namespace Norvitro.DataPlatform.Core.Extensions
             }
            
             var offerset = timeZoneInfo.GetUtcOffset(dateTime);
-            // The result's clock shows the UTC time while still carrying the local offset. For
-            // example, 14:00 at +02:00 becomes 12:00 marked +02:00, which is a different instant
-            // from 12:00 UTC.
+            // The UTC clock time with offset zero, e.g. 14:00 at +02:00 becomes 12:00 +00:00.
             var convertedTime = DateTime.SpecifyKind(dateTime.Add(-offerset), DateTimeKind.Unspecified);
-            return new DateTimeOffset(convertedTime, offerset);
+            return new DateTimeOffset(convertedTime, TimeSpan.Zero);
         }
 
         /// <summary>

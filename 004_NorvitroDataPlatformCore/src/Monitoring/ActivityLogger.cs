@@ -149,6 +149,7 @@ namespace Norvitro.DataPlatform.Core.Monitoring
 				}
 				else
 				{
+					Repo.Db.CreateTableIfNotExists<MonitorActivity>();
 					Repo.Db.Insert(activity, selectIdentity: false);
 				}
 			}

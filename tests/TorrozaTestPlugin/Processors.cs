@@ -1,0 +1,37 @@
+using System;
+using System.Threading;
+using Norvitro.DataPlatform.Core.DataProcessing;
+using Norvitro.DataPlatform.Core.Types;
+
+namespace TorrozaTestPlugin
+{
+    /// <summary>A processor plug-in for the Scheduler tests: counts its runs and items.</summary>
+    public class CountingProcessor : IProcessorProvider
+    {
+        public static int Runs;
+        public string ConnectionString { get; set; }
+        public int InitialStartDelay { get { return 0; } }
+        public int IntervalSeconds { get { return 1; } }
+        public bool IsActive() { return true; }
+
+        public void Process(DataProcessingContext context)
+        {
+            context.AddSuccess(3);
+            context.SetProgress(3, 3);
+            Interlocked.Increment(ref Runs);
+        }
+    }
+
+    public class ThrowingProcessor : CountingProcessor, IProcessorProvider
+    {
+        public new void Process(DataProcessingContext context)
+        {
+            throw new InvalidOperationException("feed unavailable");
+        }
+    }
+
+    public class InactiveProcessor : CountingProcessor, IProcessorProvider
+    {
+        public new bool IsActive() { return false; }
+    }
+}
