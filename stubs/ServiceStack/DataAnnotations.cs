@@ -21,4 +21,37 @@ namespace ServiceStack.DataAnnotations
     /// <summary>The property is not a column.</summary>
     [AttributeUsage(AttributeTargets.Property)]
     public class IgnoreAttribute : Attribute { }
+
+    /// <summary>A related row or rows, loaded separately: not a column.</summary>
+    [AttributeUsage(AttributeTargets.Property)]
+    public class ReferenceAttribute : Attribute { }
+
+    [AttributeUsage(AttributeTargets.Property)]
+    public class StringLengthAttribute : Attribute
+    {
+        public StringLengthAttribute(int maximumLength) { MaximumLength = maximumLength; }
+        public int MaximumLength { get; set; }
+    }
+
+    /// <summary>The column's SQL type as written.</summary>
+    [AttributeUsage(AttributeTargets.Property)]
+    public class CustomFieldAttribute : Attribute
+    {
+        public CustomFieldAttribute(string sql) { Sql = sql; }
+        public string Sql { get; set; }
+    }
+
+    [AttributeUsage(AttributeTargets.Property)]
+    public class IndexAttribute : Attribute
+    {
+        public bool Unique { get; set; }
+    }
+
+    /// <summary>SQL run right after the table is created, e.g. to seed its rows.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class PostCreateTableAttribute : Attribute
+    {
+        public PostCreateTableAttribute(string sql) { Sql = sql; }
+        public string Sql { get; set; }
+    }
 }

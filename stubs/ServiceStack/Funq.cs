@@ -7,6 +7,7 @@ namespace Funq
     public class Container
     {
         readonly Dictionary<Type, Func<Container, object>> factories = new Dictionary<Type, Func<Container, object>>();
+        readonly Dictionary<Tuple<Type, string>, object> named = new Dictionary<Tuple<Type, string>, object>();
 
         public void Register<T>(T instance)
         {
@@ -16,6 +17,17 @@ namespace Funq
         public void Register<T>(Func<Container, T> factory)
         {
             factories[typeof(T)] = c => factory(c);
+        }
+
+        public void Register<T>(string name, T instance)
+        {
+            named[Tuple.Create(typeof(T), name)] = instance;
+        }
+
+        public T TryResolveNamed<T>(string name)
+        {
+            object instance;
+            return named.TryGetValue(Tuple.Create(typeof(T), name), out instance) ? (T)instance : default(T);
         }
 
         public T Resolve<T>()

@@ -11,11 +11,15 @@ namespace ServiceStack.Logging
         void Error(object message);
         void Error(object message, Exception exception);
         void ErrorFormat(string format, params object[] args);
+        void Warn(object message, Exception exception);
+        void WarnFormat(string format, params object[] args);
+        void Fatal(object message, Exception exception);
     }
 
     public interface ILogFactory
     {
         ILog GetLogger(string typeName);
+        ILog GetLogger(Type type);
     }
 
     /// <summary>Holds the process-wide log factory; logs nothing until a factory is set.</summary>
@@ -25,13 +29,18 @@ namespace ServiceStack.Logging
 
         public static ILog GetLogger(Type type)
         {
-            return LogFactory.GetLogger(type.Name);
+            return LogFactory.GetLogger(type);
         }
     }
 
     public class NullLogFactory : ILogFactory
     {
         public ILog GetLogger(string typeName)
+        {
+            return new NullLog();
+        }
+
+        public ILog GetLogger(Type type)
         {
             return new NullLog();
         }
@@ -44,6 +53,9 @@ namespace ServiceStack.Logging
             public void Error(object message) { }
             public void Error(object message, Exception exception) { }
             public void ErrorFormat(string format, params object[] args) { }
+            public void Warn(object message, Exception exception) { }
+            public void WarnFormat(string format, params object[] args) { }
+            public void Fatal(object message, Exception exception) { }
         }
     }
 
@@ -53,6 +65,11 @@ namespace ServiceStack.Logging
         public ILog GetLogger(string typeName)
         {
             return new ConsoleLog(typeName);
+        }
+
+        public ILog GetLogger(Type type)
+        {
+            return new ConsoleLog(type.Name);
         }
 
         class ConsoleLog : ILog
@@ -69,6 +86,9 @@ namespace ServiceStack.Logging
             public void Error(object message) { Write("ERROR", message); }
             public void Error(object message, Exception exception) { Write("ERROR", message, exception); }
             public void ErrorFormat(string format, params object[] args) { Write("ERROR", string.Format(format, args)); }
+            public void Warn(object message, Exception exception) { Write("WARN", message, exception); }
+            public void WarnFormat(string format, params object[] args) { Write("WARN", string.Format(format, args)); }
+            public void Fatal(object message, Exception exception) { Write("FATAL", message, exception); }
         }
     }
 }

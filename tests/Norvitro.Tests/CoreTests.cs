@@ -43,12 +43,16 @@ namespace Norvitro.Tests
         {
             public readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
             public ILog GetLogger(string typeName) { return this; }
+            public ILog GetLogger(Type type) { return this; }
             public void Info(object message) { Lines.Enqueue(message.ToString()); }
             public void InfoFormat(string format, params object[] args) { Lines.Enqueue(string.Format(format, args)); }
             public void Warn(object message) { Lines.Enqueue(message.ToString()); }
             public void Error(object message) { Lines.Enqueue(message.ToString()); }
             public void Error(object message, Exception exception) { Lines.Enqueue(message + " " + exception.Message); }
             public void ErrorFormat(string format, params object[] args) { Lines.Enqueue(string.Format(format, args)); }
+            public void Warn(object message, Exception exception) { Lines.Enqueue(message + " " + exception.Message); }
+            public void WarnFormat(string format, params object[] args) { Lines.Enqueue(string.Format(format, args)); }
+            public void Fatal(object message, Exception exception) { Lines.Enqueue(message + " " + exception.Message); }
         }
 
         [Fact]

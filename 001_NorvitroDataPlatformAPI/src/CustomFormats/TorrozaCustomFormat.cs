@@ -29,7 +29,7 @@ namespace Norvitro.DataPlatform.API.CustomFormats
     public static void SerializeToStream(IRequest requestContext, object response, Stream stream)
     {
       // A null response writes an empty body.
-      stream.Write(response != null ? response.ToJson() : "");
+      stream.Write(System.Text.Encoding.UTF8.GetBytes(response != null ? response.ToJson() : ""));
     }
 
     /// <summary>

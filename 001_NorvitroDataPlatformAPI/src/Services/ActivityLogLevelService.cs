@@ -3,7 +3,6 @@ using System.Linq;
 using ServiceStack;
 using Norvitro.DataPlatform.API.Types;
 using ServiceStack.OrmLite;
-using ServiceStack.Script;
 
 namespace Norvitro.DataPlatform.API.Services
 {

@@ -2,7 +2,6 @@ using Norvitro.DataPlatform.API.Types;
 using ServiceStack;
 using ServiceStack.Logging;
 using ServiceStack.OrmLite;
-using ServiceStack.OrmLite.Dapper;
 using ServiceStack.Text;
 using System;
 using System.Collections.Generic;

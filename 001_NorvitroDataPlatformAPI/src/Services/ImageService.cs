@@ -413,7 +413,7 @@ namespace Norvitro.DataPlatform.API.Services
 
             Bitmap targetImg = null;
 
-            if (resize == null || resize.mode == ResizeMode.normal || resize.mode == ResizeMode.stretch)
+            if (resize == null || resize.mode == ResizeMode.scale || resize.mode == ResizeMode.stretch)
             {
                 targetImg = new Bitmap(width, height);
                 Graphics g = Graphics.FromImage(targetImg);

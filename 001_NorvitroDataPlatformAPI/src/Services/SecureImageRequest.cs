@@ -16,7 +16,6 @@ using System.Collections.Concurrent;
 
 using Norvitro.DataPlatform.API.Types;
 
-using ServiceStack.Messaging;
 
 
 namespace Norvitro.DataPlatform.API.Services

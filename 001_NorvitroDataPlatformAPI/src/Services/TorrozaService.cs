@@ -18,8 +18,6 @@ using ServiceStack.Auth;
 using ServiceStack.Configuration;
 using ServiceStack.Web;
 using System.Threading;
-using ServiceStack.Html;
-using ServiceStack.Templates;
 using System.Diagnostics;
 using System.Net.Mail;
 using System.Net.Mime;
@@ -32,20 +30,15 @@ using System.Text.RegularExpressions;
 using System.Drawing;
 using ServiceStack.Razor;
 using ServiceStack.Text.Json;
-using ServiceStack.Templates;
-using ServiceStack.Testing;
 using System.Linq.Expressions;
 
-using ServiceStack.Script;
 using System.Net.NetworkInformation;
 using ServiceStack.Data;
 using System.Resources;
 using System.ServiceModel.Syndication;
 
-using ServiceStack.Messaging;
 using System.Web;
 using System.Xml.Schema;
-using ServiceStack.NativeTypes.CSharp;
 using Funq;
 using System.Data.Common;
 
@@ -113,6 +106,7 @@ namespace Norvitro.DataPlatform.API.Services
         public Stopwatch stopWatch { get; set; }                // ACTIVITY_STOPWATCH used in WS
         public Stopwatch stopWatchRepo { get; set; }            // ACTIVITY_STOPWATCH used in Repo
         public IServerEvents ServerEvents { get; set; }
+        public IRedisClientsManager RedisManager { get; set; }
 
         public override IDbConnection Db
         {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using ServiceStack;
 using System.Net;
-using Norvitro.DataPlatform.API.Utils;
 using System.IO;
 using Norvitro.DataPlatform.API.Types;
 using ServiceStack.Text;

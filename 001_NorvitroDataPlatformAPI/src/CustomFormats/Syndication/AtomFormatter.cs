@@ -1,8 +1,6 @@
 using ServiceStack;
-using ServiceStack.Common;
 using ServiceStack.Logging;
 using ServiceStack.Web;
-using ServiceStack.Xml;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,7 +12,6 @@ using System.Xml;
 using Norvitro.DataPlatform.API.CustomFormats.Syndication;
 using Norvitro.DataPlatform.API.Types;
 using System.Xml.Serialization;
-using Norvitro.DataPlatform.API.Extensions;
 
 namespace Norvitro.DataPlatform.API.CustomFormats.Syndication
 {
