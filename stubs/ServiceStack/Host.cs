@@ -118,8 +118,18 @@ namespace ServiceStack
             Operations = new List<Operation>();
         }
 
-        /// <summary>The host that was last initialised.</summary>
-        public static ServiceStackHost Instance { get; private set; }
+        static readonly System.Threading.AsyncLocal<ServiceStackHost> current = new System.Threading.AsyncLocal<ServiceStackHost>();
+        static readonly List<ServiceStackHost> initialised = new List<ServiceStackHost>();
+
+        /// <summary>The host serving the current request, else the host last initialised and not yet disposed.</summary>
+        public static ServiceStackHost Instance
+        {
+            get
+            {
+                lock (initialised)
+                    return current.Value ?? initialised.LastOrDefault();
+            }
+        }
 
         public string ServiceName { get; private set; }
         public Container Container { get; private set; }
@@ -156,7 +166,8 @@ namespace ServiceStack
         /// <summary>Finds the services of the scanned assemblies and their routes, runs Configure, then registers the plugins.</summary>
         public virtual ServiceStackHost Init()
         {
-            Instance = this;
+            lock (initialised)
+                initialised.Add(this);
             foreach (var type in assemblies.SelectMany(a => a.GetTypes()).Where(t => typeof(Service).IsAssignableFrom(t) && !t.IsAbstract && !t.IsGenericTypeDefinition))
             {
                 foreach (var method in type.GetMethods(BindingFlags.Public | BindingFlags.Instance))
@@ -183,6 +194,8 @@ namespace ServiceStack
         public void Dispose()
         {
             Stop();
+            lock (initialised)
+                initialised.Remove(this);
         }
 
         /// <summary>The route of a request DTO filled with its values, e.g. /api/x/{Id} for Id=5 gives /api/x/5.</summary>
@@ -204,6 +217,7 @@ namespace ServiceStack
         /// <summary>Handles one request: route, DTO, filters, service, reply.</summary>
         internal void Handle(IRequest req, IResponse res)
         {
+            current.Value = this;
             try
             {
                 string path = req.PathInfo;

@@ -11,6 +11,7 @@ using Xunit;
 
 namespace Norvitro.Tests
 {
+    [Collection("hosts")]
     public class RaceSimulatorTests
     {
         /// <summary>Replays content with no TCP listener and returns the messages MessageSent reported.</summary>
@@ -107,7 +108,7 @@ namespace Norvitro.Tests
             }
             finally
             {
-                appHost.Stop();
+                appHost.Dispose();
             }
         }
 

@@ -183,7 +183,7 @@ namespace Norvitro.DataPlatform.API.Services
                     _SQL.Where(x => x.ModuleId == moduleid);
                 else
                 {
-                    var find = Db.Where<PlatformModule>(new { ModuleName = request.module });
+                    var find = Db.Where<PlatformModule>(new { Name = request.module });
                     if (find!=null && find.Count == 1)
                         _SQL.Where(x => x.ModuleId == find[0].Id);
                 }
@@ -197,7 +197,7 @@ namespace Norvitro.DataPlatform.API.Services
                     _SQL.Where(x => x.ScopeId == scopeid);
                 else
                 {
-                    var find = Db.Where<PlatformScope>(new {ScopeName = request.scope });
+                    var find = Db.Where<PlatformScope>(new {Name = request.scope });
                     if (find != null && find.Count == 1)
                         _SQL.Where(x => x.ScopeId == find[0].Id);
                 }
@@ -228,7 +228,7 @@ namespace Norvitro.DataPlatform.API.Services
                 var wildcardCount = request.keyword.Count(x => x == '*');
                 if (wildcardCount==2)
                 {
-                    request.keyword = request.keyword.Substring(request.keyword.IndexOf('*')+1, request.keyword.LastIndexOf('*') - 1);
+                    request.keyword = request.keyword.Substring(request.keyword.IndexOf('*')+1, request.keyword.LastIndexOf('*') - request.keyword.IndexOf('*') - 1);
                     _SQL.Where(q => q.Message.Contains(request.keyword) || q.ItemId.Contains(request.keyword) || q.MessageDetails.Contains(request.keyword));
                 }
                 else if (request.keyword.EndsWith("*"))

@@ -74,6 +74,7 @@ namespace Norvitro.DataPlatform.API.Services
         /// <returns></returns>
         public HelpEntry Post(SaveHelpEntryRequest request)
         {
+            Db.CreateTableIfNotExists<HelpEntry>();
             Db.Save<HelpEntry>(request.HelpEntry);
             return request.HelpEntry;
         }

@@ -21,8 +21,6 @@ namespace Norvitro.DataPlatform.API.Types
             ExpiresAt = CreatedAt.AddDays(14);
         }
 
-        [PrimaryKey]
-        public new string Id { get { return base.Id; } set { base.Id = value; } }
         public string ss_id { get; set; }
         public string ss_pid { get; set; }
         public bool IsLogout { get; set; }
