@@ -33,6 +33,7 @@ namespace Examples.ApiHost
             }
             container.Register<IAuthRepository>(users);
             Plugins.Add(new AuthFeature(() => new TorrozaAuthSession(), new IAuthProvider[] { new CredentialsAuthProvider() }));
+            Plugins.Add(new ServerEventsFeature());
         }
 
         public override AppHostHttpListenerBase Start(string urlBase)

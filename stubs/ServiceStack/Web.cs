@@ -226,6 +226,13 @@ namespace ServiceStack.Web
             EndRequest();
         }
 
+        /// <summary>Ends a response that was written straight to the listener.</summary>
+        public void Close()
+        {
+            IsClosed = true;
+            try { Http.Close(); } catch (Exception) { }
+        }
+
         /// <summary>Sends what was written so far; nothing more is written after it.</summary>
         public void EndRequest()
         {

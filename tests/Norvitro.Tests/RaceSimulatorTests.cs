@@ -109,6 +109,7 @@ namespace Norvitro.Tests
             finally
             {
                 appHost.Dispose();
+                ServiceStack.Text.JsConfig.Reset();
             }
         }
 

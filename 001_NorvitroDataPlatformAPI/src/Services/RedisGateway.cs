@@ -180,7 +180,7 @@ namespace Norvitro.DataPlatform.API.Services
         {
             if (!IsEnabled) return string.Empty;
 
-            return Redis.GetValueFromHash("urn:" + typeof(T).Name + ":" + id, field);
+            return Redis.GetValueFromHash("urn:" + typeof(T).Name.ToLowerInvariant() + ":" + id, field);
         }
 
         /// <summary>

@@ -670,7 +670,7 @@ namespace Norvitro.DataPlatform.API.Services
             {
                 using (var rc = RedisManager.GetClient())
                 {
-                    rc.DeleteById<T>(id);
+                    rc.DeleteById<T>(id.ToLowerInvariant());
                 }
 
             }
@@ -699,9 +699,9 @@ namespace Norvitro.DataPlatform.API.Services
                         // lower-cased key exists but its content does not match, the method
                         // returns a miss without trying the original casing.
                         string id1 = id.ToLowerInvariant();
-                        if (rc.ContainsKey(id1))
+                        if (rc.ContainsKey(IdUtils.CreateUrn<T>(id1)))
                         {
-                            RedisKeyType keyType = rc.GetEntryType(id1);
+                            RedisKeyType keyType = rc.GetEntryType(IdUtils.CreateUrn<T>(id1));
                             if (keyType == RedisKeyType.Hash)
                             {
                                 T result = rc.GetFromHash<T>(id1);
@@ -720,9 +720,9 @@ namespace Norvitro.DataPlatform.API.Services
                         }
 
                         string id2 = id;
-                        if (rc.ContainsKey(id2))
+                        if (rc.ContainsKey(IdUtils.CreateUrn<T>(id2)))
                         {
-                            RedisKeyType keyType = rc.GetEntryType(id2);
+                            RedisKeyType keyType = rc.GetEntryType(IdUtils.CreateUrn<T>(id2));
                             if (keyType == RedisKeyType.Hash)
                             {
                                 T result = rc.GetFromHash<T>(id2);

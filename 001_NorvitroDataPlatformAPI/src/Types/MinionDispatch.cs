@@ -198,7 +198,7 @@ namespace Norvitro.DataPlatform.API.Types
         public List<string> GetMinions(string channel)
         {
             List<string> ret = new List<string>();
-            var m = redis.GetAllItemsFromSet("minionmsg.{0}.minions".Fmt(channel));
+            var m = redis.GetAllItemsFromSet("minions:{0}".Fmt(channel));
             if (m != null && m.Count > 0)
             {
                 foreach (var s in m)
@@ -229,7 +229,7 @@ namespace Norvitro.DataPlatform.API.Types
         public TimeSpan expires { get; set; }
         public override string ToString()
         {
-            return "MinionDispatchRequest { channel:{0},data:{1},idOnly:{2} }".Fmt(channel, data, idOnly);
+            return "MinionDispatchRequest {{ channel:{0},data:{1},idOnly:{2} }}".Fmt(channel, data, idOnly);
         }
 
     }
