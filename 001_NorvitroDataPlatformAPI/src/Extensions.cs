@@ -194,7 +194,7 @@ namespace Norvitro.DataPlatform.API
             // Kind must be Unspecified here, because DateTimeOffset throws for a Utc-kind value
             // paired with a non-zero offset.
             var newDateTime = DateTime.SpecifyKind(utcDateTime.Add(offset), DateTimeKind.Unspecified);
-            return new DateTimeOffset(newDateTime, TimeSpan.Zero);
+            return new DateTimeOffset(newDateTime, offset);
         }
 
         /// <summary>

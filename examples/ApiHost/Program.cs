@@ -49,6 +49,8 @@ namespace Examples.ApiHost
     {
         static void Main()
         {
+            // The services read their files (placeholders, OpenSearch descriptions) from the program folder.
+            System.IO.Directory.SetCurrentDirectory(AppContext.BaseDirectory);
             string url = new AppSettings().Get("url", "http://localhost:8090/");
             new AppHost().Init().Start(url);
             Console.WriteLine("Listening on " + url);

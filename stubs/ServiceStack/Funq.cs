@@ -30,6 +30,17 @@ namespace Funq
             return named.TryGetValue(Tuple.Create(typeof(T), name), out instance) ? (T)instance : default(T);
         }
 
+        /// <summary>Each Resolve of the type gives a new instance with its properties autowired.</summary>
+        public void RegisterAutoWiredType(Type type)
+        {
+            factories[type] = c =>
+            {
+                var instance = Activator.CreateInstance(type);
+                c.AutoWire(instance);
+                return instance;
+            };
+        }
+
         public T Resolve<T>()
         {
             object o = TryResolve(typeof(T));

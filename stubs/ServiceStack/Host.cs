@@ -170,6 +170,7 @@ namespace ServiceStack
                 initialised.Add(this);
             foreach (var type in assemblies.SelectMany(a => a.GetTypes()).Where(t => typeof(Service).IsAssignableFrom(t) && !t.IsAbstract && !t.IsGenericTypeDefinition))
             {
+                Container.RegisterAutoWiredType(type);
                 foreach (var method in type.GetMethods(BindingFlags.Public | BindingFlags.Instance))
                 {
                     var ps = method.GetParameters();

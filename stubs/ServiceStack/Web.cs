@@ -152,14 +152,12 @@ namespace ServiceStack.Web
             Files = files.ToArray();
         }
 
+        /// <summary>A parameter of the Content-Disposition header, quoted or not.</summary>
         static string HeaderValue(string headers, string key)
         {
-            var marker = " " + key + "=\"";
-            int i = headers.IndexOf(marker, StringComparison.Ordinal);
-            if (i < 0)
-                marker = ";" + key + "=\"";
-            i = headers.IndexOf(marker, StringComparison.Ordinal);
-            return i < 0 ? null : headers.Substring(i + marker.Length, headers.IndexOf('"', i + marker.Length) - i - marker.Length);
+            var disposition = headers.Split('\n').FirstOrDefault(l => l.Trim().StartsWith("Content-Disposition:", StringComparison.OrdinalIgnoreCase)) ?? "";
+            var parameter = disposition.Split(';').Select(p => p.Trim()).FirstOrDefault(p => p.StartsWith(key + "=", StringComparison.OrdinalIgnoreCase));
+            return parameter == null ? null : parameter.Substring(key.Length + 1).Trim().Trim('"');
         }
 
         public string Verb { get; private set; }

@@ -15,8 +15,8 @@ namespace Norvitro.DataPlatform.API.Services
                 assetRootpath=Db.SingleWhere<AssetConfig>("parameter", "rootpath").Value;
                 Cache.Set<string>("asset_rootpath", assetRootpath);
             }
-            result = assetRootpath + "\\" + assetType.ToString() + "\\" + id.ToString().Substring(0, 3)
-                    + "\\" + id.ToString() + "\\";
+            result = System.IO.Path.Combine(assetRootpath, assetType.ToString(), id.ToString().Substring(0, 3), id.ToString())
+                    + System.IO.Path.DirectorySeparatorChar;
 
             if (fromDB)
             {

@@ -61,6 +61,7 @@ namespace Norvitro.DataPlatform.API.Services
         /// <param name="filename"></param>
         private void WriteImage(Stream ms, String filename)
         {
+            ms.Position = 0;
             String hash = GetMd5Hash(ms);
             ms.Position = 0;
 
@@ -80,7 +81,7 @@ namespace Norvitro.DataPlatform.API.Services
                     File.WriteAllBytes(AssertDir(ThumbnailsDir).CombineWith(fname), resize.ReadFully());
                     ImageSizes.ForEach(x => 
                         File.WriteAllBytes(AssertDir(UploadsDir.CombineWith(x)).CombineWith(hash + ".png"), 
-                        Get(new ResizeRequest { Id = hash, Size = x}).ReadFully()));
+                        Get(new ResizeRequest { Id = Path.GetFileNameWithoutExtension(fname), Size = x}).ReadFully()));
                 }
 
                 catch (Exception ex) { }
@@ -227,7 +228,7 @@ namespace Norvitro.DataPlatform.API.Services
 
             else
             {
-                var cacheKey = UrnId.Create<System.Drawing.Image>(request.id);
+                var cacheKey = UrnId.Create<System.Drawing.Image>(request.id + ":" + request.resize.ToJson());
                 var img = CacheTouch(cacheKey, TimeSpan.FromMinutes(10),
                     () => GetImage(request));
 

@@ -8,7 +8,7 @@ namespace Norvitro.DataPlatform.API.Services
             string ret = path;
             foreach (var p in thesePaths)
             {
-                ret += (p.StartsWith(@"\") ? "" : @"\") + p;
+                ret = System.IO.Path.Combine(ret, p.TrimStart('\\'));
             }
             return ret;
         }

@@ -1,3 +1,7 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.IO;
 using ServiceStack;
 using Norvitro.DataPlatform.API.Types;
 using ServiceStack.Logging;
@@ -29,5 +33,96 @@ namespace Norvitro.DataPlatform.API.Services
         public string url { get; set; }
     }
 
+    public class VideoService : AssetService
+    {
+        public HttpResult Get(VideoURLWrapRequest request)
+        {
+            if (!request.url.HasValue())
+            {
+                return new HttpResult(new FileInfo(DefaultFiles.DEFAULT_VIDEO));
+            }
+            string url = request.url;
+            string redirect_protocol = (url.Contains("http:") ? "http:" : (url.Contains("https:") ? "https:" : "http:"));
+            if (!url.StartsWith(redirect_protocol + "//") && !url.StartsWith("~"))
+            {
+                if (url.StartsWith(redirect_protocol + "/"))
+                    url = url.Replace(redirect_protocol + "/", redirect_protocol + "//");
+                else
+                    url = redirect_protocol + "//" + url;
+            }
+            Response.Redirect(Request.GetBaseUrl() + "/players/video?url="+ url.Replace("~","").UrlEncode());
+            return null;
+        }
 
+        [AddHeader(ContentType = "video/mp4")]
+        public HttpResult Get(VideoURLRequest request)
+        {
+            try
+            {
+                if (!request.url.HasValue())
+                {
+                    return new HttpResult(new FileInfo(DefaultFiles.DEFAULT_VIDEO));
+                }
+                string url = request.url;
+                string redirect_protocol = (url.Contains("http:") ? "http:" : (url.Contains("https:") ? "https:" : "http:"));
+                if (!url.StartsWith(redirect_protocol + "//") && !url.StartsWith("~"))
+                {
+                    if (url.StartsWith(redirect_protocol+"/"))
+                        url = url.Replace(redirect_protocol + "/", redirect_protocol + "//");
+                    else
+                        url = redirect_protocol + "//" + url;
+                }
+                if (url.StartsWith("~"))
+                {
+                    var _file= Cache.Get<FileInfo>(url);
+                    if (_file==null)
+                    {
+                        var rootPath = ServiceStackHost.Instance.ResolvePhysicalPath("", Request);
+                        _file = new FileInfo(rootPath + url.Replace("~", "").Replace('/', Path.DirectorySeparatorChar));
+                        if (!IsInsideFolder(rootPath, _file.FullName))
+                        {
+                            return new HttpResult(new FileInfo(DefaultFiles.DEFAULT_VIDEO));
+                        }
+                        Cache.Set<FileInfo>(url, _file, TimeSpan.FromMinutes(1));
+                    }
+                    return new HttpResult(_file);
+                }
+                var webRequest = (HttpWebRequest)WebRequest.Create(url.Replace("~", Request.GetBaseUrl()).UrlDecode());
+                webRequest.Method = "GET";
+                WebResponse webResponse = webRequest.GetResponse();
+                using (var responseStream = webResponse.GetResponseStream())
+                {
+                    var memoryStream = new MemoryStream();
+                    responseStream.CopyTo(memoryStream);
+                    memoryStream.Position = 0;
+                    return new HttpResult(memoryStream);
+                }
+            }
+            catch (UriFormatException)
+            {
+            }
+            catch (NotSupportedException)
+            {
+
+            }
+            catch (System.Security.SecurityException)
+            {
+
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.Dump());
+            }
+
+            return new HttpResult(new FileInfo(DefaultFiles.DEFAULT_VIDEO));
+        }
+
+        private static bool IsInsideFolder(string basePath, string fullPath)
+        {
+            var root = Path.GetFullPath(string.IsNullOrEmpty(basePath) ? "." : basePath);
+            if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                root += Path.DirectorySeparatorChar;
+            return fullPath.StartsWith(root, StringComparison.OrdinalIgnoreCase);
+        }
+    }
 }
