@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using System.Threading;
 using Funq;
+using Norvitro.DataPlatform.API.CustomFormats;
+using Norvitro.DataPlatform.API.CustomFormats.Syndication;
 using Norvitro.DataPlatform.API.Services;
 using Norvitro.DataPlatform.API.Types;
 using ServiceStack;
@@ -9,6 +11,7 @@ using ServiceStack.Auth;
 using ServiceStack.Caching;
 using ServiceStack.Configuration;
 using ServiceStack.Data;
+using ServiceStack.Logging;
 using ServiceStack.OrmLite;
 using ServiceStack.Redis;
 
@@ -34,6 +37,9 @@ namespace Examples.ApiHost
             container.Register<IAuthRepository>(users);
             Plugins.Add(new AuthFeature(() => new TorrozaAuthSession(), new IAuthProvider[] { new CredentialsAuthProvider() }));
             Plugins.Add(new ServerEventsFeature());
+            container.Register<ILog>(LogManager.GetLogger(typeof(TorrozaService)));
+            AtomFormatter.Register(this);
+            TorrozaCustomFormat.Register(this);
         }
 
         public override AppHostHttpListenerBase Start(string urlBase)

@@ -204,9 +204,12 @@ namespace ServiceStack
             return session;
         }
 
-        public static void Save(IAuthSession session)
+        /// <summary>Keeps the session; it is also the session of the request it is saved in.</summary>
+        public static void Save(IAuthSession session, IRequest req = null)
         {
             ServiceStackHost.Instance.GetCacheClient().Set(Key(session.Id), session);
+            if (req != null)
+                req.Items[RequestItem] = session;
         }
     }
 }

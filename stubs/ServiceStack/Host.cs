@@ -77,6 +77,21 @@ namespace ServiceStack
         {
             Serializers[contentType] = serializer;
         }
+
+        /// <summary>The content type of a format: itself, else the one registered with the same serializer ("atom" gives application/atom+xml), else application/{name}.</summary>
+        internal string ContentTypeOf(string format)
+        {
+            if (format.Contains("/"))
+                return format;
+            var serializer = Serializers[format];
+            return Serializers.Where(s => s.Value == serializer && s.Key.Contains("/")).Select(s => s.Key).FirstOrDefault() ?? "application/" + format;
+        }
+    }
+
+    /// <summary>The operations the host serves.</summary>
+    public class ServiceMetadata
+    {
+        public List<Operation> Operations { get; } = new List<Operation>();
     }
 
     /// <summary>A service's request DTO with its reply type: what the host serves.</summary>
@@ -92,6 +107,7 @@ namespace ServiceStack
     {
         public static ServiceStackHost AppHost { get { return ServiceStackHost.Instance; } }
         public static HostConfig Config { get { return ServiceStackHost.Instance.Config; } }
+        public static ServiceMetadata Metadata { get { return ServiceStackHost.Instance.Metadata; } }
         public static Container Container { get { return ServiceStackHost.Instance.Container; } }
         public static T TryResolve<T>() { return ServiceStackHost.Instance.Container.TryResolve<T>(); }
         public static T Resolve<T>() { return ServiceStackHost.Instance.Container.Resolve<T>(); }
@@ -115,7 +131,7 @@ namespace ServiceStack
             Plugins = new List<IPlugin>();
             GlobalRequestFilters = new List<Action<IRequest, IResponse, object>>();
             GlobalResponseFilters = new List<Action<IRequest, IResponse, object>>();
-            Operations = new List<Operation>();
+            Metadata = new ServiceMetadata();
         }
 
         static readonly System.Threading.AsyncLocal<ServiceStackHost> current = new System.Threading.AsyncLocal<ServiceStackHost>();
@@ -138,7 +154,7 @@ namespace ServiceStack
         public List<IPlugin> Plugins { get; private set; }
         public List<Action<IRequest, IResponse, object>> GlobalRequestFilters { get; private set; }
         public List<Action<IRequest, IResponse, object>> GlobalResponseFilters { get; private set; }
-        public List<Operation> Operations { get; private set; }
+        public ServiceMetadata Metadata { get; private set; }
 
         public abstract void Configure(Container container);
 
@@ -178,8 +194,8 @@ namespace ServiceStack
                         continue;
                     var requestType = ps[0].ParameterType;
                     var declared = requestType.GetCustomAttributes(typeof(RouteAttribute), true).Cast<RouteAttribute>().ToList();
-                    if (!Operations.Any(o => o.RequestType == requestType))
-                        Operations.Add(new Operation { ServiceType = type, RequestType = requestType, ResponseType = method.ReturnType, Routes = declared });
+                    if (!Metadata.Operations.Any(o => o.RequestType == requestType))
+                        Metadata.Operations.Add(new Operation { ServiceType = type, RequestType = requestType, ResponseType = method.ReturnType, Routes = declared });
                     foreach (var route in declared.Concat(new[] { new RouteAttribute("/json/reply/" + requestType.Name) }))
                         routes.Add(new RestRoute(route, type, method));
                 }
@@ -331,7 +347,7 @@ namespace ServiceStack
                 StreamSerializerDelegate serializer;
                 if (ContentTypes.Serializers.TryGetValue(req.ResponseContentType ?? "", out serializer))
                 {
-                    res.ContentType = res.ContentType ?? (req.ResponseContentType.Contains("/") ? req.ResponseContentType : null);
+                    res.ContentType = res.ContentType ?? ContentTypes.ContentTypeOf(req.ResponseContentType);
                     serializer(req, result, res.OutputStream);
                 }
                 else

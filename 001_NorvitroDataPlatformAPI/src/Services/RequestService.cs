@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using ServiceStack;
 using Norvitro.DataPlatform.API.Types;
 using System.Reflection;
@@ -23,13 +24,18 @@ namespace Norvitro.DataPlatform.API.Services
         public RequestSummary Any(GetRequestsRequest request )
         {
             var summary = new RequestSummary();
-            var scopes = new List<RequestScope>();
-
-            var scope = new RequestScope() { name = "test" };
-            scope.methods.Add(new RequestMethod() { name = "test method", returns = "nothing", description = "a test method description" } );
-            
-            summary.scopes.Add(scope);
-
+            // One scope per service, one method per request type with its properties as parameters.
+            foreach (var service in HostContext.Metadata.Operations.GroupBy(o => o.ServiceType))
+            {
+                var scope = new RequestScope() { name = service.Key.Name };
+                foreach (var operation in service)
+                {
+                    var method = new RequestMethod() { name = operation.RequestType.Name, returns = operation.ResponseType.Name };
+                    method.parameters.AddRange(operation.RequestType.GetProperties().Select(p => new RequestMethodParam() { name = p.Name }));
+                    scope.methods.Add(method);
+                }
+                summary.scopes.Add(scope);
+            }
             return summary;
         }
 

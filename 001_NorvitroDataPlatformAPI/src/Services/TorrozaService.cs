@@ -217,7 +217,7 @@ namespace Norvitro.DataPlatform.API.Services
                                 int absEnd = field.IndexOf(")");
                                 // For "ABS(PRICE)", absStart is 0 and absEnd is 9, so the length
                                 // is 5, giving "PRICE" and 'ABS("PRICE") AS PRICE'.
-                                string absField = field.Substring(absStart + 4, absEnd - 4);
+                                string absField = field.Substring(absStart + 4, absEnd - absStart - 4);
                                 selectFields = selectFields + "ABS(\"" + absField + "\") AS " + absField + ",";
                             }
                             else

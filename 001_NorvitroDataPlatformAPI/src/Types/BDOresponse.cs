@@ -98,7 +98,7 @@ namespace Norvitro.DataPlatform.API.Types
 
         public int Version
         {
-            get { return (int) this["version"]; }
+            get { return Convert.ToInt32(this["version"]); }
             set { this["version"] = value; }
         }
 
