@@ -88,6 +88,24 @@ namespace Norvitro.Tests
         }
 
         [Fact]
+        public void ResetClearsTheUploadsAndImportsThePresetUrls()
+        {
+            var png = Png(8, 8);
+            string presets = PathUtils.MapHostAbsolutePath("~/preset-urls.txt");
+            File.WriteAllText(presets, "http://" + Serve(png, "image/png") + "/preset.png\n");
+            try
+            {
+                Assert.Equal(HttpStatusCode.Found, api.Client().GetAsync("/api/images/reset").Result.StatusCode);
+            }
+            finally
+            {
+                File.Delete(presets);
+            }
+            string hash = string.Concat(MD5.Create().ComputeHash(png).Select(b => b.ToString("x2")));
+            Assert.Equal(new[] { hash + ".png" }, Directory.GetFiles(@"c:\temp\dataplatform\uploads").Select(Path.GetFileName));
+        }
+
+        [Fact]
         public void AssetImagesAreServedInEachResizeModeOrAsPlaceholder()
         {
             string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
