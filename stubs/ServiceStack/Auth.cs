@@ -38,7 +38,6 @@ namespace ServiceStack.Auth
         public int Id { get; set; }
         public string UserName { get; set; }
         public string DisplayName { get; set; }
-        public string Email { get; set; }
         public List<string> Roles { get; set; } = new List<string>();
         public List<string> Permissions { get; set; } = new List<string>();
     }

@@ -105,11 +105,9 @@ namespace ServiceStack
 
     public static class HostContext
     {
-        public static ServiceStackHost AppHost { get { return ServiceStackHost.Instance; } }
         public static HostConfig Config { get { return ServiceStackHost.Instance.Config; } }
         public static ServiceMetadata Metadata { get { return ServiceStackHost.Instance.Metadata; } }
         public static Container Container { get { return ServiceStackHost.Instance.Container; } }
-        public static T TryResolve<T>() { return ServiceStackHost.Instance.Container.TryResolve<T>(); }
         public static T Resolve<T>() { return ServiceStackHost.Instance.Container.Resolve<T>(); }
     }
 

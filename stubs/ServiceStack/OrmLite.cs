@@ -258,11 +258,6 @@ namespace ServiceStack.OrmLite
             return Append("AND", predicate);
         }
 
-        public SqlExpression<T> And(Expression<Func<T, bool>> predicate)
-        {
-            return Append("AND", predicate);
-        }
-
         public SqlExpression<T> Or(Expression<Func<T, bool>> predicate)
         {
             return Append("OR", predicate);

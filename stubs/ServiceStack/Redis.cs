@@ -28,14 +28,12 @@ namespace ServiceStack.Redis
 
     public interface IRedisList<T> : IEnumerable<T>
     {
-        int Count { get; }
         void Add(T item);
         bool Contains(T item);
     }
 
     public interface IRedisSet<T> : IEnumerable<T>
     {
-        int Count { get; }
         void Add(T item);
         bool Contains(T item);
     }
@@ -242,7 +240,6 @@ namespace ServiceStack.Redis
             this.id = id;
         }
 
-        public int Count { get { return (int)db.ListLength(id); } }
         public void Add(T item) { db.ListRightPush(id, RedisValues.To(item)); }
         public bool Contains(T item) { return db.ListRange(id).Any(v => v == RedisValues.To(item)); }
         public IEnumerator<T> GetEnumerator() { return db.ListRange(id).Select(RedisValues.From<T>).GetEnumerator(); }
@@ -260,7 +257,6 @@ namespace ServiceStack.Redis
             this.id = id;
         }
 
-        public int Count { get { return (int)db.SetLength(id); } }
         public void Add(T item) { db.SetAdd(id, RedisValues.To(item)); }
         public bool Contains(T item) { return db.SetContains(id, RedisValues.To(item)); }
         public IEnumerator<T> GetEnumerator() { return db.SetMembers(id).Select(RedisValues.From<T>).GetEnumerator(); }
