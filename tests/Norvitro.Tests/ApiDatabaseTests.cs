@@ -118,8 +118,9 @@ namespace Norvitro.Tests
         [Fact]
         public void SessionsAreStoredReloadedReloggedAndLoggedOut()
         {
-            var admin = api.Client("admin", "secret");
-            var cookies = ((HttpClientHandler)typeof(HttpMessageInvoker).GetField("_handler", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(admin)).CookieContainer.GetCookies(new Uri(api.BaseUrl));
+            var jar = new CookieContainer();
+            var admin = api.Client("admin", "secret", jar);
+            var cookies = jar.GetCookies(new Uri(api.BaseUrl));
             string pid = cookies["ss-pid"].Value, id = cookies["ss-id"].Value;
 
             Assert.Equal(HttpStatusCode.NoContent, admin.GetAsync("/api/auth/reload").Result.StatusCode);

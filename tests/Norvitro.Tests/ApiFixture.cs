@@ -32,10 +32,10 @@ namespace Norvitro.Tests
         public AppHost Host { get; private set; }
         public string BaseUrl { get; private set; }
 
-        /// <summary>A client with its own cookies, signed in when a user is given.</summary>
-        public HttpClient Client(string userName = null, string password = null)
+        /// <summary>A client with its own cookies (or the given ones), signed in when a user is given.</summary>
+        public HttpClient Client(string userName = null, string password = null, CookieContainer cookies = null)
         {
-            var client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false }) { BaseAddress = new Uri(BaseUrl) };
+            var client = new HttpClient(new HttpClientHandler { CookieContainer = cookies ?? new CookieContainer(), AllowAutoRedirect = false }) { BaseAddress = new Uri(BaseUrl) };
             if (userName != null)
                 client.PostAsync("/auth/credentials", new FormUrlEncodedContent(new Dictionary<string, string> { { "UserName", userName }, { "Password", password } })).Result.EnsureSuccessStatusCode();
             return client;

@@ -100,10 +100,8 @@ namespace Norvitro.Tests
             Assert.Equal("fallback", signedOut.Translate(code, "", "fallback"));
             Assert.Equal("en", ((FakeResponse)signedOut.Response).Cookies["display_lang"]);
 
-            var admin = api.Client("admin", "secret");
             var cookies = new CookieContainer();
-            var login = new HttpClient(new HttpClientHandler { CookieContainer = cookies }) { BaseAddress = new Uri(api.BaseUrl) };
-            login.PostAsync("/auth/credentials", new FormUrlEncodedContent(new Dictionary<string, string> { { "UserName", "admin" }, { "Password", "secret" } })).Result.EnsureSuccessStatusCode();
+            api.Client("admin", "secret", cookies);
             var jar = cookies.GetCookies(new Uri(api.BaseUrl));
             var signedIn = new TestPage { Request = new FakeRequest(api.BaseUrl + "/private", jar["ss-id"], jar["ss-pid"]) };
             signedIn.Response = signedIn.Request.Response;

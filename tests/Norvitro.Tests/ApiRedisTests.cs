@@ -41,12 +41,6 @@ namespace Norvitro.Tests
             return name + Guid.NewGuid().ToString("N");
         }
 
-        static void WaitFor(Func<bool> done)
-        {
-            for (int i = 0; i < 100 && !done(); i++)
-                Thread.Sleep(50);
-        }
-
         [Fact]
         public void SubscribeRecordsEachAddressOnceAndPublishReachesSubscribers()
         {
@@ -142,7 +136,7 @@ namespace Norvitro.Tests
                 Assert.Equal(new[] { "m1" }, dispatcher.GetMinions(channel));
                 dispatcher.Dispatch(channel, new { order = 7 });
                 dispatcher.DispatchId(channel, "id-9");
-                WaitFor(() => redis.ListLength("minions:" + channel + ":m1") == 2 && dispatcher.GetQueueCount() == 0);
+                Net.WaitFor(() => redis.ListLength("minions:" + channel + ":m1") == 2 && dispatcher.GetQueueCount() == 0);
                 var queue = redis.ListRange("minions:" + channel + ":m1").Select(v => (string)v).ToList();
                 Assert.Equal("{\"order\":7}", (string)redis.StringGet("minions:" + channel + ":msgs:" + queue[0]));
                 Assert.Equal("id-9", queue[1]);

@@ -31,13 +31,6 @@ namespace Norvitro.Tests
             return "Data Source=" + Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".db");
         }
 
-        static void WaitFor(Func<bool> done, int timeoutMs = 10000)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!done() && watch.ElapsedMilliseconds < timeoutMs)
-                Thread.Sleep(50);
-        }
-
         /// <summary>Captures what the library logs.</summary>
         class CaptureLog : ILogFactory, ILog
         {
@@ -65,7 +58,7 @@ namespace Norvitro.Tests
             {
                 var missing = new Scheduler();
                 missing.Start();
-                WaitFor(() => log.Lines.Any(l => l.StartsWith("Failed to initialize")));
+                Net.WaitFor(() => log.Lines.Any(l => l.StartsWith("Failed to initialize")), 10000);
                 missing.Stop();
                 Assert.Contains(log.Lines, l => l.Contains("missing \"Default\" connection string"));
 
@@ -76,7 +69,7 @@ namespace Norvitro.Tests
 
                 var scheduler = new Scheduler();
                 scheduler.Start(new List<string> { typeof(CountingProcessor).FullName, typeof(ThrowingProcessor).FullName, typeof(InactiveProcessor).FullName });
-                WaitFor(() => CountingProcessor.Runs >= 2);
+                Net.WaitFor(() => CountingProcessor.Runs >= 2, 10000);
                 scheduler.Stop();
                 int runs = CountingProcessor.Runs;
                 Thread.Sleep(1500);
@@ -118,7 +111,7 @@ namespace Norvitro.Tests
                 Assert.Equal(12345678, first.MonitorId);
                 Assert.Equal("error", first.LevelTypeName);
                 Assert.False(first.IsIgnored);
-                WaitFor(() => db.ExecuteScalar<long>("SELECT COUNT(*) FROM MonitorActivity") == 2);
+                Net.WaitFor(() => db.ExecuteScalar<long>("SELECT COUNT(*) FROM MonitorActivity") == 2, 10000);
                 Assert.True(db.Query<MonitorActivity>("SELECT * FROM MonitorActivity WHERE Message = 'queued'").Single().IsIgnored);
                 Assert.Equal(5, db.Query<MonitorTaskStatus>("SELECT * FROM MonitorTaskStatus").Single(r => r.Id == status.Id).SuccessCount);
             }

@@ -27,6 +27,14 @@ namespace Norvitro.Tests
             return port;
         }
 
+        /// <summary>Polls until done or the timeout passes.</summary>
+        public static void WaitFor(Func<bool> done, int timeoutMs = 5000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!done() && watch.ElapsedMilliseconds < timeoutMs)
+                Thread.Sleep(20);
+        }
+
         public static TcpClient Connect(int port)
         {
             var watch = Stopwatch.StartNew();

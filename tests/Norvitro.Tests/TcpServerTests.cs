@@ -37,13 +37,6 @@ namespace Norvitro.Tests
             Thread.Sleep(100);
         }
 
-        static void WaitFor(Func<bool> done)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!done() && watch.ElapsedMilliseconds < 5000)
-                Thread.Sleep(20);
-        }
-
         [Fact]
         public void LinesSplitAcrossReadsArriveWholeAndAClientMayLeave()
         {
@@ -59,12 +52,12 @@ namespace Norvitro.Tests
                     Send(client, "hel");
                     Send(client, "lo\r\nwor");
                     Send(client, "ld\r\n");
-                    WaitFor(() => lines.Count == 2);
+                    Net.WaitFor(() => lines.Count == 2);
                 }
                 using (var client = Net.Connect(port))
                 {
                     Send(client, "again\r\n");
-                    WaitFor(() => lines.Count == 3);
+                    Net.WaitFor(() => lines.Count == 3);
                 }
                 Assert.Equal(new[] { "hello", "world", "again" }, lines.ToArray());
             }
@@ -120,7 +113,7 @@ namespace Norvitro.Tests
                     peer.GetStream().Write(marker, 0, 3);
                     Thread.Sleep(100);
                     peer.GetStream().Write(new byte[] { 0x82, 0, 1, 0x42 }, 0, 4);
-                    WaitFor(() => records.Count == 8);
+                    Net.WaitFor(() => records.Count == 8);
                     Assert.Equal(8, records.Count);
                     Assert.Equal(new byte[] { 0x6D, 0x5D, 0x0A, 0x82, 0, 2, 7, 0xEE }, records.ElementAt(6));
                     Assert.Equal(new byte[] { 0x6D, 0x5D, 0x0A, 0x82, 0, 1, 0x42 }, records.Last());
@@ -155,7 +148,7 @@ namespace Norvitro.Tests
                 {
                     Send(peer, "partial first\r\n$A one\r\n$B t");
                     Send(peer, "wo\r\n");
-                    WaitFor(() => lines.Count == 2);
+                    Net.WaitFor(() => lines.Count == 2);
                     Assert.Equal(new[] { "$A one", "$B two" }, lines.ToArray());
                     client.SendMessage("hello");
                     Assert.Equal("hello" + Environment.NewLine, Net.ReadUntil(peer, Environment.NewLine, 2000));
@@ -199,7 +192,7 @@ namespace Norvitro.Tests
                     {
                         var bytes = new byte[] { (byte)'x', (byte)'a', (byte)'b', end[0], (byte)'c', (byte)'d', end[0] };
                         peer.GetStream().Write(bytes, 0, bytes.Length);
-                        WaitFor(() => lines.Count == 2);
+                        Net.WaitFor(() => lines.Count == 2);
                     }
                     Assert.Equal(new[] { "xab", "cd" }, lines.ToArray());
                 }
