@@ -245,10 +245,35 @@ namespace Norvitro.Lorvolin.RaceSim
         TorrozaTCPServer server = null;
         ManualResetEvent playing = new ManualResetEvent(true);
         bool restart = false;
+        bool running = false;
+        string runningFile = null;
 
-        public void Pause() { playing.Reset(); }
-        public void Resume() { playing.Set(); }
-        public void Restart() { restart = true; }
+        public void Pause()
+        {
+            playing.Reset();
+        }
+
+        public void Resume()
+        {
+            playing.Set();
+        }
+
+        /// <summary>
+        /// A running replay starts its file again from the first line; one that has ended is
+        /// played again on a new thread.
+        /// </summary>
+        public void Restart()
+        {
+            if (running || runningFile == null)
+            {
+                restart = true;
+            }
+            else
+            {
+                running = true;
+                new Thread(() => StartRunFile(runningFile)) { IsBackground = true }.Start();
+            }
+        }
 
         public void Start(string path = "")
         {
@@ -351,6 +376,8 @@ namespace Norvitro.Lorvolin.RaceSim
         public void StartRunFile(string path)
         {
             bool isAllSkipped = false;
+            runningFile = path;
+            running = true;
             do
             {
                 OnSend(0, "--------------- Start Race File -----------------");
@@ -366,6 +393,7 @@ namespace Norvitro.Lorvolin.RaceSim
                     break;
                 }
             } while (LoopFile & isAllSkipped);
+            running = false;
         }
 
         private bool RunFile(string path)
@@ -514,7 +542,7 @@ namespace Norvitro.Lorvolin.RaceSim
                                 line = line.Substring(15);
 
                                 //Making sure all \r\n strings are replaced by a proper \r\n eol;
-                                line = line.Replace("\r\n", Environment.NewLine);
+                                line = line.Replace("\r\n", "\r\n");
 
                                 //Some record may duplicate \r
                                 line = line.Replace("\\r", "\r");
@@ -581,7 +609,7 @@ namespace Norvitro.Lorvolin.RaceSim
                                 if (playbackDelay > 0)
                                     ApplyPlaybackRate(playbackDelay);
 
-                                server.BroadcastMessage(isNewlineTerminated ? line + Environment.NewLine : line);
+                                server.BroadcastMessage(isNewlineTerminated ? line + "\r\n" : line);
                                 OnSend(playbackDelay, line);
 
                                 lastTime = time;
@@ -608,7 +636,7 @@ namespace Norvitro.Lorvolin.RaceSim
                                     else if (IsNewlineTerminated.EqualsIgnoreCase("false"))
                                         isNewlineTerminated = false;
                                 }
-                                server.BroadcastMessage(isNewlineTerminated ? line +Environment.NewLine : line);
+                                server.BroadcastMessage(isNewlineTerminated ? line +"\r\n" : line);
                                 OnSend(100, line);
                                 ApplyPlaybackRate(50);
                             }

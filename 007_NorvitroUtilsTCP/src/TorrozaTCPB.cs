@@ -417,7 +417,7 @@ namespace Norvitro.Utils.TCP
         public void SendMessage(string message, bool appendNewline = true)
         {
             if (appendNewline)
-                SendMessage(System.Text.Encoding.ASCII.GetBytes(message + Environment.NewLine));
+                SendMessage(System.Text.Encoding.ASCII.GetBytes(message + "\r\n"));
             else
                 SendMessage(System.Text.Encoding.ASCII.GetBytes(message));
 
@@ -429,7 +429,7 @@ namespace Norvitro.Utils.TCP
         /// </summary>
         public string SendMessageSync(string message, bool appendNewline = true)
         {
-            string send = (appendNewline) ? message + Environment.NewLine : message + '\0';
+            string send = (appendNewline) ? message + "\r\n" : message + '\0';
             SendMessage(System.Text.Encoding.ASCII.GetBytes(send));
             autoEvent.WaitOne();
             string ret = String.Copy(nextMessage);
@@ -1038,7 +1038,7 @@ namespace Norvitro.Utils.TCP
         public void SendMessage(string message, bool appendNewline = true)
         {
             if (appendNewline)
-                SendMessage(System.Text.Encoding.ASCII.GetBytes(message + Environment.NewLine));
+                SendMessage(System.Text.Encoding.ASCII.GetBytes(message + "\r\n"));
             else
                 SendMessage(System.Text.Encoding.ASCII.GetBytes(message));
 
@@ -1046,7 +1046,7 @@ namespace Norvitro.Utils.TCP
 
         public string SendMessageSync(string message, bool appendNewline = true)
         {
-            string send = (appendNewline) ? message + Environment.NewLine : message + '\0';
+            string send = (appendNewline) ? message + "\r\n" : message + '\0';
             SendMessage(System.Text.Encoding.ASCII.GetBytes(send));
             autoEvent.WaitOne();
             string ret = String.Copy(nextMessage);

@@ -34,11 +34,11 @@ namespace Norvitro.Tests
             new Thread(() => race.Start()) { IsBackground = true }.Start();
             using (var client = Net.Connect(port))
             {
-                var first = Net.ReadUntil(client, "first\n");
+                var first = Net.ReadUntil(client, "first\r\n");
                 var watch = Stopwatch.StartNew();
                 var rest = Net.ReadUntil(client, "chunk");
-                Assert.Equal("A first\n", first);
-                Assert.Equal("B second\nplain line\nchunk", rest);
+                Assert.Equal("A first\r\n", first);
+                Assert.Equal("B second\r\nplain line\r\nchunk", rest);
                 Assert.InRange(watch.ElapsedMilliseconds, 200, 2000);
             }
         }
@@ -90,16 +90,21 @@ namespace Norvitro.Tests
                 using (var client = Net.Connect(tcpPort))
                 {
                     Thread.Sleep(100);
-                    Assert.Contains("L3\n", Net.ReadUntil(client, "L3\n"));
+                    Assert.Contains("L3\r\n", Net.ReadUntil(client, "L3\r\n"));
                     Assert.Equal(HttpStatusCode.NoContent, http.GetAsync("/pause").Result.StatusCode);
                     Net.ReadUntil(client, "-", 300);
                     Assert.Equal("", Net.ReadUntil(client, "-", 500));
 
                     http.GetAsync("/play").Result.EnsureSuccessStatusCode();
-                    Assert.Matches("^L\\d+\n", Net.ReadUntil(client, "\n", 1000));
+                    Assert.Matches("^L\\d+\r\n", Net.ReadUntil(client, "\n", 1000));
 
                     http.GetAsync("/restart").Result.EnsureSuccessStatusCode();
-                    Assert.Contains("L1\nL2\n", Net.ReadUntil(client, "L1\nL2\n", 2000));
+                    Assert.Contains("L1\r\nL2\r\n", Net.ReadUntil(client, "L1\r\nL2\r\n", 2000));
+
+                    Assert.Contains("L40\r\n", Net.ReadUntil(client, "L40\r\n"));
+                    Thread.Sleep(300);
+                    http.GetAsync("/restart").Result.EnsureSuccessStatusCode();
+                    Assert.StartsWith("L1\r\nL2\r\n", Net.ReadUntil(client, "L1\r\nL2\r\n", 2000));
                 }
                 string json = http.GetStringAsync("/settings").Result;
                 Assert.Contains("\"racefile\":\"" + file + "\"", json);

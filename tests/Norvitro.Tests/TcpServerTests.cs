@@ -151,7 +151,7 @@ namespace Norvitro.Tests
                     Net.WaitFor(() => lines.Count == 2);
                     Assert.Equal(new[] { "$A one", "$B two" }, lines.ToArray());
                     client.SendMessage("hello");
-                    Assert.Equal("hello" + Environment.NewLine, Net.ReadUntil(peer, Environment.NewLine, 2000));
+                    Assert.Equal("hello\r\n", Net.ReadUntil(peer, "\n", 2000));
                 }
             }
             finally
@@ -167,12 +167,15 @@ namespace Norvitro.Tests
             var connected = new ManualResetEvent(false);
             race.MessageSent += (s, e) => connected.WaitOne(5000);
             new Thread(() => race.Start()) { IsBackground = true }.Start();
-            using (var viewer = Net.Connect(port))
-            {
-                Thread.Sleep(200);
-                connected.Set();
-                Assert.EndsWith("$A one\n$B two\n", Net.ReadUntil(viewer, "$B two\n"));
-            }
+            var viewer = new TorrozaTCP { host = "127.0.0.1", port = port, DataLogEnabled = false, discardFirst = false };
+            var replayed = new ConcurrentQueue<string>();
+            viewer.MessageArrived += (s, e) => { if (!e.isError) replayed.Enqueue(e.text); };
+            viewer.StartReading();
+            Thread.Sleep(200);
+            connected.Set();
+            Net.WaitFor(() => replayed.Contains("$B two"));
+            viewer.Kill();
+            Assert.Equal(new[] { "partial first", "$A one", "$B two" }, replayed.ToArray());
         }
 
         [Fact]
@@ -220,6 +223,14 @@ namespace Norvitro.Tests
                 Send(client, longer);
                 Assert.Equal(longer.ToUpperInvariant(), Net.ReadUntil(client, "\r\n"));
             }
+            var lineClient = new TorrozaTCP { host = "127.0.0.1", port = port, DataLogEnabled = false, discardFirst = false };
+            var answers = new ConcurrentQueue<string>();
+            lineClient.MessageArrived += (s, e) => answers.Enqueue(e.text);
+            lineClient.StartReading(false);
+            lineClient.SendMessage("hello-line");
+            Net.WaitFor(() => answers.Count == 1);
+            lineClient.Kill();
+            Assert.Equal(new[] { "HELLO-LINE" }, answers.ToArray());
         }
 
         [Fact]
