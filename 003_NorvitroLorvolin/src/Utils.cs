@@ -36,20 +36,26 @@ namespace Norvitro.Lorvolin
 
         /// <summary>
         /// A hex time in ten-thousandths of a second as time text with four decimals, e.g. "C9E34"
-        /// (826932) gives "1:22.6932"; trimmed, hours are shown only when there are any.
+        /// (826932) gives "1:22.6932"; trimmed, hours are shown only when there are any, and then
+        /// all of them, e.g. "25:00:00.0000".
         /// </summary>
         public static string FromHexToTimeSpanString(string hex, bool trimmed)
         {
             if (!HasValue(hex))
                 return "";
             TimeSpan time = TimeSpan.FromTicks(FromHexToNumber(hex) * 1000L);
-            return time.ToString(trimmed && time.TotalHours < 1 ? @"m\:ss\.ffff" : @"h\:mm\:ss\.ffff", CultureInfo.InvariantCulture);
+            if (trimmed && time.TotalHours < 1)
+                return time.ToString(@"m\:ss\.ffff", CultureInfo.InvariantCulture);
+            return (int)time.TotalHours + time.ToString(@"\:mm\:ss\.ffff", CultureInfo.InvariantCulture);
         }
 
-        /// <summary>A hex number of seconds as a duration, e.g. "E10" (3600) gives "1:00:00".</summary>
+        /// <summary>A hex number of seconds as a duration in total hours, e.g. "E10" (3600) gives "1:00:00".</summary>
         public static string FromHexSecToTimeSpanString(string hex)
         {
-            return HasValue(hex) ? TimeSpan.FromSeconds(FromHexToNumber(hex)).ToString(@"h\:mm\:ss", CultureInfo.InvariantCulture) : "";
+            if (!HasValue(hex))
+                return "";
+            TimeSpan time = TimeSpan.FromSeconds(FromHexToNumber(hex));
+            return (int)time.TotalHours + time.ToString(@"\:mm\:ss", CultureInfo.InvariantCulture);
         }
 
         /// <summary>A hex time of day in seconds after midnight, e.g. "B43E" (46142) gives "12:49:02".</summary>

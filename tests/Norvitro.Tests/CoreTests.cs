@@ -68,9 +68,13 @@ namespace Norvitro.Tests
                 ConfigurationManager.RefreshSection("connectionStrings");
 
                 var scheduler = new Scheduler();
-                scheduler.Start(new List<string> { typeof(CountingProcessor).FullName, typeof(ThrowingProcessor).FullName, typeof(InactiveProcessor).FullName });
+                scheduler.Start(new List<string> { typeof(CountingProcessor).FullName, typeof(ThrowingProcessor).FullName, typeof(InactiveProcessor).FullName, typeof(SlowProcessor).FullName });
                 Net.WaitFor(() => CountingProcessor.Runs >= 2, 10000);
+                Assert.True(SlowProcessor.Started.WaitOne(10000));
+                var watch = Stopwatch.StartNew();
                 scheduler.Stop();
+                Assert.InRange(watch.ElapsedMilliseconds, 9000, 15000);
+                SlowProcessor.Release.Set();
                 int runs = CountingProcessor.Runs;
                 Thread.Sleep(1500);
                 Assert.Equal(runs, CountingProcessor.Runs);

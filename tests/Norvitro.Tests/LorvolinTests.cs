@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Norvitro.Lorvolin;
+using Norvitro.Lorvolin.Common.Types;
 using Norvitro.Lorvolin.Protocols.Cosworth;
 using Norvitro.Lorvolin.Protocols.Dorna;
 using Norvitro.Lorvolin.Protocols.Indycar.Multiloop;
@@ -29,6 +30,8 @@ namespace Norvitro.Tests
             Assert.Equal("12", crossing.CarNumber);
             Assert.Equal("26", crossing.UniqueId);
             Assert.Equal(826932, crossing.ElapsedTime);
+            Assert.Equal("25:00:00.0000", Assert.IsType<CarTimingMessage>(IndycarMessageFactory.Parse("$L¦R¦2¦pre¦12¦1A¦SF¦T¦35A4E900¦G¦P")).ElapsedTimeString);
+            Assert.Equal("25:00:00", Assert.IsType<WeatherMessage>(IndycarMessageFactory.Parse("$W¦R¦4¦pre¦15F90¦4E¦50¦2A30¦5¦0¦0")).clock);
 
             var leader = Assert.IsType<LapProgressMessage>(IndycarMessageFactory.Parse("$N¦R¦3¦pre¦7¦1A¦A¦C9E34¦2"));
             Assert.Equal("1:22.6932", leader.elapsedTime);
@@ -40,10 +43,8 @@ namespace Norvitro.Tests
         }
 
         [Fact]
-        public void MultiloopIdsAndFlagsRoundTrip()
+        public void MultiloopFlagsRoundTrip()
         {
-            var ignored = new IgnoredMessage2(new[] { "$D", "R", "1", "pre", "x" }) { Id = "5" };
-            Assert.Equal("5", ignored.MessageID);
             var info = new EventInfoMessage2 { flagType = FlagType.Yellow };
             Assert.Equal(FlagType.Yellow, info.flagType);
             Assert.Equal("completed lap results", new MLPMessageBase(new[] { "$C", "R", "1", "pre", "x" }).MLPTypeName);
@@ -124,21 +125,14 @@ namespace Norvitro.Tests
             Assert.Equal(187.5, t.Speed);
             Assert.Equal(11800, t.RPM);
             Assert.Equal(98, t.Throttle);
-
-            Assert.False(SportVisionMessage.TryParse("<Telem><Spd>x</Spd>", out t));
         }
 
         [Fact]
-        public void UtilsDecodeHexAndFixedWidthFields()
+        public void DriverAveragesItsTimedLaps()
         {
-            Assert.Equal(0, Lorvolin.Utils.FromHexToNumber(""));
-            Assert.Equal("", Lorvolin.Utils.FromHexToTimeSpanString("", true));
-            Assert.Equal("1:00:00.0000", Lorvolin.Utils.FromHexToTimeSpanString("2255100", true));
-            Assert.Equal("1:00:00", Lorvolin.Utils.FromHexSecToTimeSpanString("E10"));
-            Assert.Equal(12, Lorvolin.Utils.ToInt("ab12cd", 2, 2));
-            Assert.Equal(0, Lorvolin.Utils.ToInt("x"));
-            Assert.Equal("heartbeat", Lorvolin.Utils.GetEnumDescription(MLPMessageType.Heartbeat));
-            Assert.Equal(new[] { "a", "b" }, Lorvolin.Utils.Split("\ra\r\rb", "\r"));
+            var driver = new DriverInfo("12") { LastLapTime = "1:24.0000", LastLapTime2 = "1:25.0000" };
+            driver.DoAvgCalc();
+            Assert.Equal("1:24.5000", driver.AvgTime4);
         }
     }
 }

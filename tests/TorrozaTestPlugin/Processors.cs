@@ -30,6 +30,17 @@ namespace TorrozaTestPlugin
         }
     }
 
+    /// <summary>Ignores its cancellation: its run returns only when the test releases it.</summary>
+    public class SlowProcessor : CountingProcessor, IProcessorProvider
+    {
+        public static readonly ManualResetEvent Started = new ManualResetEvent(false), Release = new ManualResetEvent(false);
+        public new void Process(DataProcessingContext context)
+        {
+            Started.Set();
+            Release.WaitOne(30000);
+        }
+    }
+
     public class InactiveProcessor : CountingProcessor, IProcessorProvider
     {
         public new bool IsActive() { return false; }

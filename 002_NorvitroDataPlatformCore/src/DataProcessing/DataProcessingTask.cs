@@ -14,7 +14,6 @@ namespace Norvitro.DataPlatform.Core.DataProcessing
     /// </summary>
     public class DataProcessingTask : IProcessingTask
     {
-        readonly string connectionString;
         readonly TaskResultReporter reporter;
         readonly IProcessorProvider processor;
         readonly int initialDelaySeconds;
@@ -24,7 +23,6 @@ namespace Norvitro.DataPlatform.Core.DataProcessing
         public DataProcessingTask(string name, string connectionString, TaskResultReporter reporter, IProcessorProvider processor, int initialDelaySeconds)
         {
             Name = name;
-            this.connectionString = connectionString;
             this.reporter = reporter;
             this.processor = processor;
             this.initialDelaySeconds = initialDelaySeconds;
@@ -40,11 +38,13 @@ namespace Norvitro.DataPlatform.Core.DataProcessing
             thread.Start();
         }
 
+        /// <summary>Waits for the run once; a second Stop, e.g. from Dispose, returns at once.</summary>
         public void Stop()
         {
-            if (cancellation != null)
-                cancellation.Cancel();
-            if (thread != null && thread != Thread.CurrentThread)
+            if (cancellation == null || cancellation.IsCancellationRequested)
+                return;
+            cancellation.Cancel();
+            if (thread != Thread.CurrentThread)
                 thread.Join(TimeSpan.FromSeconds(10));
         }
 
@@ -68,7 +68,8 @@ namespace Norvitro.DataPlatform.Core.DataProcessing
             {
                 reporter.Report(RunOnce(token));
             }
-            while (!token.WaitHandle.WaitOne(TimeSpan.FromSeconds(processor.IntervalSeconds)));
+            // A run that returns after Stop ends here, before the wait handle that Dispose releases.
+            while (!token.IsCancellationRequested && !token.WaitHandle.WaitOne(TimeSpan.FromSeconds(processor.IntervalSeconds)));
         }
 
         /// <summary>One run of the processor; what it throws is counted as an error of the run.</summary>

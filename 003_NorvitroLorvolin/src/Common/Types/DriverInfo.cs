@@ -395,7 +395,7 @@ namespace Norvitro.Lorvolin.Common.Types
                     else
                     {
                         TimeSpan t = TimeSpan.FromSeconds(avgTime);
-                        this.AvgTime4 = String.Format("{0}:{1:00}.{2:0000}", t.Minutes, t.Seconds, t.Milliseconds);
+                        this.AvgTime4 = String.Format("{0}:{1:00}.{2:0000}", t.Minutes, t.Seconds, t.Ticks % TimeSpan.TicksPerSecond / 1000);
                     }
                 }
             }
