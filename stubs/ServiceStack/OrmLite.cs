@@ -548,8 +548,14 @@ namespace ServiceStack.OrmLite
         /// <summary>Inserts the row (an auto-increment key is left to the database); with selectIdentity, answers the new id.</summary>
         public static long Insert<T>(this IDbConnection db, T obj, bool selectIdentity = false)
         {
+            return db.Insert(obj, selectIdentity, false);
+        }
+
+        /// <summary>withKey: an auto-increment key is written with the object's own value.</summary>
+        static long Insert<T>(this IDbConnection db, T obj, bool selectIdentity, bool withKey)
+        {
             var model = Model<T>();
-            var fields = model.FieldDefinitions.Where(f => !f.AutoIncrement).ToList();
+            var fields = model.FieldDefinitions.Where(f => !f.AutoIncrement || withKey && f.IsPrimaryKey).ToList();
             var sql = "INSERT INTO " + Quote(model.ModelName) + " (" + string.Join(", ", fields.Select(f => Quote(f.FieldName)))
                 + ") VALUES (" + string.Join(", ", fields.Select((f, i) => "@p" + i)) + ")";
             using (var cmd = db.Command(sql, fields.Select(f => f.GetValue(obj))))
@@ -584,14 +590,14 @@ namespace ServiceStack.OrmLite
         {
             var key = Model<T>().PrimaryKey;
             object id = key.PropertyInfo.GetValue(obj);
-            bool isNew = key.AutoIncrement ? Convert.ToInt64(id) == 0 : db.SingleById<T>(id) == null;
-            if (!isNew)
+            bool newAutoId = key.AutoIncrement && Convert.ToInt64(id) == 0;
+            if (!newAutoId && db.SingleById<T>(id) != null)
             {
                 db.Update(obj);
                 return false;
             }
-            long newId = db.Insert(obj, key.AutoIncrement);
-            if (key.AutoIncrement)
+            long newId = db.Insert(obj, newAutoId, key.AutoIncrement && !newAutoId);
+            if (newAutoId)
                 key.SetValue(obj, newId);
             return true;
         }

@@ -202,9 +202,11 @@ namespace ServiceStack.Web
                 Http.AddHeader(name, value);
         }
 
+        /// <summary>One Set-Cookie header a cookie (AppendCookie folds them all into one).</summary>
         public void SetCookie(Cookie cookie)
         {
-            Http.AppendCookie(cookie);
+            Http.Headers.Add("Set-Cookie", cookie.Name + "=" + cookie.Value + "; Path=" + cookie.Path
+                + (cookie.Expires == DateTime.MinValue ? "" : "; Expires=" + cookie.Expires.ToUniversalTime().ToString("R")));
         }
 
         public void SetSessionCookie(string name, string value)

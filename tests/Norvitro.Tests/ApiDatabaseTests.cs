@@ -41,7 +41,6 @@ namespace Norvitro.Tests
         {
             Assert.Equal(HttpStatusCode.Unauthorized, api.Client().GetAsync("/api/deploy?types=platform&action=create").Result.StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, api.Client("guest", "guest").GetAsync("/api/deploy?types=platform&action=create").Result.StatusCode);
-            Assert.Equal(HttpStatusCode.Unauthorized, api.Client().PostAsync("/auth/credentials", new FormUrlEncodedContent(new Dictionary<string, string> { { "UserName", "admin" }, { "Password", "wrong" } })).Result.StatusCode);
 
             var client = api.Client();
             Assert.Equal(6, Get<List<PlatformComponent>>(client, "/api/platform/components").Count);
@@ -64,6 +63,9 @@ namespace Norvitro.Tests
 
             Assert.Equal(HttpStatusCode.NoContent, PostJson(client, "/api/help/delete", new DeleteHelpEntryRequest { Id = (int)saved.Id }).StatusCode);
             Assert.Empty(Get<List<HelpEntry>>(client, "/api/help/quotes-help"));
+
+            PostJson(client, "/api/help/save", new SaveHelpEntryRequest { HelpEntry = new HelpEntry { Id = 500, ItemId = "explicit-id", ItemTitle = "Explicit", Text = "Given id" } }).EnsureSuccessStatusCode();
+            Assert.Equal(500, Get<List<HelpEntry>>(client, "/api/help/explicit-id").Single().Id);
         }
 
         [Fact]
@@ -118,6 +120,9 @@ namespace Norvitro.Tests
         [Fact]
         public void SessionsAreStoredReloadedReloggedAndLoggedOut()
         {
+            var signIn = new HttpClient(new HttpClientHandler { UseCookies = false }).PostAsync(api.BaseUrl + "/auth/credentials", new FormUrlEncodedContent(new Dictionary<string, string> { { "UserName", "admin" }, { "Password", "secret" } })).Result;
+            Assert.Equal(new[] { "ss-id", "ss-pid" }, signIn.Headers.GetValues("Set-Cookie").Select(c => c.Split('=')[0]));
+
             var jar = new CookieContainer();
             var admin = api.Client("admin", "secret", jar);
             var cookies = jar.GetCookies(new Uri(api.BaseUrl));

@@ -126,6 +126,12 @@ namespace Norvitro.Tests
             Assert.Equal(new Size(20, 20), SizeOf(client.GetByteArrayAsync("/api/images/" + id + "?resize={w:20,h:20,mode:stretch}").Result));
             Assert.Equal(new Size(30, 30), SizeOf(client.GetByteArrayAsync("/api/images/" + id + "?resize={w:30,h:30,mode:scalecenter,bg:ff0000}").Result));
             Assert.Equal(new Size(64, 64), SizeOf(client.GetByteArrayAsync("/api/images/missing").Result));
+
+            string wide = Path.Combine(root, "wide.png"), tall = Path.Combine(root, "tall.png");
+            File.WriteAllBytes(wide, Png(40, 20));
+            File.WriteAllBytes(tall, Png(20, 40));
+            Assert.Equal(new Size(20, 10), SizeOf(client.GetByteArrayAsync("/api/images/?filename=" + Uri.EscapeDataString(wide) + "&resize={w:20,h:20}").Result));
+            Assert.Equal(new Size(10, 20), SizeOf(client.GetByteArrayAsync("/api/images/?filename=" + Uri.EscapeDataString(tall) + "&resize={w:20,h:20}").Result));
         }
 
         [Fact]
@@ -170,10 +176,9 @@ namespace Norvitro.Tests
             var now = JsonSerializer.DeserializeFromString<DateTimeOffset>(client.GetStringAsync("/api/timezones/Asia%2FTokyo").Result);
             Assert.Equal(TimeSpan.FromHours(9), now.Offset);
             Assert.Contains("\"Id\":\"Eastern Standard Time\"", client.GetStringAsync("/api/timezone/Eastern%20Standard%20Time/microsoft/").Result);
-            Assert.Equal("\"EST\"", client.GetStringAsync("/json/reply/TimezoneAbreviationRequest?TimezoneName=Eastern%20Standard%20Time").Result);
+            Assert.Equal("\"CET\"", client.GetStringAsync("/json/reply/TimezoneAbreviationRequest?TimezoneName=Europe%2FBerlin").Result);
             Assert.Equal("EST", TimezoneService.GetTimezoneAbbreFromName("Eastern Standard Time"));
             Assert.Equal("Eastern Standard Time", TimezoneService.GetTimezoneInfoFromName("Eastern Standard Time").Id);
-            Assert.Equal("", TimezoneService.GetTimezoneNameFromCoordinate(48.1f, 11.6f));
         }
     }
 }

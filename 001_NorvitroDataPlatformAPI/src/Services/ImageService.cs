@@ -216,9 +216,10 @@ namespace Norvitro.DataPlatform.API.Services
         /// <returns>An ImageResult holding the image</returns>
         public ImageResult Get(ImageRequest request)  
         {
+            string imageKey = request.id.HasValue() ? request.id : request.filename.HasValue() ? request.filename.Replace("\\", ":") : request.recallid.HasValue() ? request.recallid : "";
             if (request.resize == null)
             {
-                string cacheKey = "imagerequest:" + (request.id.HasValue() ? request.id : request.filename.HasValue() ? request.filename.Replace("\\", ":") : request.recallid.HasValue() ? request.recallid : "");
+                string cacheKey = "imagerequest:" + imageKey;
 
                 var img = CacheTouch(cacheKey, TimeSpan.FromMinutes(10),
                     () => GetImage(request));
@@ -228,7 +229,7 @@ namespace Norvitro.DataPlatform.API.Services
 
             else
             {
-                var cacheKey = UrnId.Create<System.Drawing.Image>(request.id + ":" + request.resize.ToJson());
+                var cacheKey = UrnId.Create<System.Drawing.Image>(imageKey + ":" + request.resize.ToJson());
                 var img = CacheTouch(cacheKey, TimeSpan.FromMinutes(10),
                     () => GetImage(request));
 
