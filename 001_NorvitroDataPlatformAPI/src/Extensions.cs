@@ -216,7 +216,7 @@ namespace Norvitro.DataPlatform.API
             TimeZoneInfo fromTimeZone = null;
             try
             {
-                fromTimeZone = TimeZoneInfo.FindSystemTimeZoneById(zone);
+                fromTimeZone = TimeZoneInfo.FindSystemTimeZoneById(fromTimeZoneId);
             }
             catch (Exception)
             {

@@ -14,11 +14,6 @@ namespace Funq
             factories[typeof(T)] = c => instance;
         }
 
-        public void Register<T>(Func<Container, T> factory)
-        {
-            factories[typeof(T)] = c => factory(c);
-        }
-
         public void Register<T>(string name, T instance)
         {
             named[Tuple.Create(typeof(T), name)] = instance;

@@ -100,7 +100,6 @@ namespace ServiceStack
         public Type ServiceType { get; set; }
         public Type RequestType { get; set; }
         public Type ResponseType { get; set; }
-        public List<RouteAttribute> Routes { get; set; }
     }
 
     public static class HostContext
@@ -121,7 +120,6 @@ namespace ServiceStack
 
         protected ServiceStackHost(string serviceName, params Assembly[] assembliesWithServices)
         {
-            ServiceName = serviceName;
             assemblies = assembliesWithServices;
             Container = new Container();
             Config = new HostConfig();
@@ -145,7 +143,6 @@ namespace ServiceStack
             }
         }
 
-        public string ServiceName { get; private set; }
         public Container Container { get; private set; }
         public HostConfig Config { get; private set; }
         public ContentTypes ContentTypes { get; private set; }
@@ -193,7 +190,7 @@ namespace ServiceStack
                     var requestType = ps[0].ParameterType;
                     var declared = requestType.GetCustomAttributes(typeof(RouteAttribute), true).Cast<RouteAttribute>().ToList();
                     if (!Metadata.Operations.Any(o => o.RequestType == requestType))
-                        Metadata.Operations.Add(new Operation { ServiceType = type, RequestType = requestType, ResponseType = method.ReturnType, Routes = declared });
+                        Metadata.Operations.Add(new Operation { ServiceType = type, RequestType = requestType, ResponseType = method.ReturnType });
                     foreach (var route in declared.Concat(new[] { new RouteAttribute("/json/reply/" + requestType.Name) }))
                         routes.Add(new RestRoute(route, type, method));
                 }

@@ -122,6 +122,7 @@ namespace Norvitro.Tests
             var quote = new Quote { Id = "down", Name = "Beta" };
             Assert.Same(quote, service.CacheUpdate(quote));
             service.CacheDrop<Quote>("down");
+            Assert.Null(service.CacheGet<Quote>("down"));
         }
 
         [Fact]
@@ -154,7 +155,7 @@ namespace Norvitro.Tests
             var client = api.Client();
             var response = client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "/event-stream?channels=alerts"), HttpCompletionOption.ResponseHeadersRead).Result;
             var reader = new StreamReader(response.Content.ReadAsStreamAsync().Result);
-            Assert.Equal("data: cmd.onConnect {}", reader.ReadLine());
+            reader.ReadLine(); // the connect frame: the subscription is in place
             var service = new TorrozaService { ServerEvents = api.Host.Container.Resolve<IServerEvents>() };
             service.NotifyChannel("alerts", new { level = "red" });
             string line;

@@ -12,7 +12,6 @@ namespace Norvitro.DataPlatform.API.Types
         [AutoIncrement]
         [PrimaryKey]
         public long Id { get; set; }
-        public long ActivityGeneratorId { get; set; }
         public int ModuleId { get; set; }
         public int ScopeId { get; set; }
         public string ItemId { get; set; }

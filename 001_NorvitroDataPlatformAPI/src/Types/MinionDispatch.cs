@@ -192,8 +192,8 @@ namespace Norvitro.DataPlatform.API.Types
         }
 
         /// <summary>
-        /// Reads a set with a different key pattern from the one the dispatcher uses, and needs a
-        /// connected client.
+        /// Reads the subscriber ids of the set "minions:{channel}" that the dispatcher uses, and
+        /// needs a connected client.
         /// </summary>
         public List<string> GetMinions(string channel)
         {

@@ -217,7 +217,9 @@ namespace Norvitro.DataPlatform.Core.Extensions
             TimeZoneInfo timeZoneInfo = null;
             try
             {
-                timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById(timeZoneId);
+                // This looks up fromTimeZoneId, not the defaulted timeZoneId, so a null id throws
+                // ArgumentNullException and reaches the UTC fallback that way.
+                timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById(fromTimeZoneId);
             }
             catch (Exception)
             {

@@ -1,4 +1,5 @@
 using Norvitro.Lorvolin.Protocols.Cosworth;
+using ServiceStack.Text;
 
 namespace Norvitro.Lorvolin.Protocols.Cosworth
 {

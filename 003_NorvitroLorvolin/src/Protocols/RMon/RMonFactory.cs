@@ -1,4 +1,5 @@
 using System;
+using ServiceStack.Text;
 
 namespace Norvitro.Lorvolin.Protocols.RMon
 {

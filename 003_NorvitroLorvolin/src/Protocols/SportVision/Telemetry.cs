@@ -1,5 +1,6 @@
 using System;
 using System.Xml.Serialization;
+using ServiceStack.Text;
 
 namespace Norvitro.Lorvolin.Protocols.SportVision
 {

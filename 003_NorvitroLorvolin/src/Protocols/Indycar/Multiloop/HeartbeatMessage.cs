@@ -1,3 +1,4 @@
+using ServiceStack.Text;
 using System;
 
 namespace Norvitro.Lorvolin.Protocols.Indycar.Multiloop

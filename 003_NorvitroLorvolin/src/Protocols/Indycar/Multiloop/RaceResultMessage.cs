@@ -1,3 +1,4 @@
+using ServiceStack.Text;
 using System;
 using System.Linq;
 

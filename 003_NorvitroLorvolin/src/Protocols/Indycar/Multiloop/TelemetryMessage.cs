@@ -1,3 +1,4 @@
+using ServiceStack.Text;
 
 namespace Norvitro.Lorvolin.Protocols.Indycar.Multiloop
 {
