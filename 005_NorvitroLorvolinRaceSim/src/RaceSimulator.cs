@@ -394,6 +394,9 @@ namespace Norvitro.Lorvolin.RaceSim
                 }
             } while (LoopFile & isAllSkipped);
             running = false;
+            // A restart asked for while the last line was played is not lost.
+            if (restart)
+                Restart();
         }
 
         private bool RunFile(string path)
