@@ -596,7 +596,7 @@ namespace ServiceStack.OrmLite
                 db.Update(obj);
                 return false;
             }
-            long newId = db.Insert(obj, newAutoId, key.AutoIncrement && !newAutoId);
+            long newId = db.Insert(obj, newAutoId, !newAutoId);
             if (newAutoId)
                 key.SetValue(obj, newId);
             return true;
