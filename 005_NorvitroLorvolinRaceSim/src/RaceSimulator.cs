@@ -545,7 +545,7 @@ namespace Norvitro.Lorvolin.RaceSim
                                 line = line.Substring(15);
 
                                 //Making sure all \r\n strings are replaced by a proper \r\n eol;
-                                line = line.Replace("\r\n", "\r\n");
+                                line = line.Replace("\r\n", Environment.NewLine);
 
                                 //Some record may duplicate \r
                                 line = line.Replace("\\r", "\r");

@@ -139,6 +139,9 @@ namespace Norvitro.Tests
             Assert.Equal("/", logout.Headers.Location.OriginalString);
             Assert.Null(new SessionServices().LogMeIn(pid));
             Assert.Equal(HttpStatusCode.Unauthorized, admin.GetAsync("/api/deploy").Result.StatusCode);
+
+            api.Client("admin", "secret", jar);
+            Assert.Contains(new SessionServices().Reload(), s => s.Id == id);
         }
 
         [Fact]

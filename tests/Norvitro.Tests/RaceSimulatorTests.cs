@@ -81,11 +81,13 @@ namespace Norvitro.Tests
             var race = new RaceSimulator { Port = tcpPort, LoopFile = false, RaceFile = file };
             var appHost = new AppHost();
             appHost.Init();
-            appHost.Container.Register(race);
             appHost.Start("http://*:" + httpPort + "/");
             var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + httpPort) };
             try
             {
+                foreach (string route in new[] { "/play", "/pause", "/restart", "/settings" })
+                    Assert.Equal(HttpStatusCode.NoContent, http.GetAsync(route).Result.StatusCode);
+                appHost.Container.Register(race);
                 new Thread(() => race.Start()) { IsBackground = true }.Start();
                 using (var client = Net.Connect(tcpPort))
                 {

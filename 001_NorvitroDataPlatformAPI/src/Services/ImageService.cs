@@ -229,7 +229,7 @@ namespace Norvitro.DataPlatform.API.Services
 
             else
             {
-                var cacheKey = UrnId.Create<System.Drawing.Image>(imageKey + ":" + request.resize.ToJson());
+                var cacheKey = UrnId.Create<System.Drawing.Image>((imageKey + request.resize.ToJson()).Replace(":", ""));
                 var img = CacheTouch(cacheKey, TimeSpan.FromMinutes(10),
                     () => GetImage(request));
 

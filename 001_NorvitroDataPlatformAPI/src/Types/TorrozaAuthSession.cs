@@ -34,6 +34,8 @@ namespace Norvitro.DataPlatform.API.Types
             ss_id = Id;
             ss_pid = authService.Request.Cookies.TryGetValue("ss-pid", out pid) ? pid.Value : "";
             LastLoginAt = DateTime.Now;
+            IsLogout = false;
+            ExpiresAt = LastLoginAt.Value.AddDays(14);
             using (var db = authService.TryResolve<IDbConnectionFactory>().OpenDbConnection())
             {
                 db.CreateTableIfNotExists<TorrozaAuthSession>();

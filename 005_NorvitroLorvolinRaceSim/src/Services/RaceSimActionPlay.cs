@@ -19,19 +19,21 @@ namespace Norvitro.Lorvolin.RaceSim.Services
     {
         public void Any(RaceSimActionPlay request)
         {
-            TryResolve<RaceSimulator>().Resume();
+            TryResolve<RaceSimulator>()?.Resume();
         }
         public void Any(RaceSimActionPause request)
         {
-            TryResolve<RaceSimulator>().Pause();
+            TryResolve<RaceSimulator>()?.Pause();
         }
         public void Any(RaceSimActionRestart request)
         {
-            TryResolve<RaceSimulator>().Restart();
+            TryResolve<RaceSimulator>()?.Restart();
         }
         public RaceSimSettings Any(RaceSimSettings request)
         {
             RaceSimulator race = TryResolve<RaceSimulator>();
+            if (race == null)
+                return null;
             return new RaceSimSettings { racefileFolder = race.DatalogPath, racefile = race.RaceFile, port = race.Port.ToString(), playbackrate = (int)race.PlaybackRate };
         }
     }
