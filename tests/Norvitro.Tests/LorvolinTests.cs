@@ -48,6 +48,12 @@ namespace Norvitro.Tests
             var info = new EventInfoMessage2 { flagType = FlagType.Yellow };
             Assert.Equal(FlagType.Yellow, info.flagType);
             Assert.Equal("completed lap results", new MLPMessageBase(new[] { "$C", "R", "1", "pre", "x" }).MLPTypeName);
+
+            Assert.Equal("Indy 500", EventInfoMessage2.FromString("$E¦R¦1¦pre¦Indy 500¦IMS").EventName);
+            Assert.Equal("hello", TextMessage.FromString("$T¦R¦1¦pre¦a¦b¦hello").message);
+            Assert.IsType<RaceResultMessage>(RaceResultMessage.FromString("$R¦R¦1¦pre¦12"));
+            Assert.IsType<WeatherMessage>(WeatherMessage.FromString("$W¦R¦4¦pre¦15F90¦4E¦50¦2A30¦5¦0¦0"));
+            Assert.IsType<UpdateMessage>(UpdateMessage.FromString("$U¦R¦1¦pre¦1"));
         }
 
         [Fact]
@@ -67,6 +73,10 @@ namespace Norvitro.Tests
             var passing = Assert.IsType<Passing>(RMonFactory.ToRMon("$J,\"1234BE\",\"00:02:03.826\",\"59:59:59.999\""));
             Assert.Equal("00:02:03.826", passing.LapTime);
             Assert.Equal("---", passing.TotalTime);
+
+            var competitor = Assert.IsType<Competitor>(RMonFactory.ToRMon("$A,\"1234BE\",\"12\",52474,\"John\",\"Smith, Jr.\",\"USA\",5"));
+            Assert.Equal("Smith, Jr.", competitor.LastName);
+            Assert.Equal("USA", competitor.Brand);
 
             Assert.Null(RMonFactory.ToRMon("$Q,1"));
             Assert.Null(RMonFactory.ToRMon(null));
@@ -114,6 +124,7 @@ namespace Norvitro.Tests
             Assert.Equal("46", standings[1].BikeNumber);
             Assert.Equal("-1 LAP", standings[1].TimeBehindLeader);
             Assert.Null(RaceStanding.FromDorna(new DornaMessageBase("")));
+            Assert.Equal("RS12", new DornaMessageBase("\u0002RS12\u0003").Data);
         }
 
         [Fact]
@@ -125,6 +136,11 @@ namespace Norvitro.Tests
             Assert.Equal(187.5, t.Speed);
             Assert.Equal(11800, t.RPM);
             Assert.Equal(98, t.Throttle);
+
+            RaceSummary summary;
+            Assert.True(SportVisionMessage.TryParse("<race_summary><elapsed_time>01:23:45</elapsed_time><laps_completed>80</laps_completed></race_summary>", out summary));
+            Assert.Equal(new TimeSpan(1, 23, 45), summary.ElapsedTime);
+            Assert.Equal(80, summary.LapsCompleted);
         }
 
         [Fact]
@@ -133,6 +149,20 @@ namespace Norvitro.Tests
             var driver = new DriverInfo("12") { LastLapTime = "1:24.0000", LastLapTime2 = "1:25.0000" };
             driver.DoAvgCalc();
             Assert.Equal("1:24.5000", driver.AvgTime4);
+
+            driver = new DriverInfo("12") { FirstName = "Ann", LastName = "Lee" };
+            driver.UpdateFilename(urlPrefix: "http://art");
+            driver.UpdateFilename("Pro Mazda", "http://art", urlExt: ".png");
+            var numbers = DriverNumbers.Build(driver);
+            Assert.Equal("http://art/ProMazda/12.png", numbers.UrlChip);
+            Assert.Equal(driver.UrlHeadshot, numbers.UrlHeadshot);
+        }
+
+        [Fact]
+        public void RaceFlagIsFinishAtZeroLapsToGo()
+        {
+            Assert.Equal("checkered", new RaceStatus { LapsTotal = 50, LapsToGo = 1, Flag = "green" }.RaceFlag);
+            Assert.Equal("finish", new RaceStatus { LapsTotal = 50, LapsToGo = 0, Flag = "green" }.RaceFlag);
         }
     }
 }

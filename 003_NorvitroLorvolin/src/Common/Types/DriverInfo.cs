@@ -318,8 +318,7 @@ namespace Norvitro.Lorvolin.Common.Types
         public void UpdateFilename(string raceClass = "", string urlPrefix = "", string filePrefix = "", string fileExt = "", string urlExt = "")
         {
             // With no class, only Filename is set, and FileChip and FileHeadshot keep their
-            // earlier values for the URL build below. A null FileChip or FileHeadshot throws
-            // there.
+            // earlier values for the URL build below, where a null one counts as empty.
             if (string.IsNullOrEmpty(raceClass))
             { // race/practice/qual 'all drivers' view
                 Filename = this.DisplayName.ToLower().Replace(".", "").Replace(" ", "_") + "_" + this.RegistrationNumber;
@@ -345,8 +344,8 @@ namespace Norvitro.Lorvolin.Common.Types
             // URLs are built from the backslash paths by turning them into forward slashes. The
             // file paths are then cleared, so callers must read UrlChip and UrlHeadshot, not
             // FileChip and FileHeadshot.
-            this.UrlChip = urlPrefix + this.FileChip.Replace(@"\", "/") + urlExt;
-            this.UrlHeadshot = urlPrefix + this.FileHeadshot.Replace(@"\", "/") + urlExt;
+            this.UrlChip = urlPrefix + (this.FileChip ?? "").Replace(@"\", "/") + urlExt;
+            this.UrlHeadshot = urlPrefix + (this.FileHeadshot ?? "").Replace(@"\", "/") + urlExt;
             this.FileChip = "";
             this.FileHeadshot = "";
             this.Filename = this.Filename.Replace(@"\", "/");

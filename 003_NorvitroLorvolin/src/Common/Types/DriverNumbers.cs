@@ -1,8 +1,7 @@
 namespace Norvitro.Lorvolin.Common.Types
 {
     /// <summary>
-    /// Reduced car record. Build copies FileChip and FileHeadshot into the URL fields. After
-    /// UpdateFilename has run those are "", so the URLs come out empty.
+    /// Reduced car record. Build copies the driver's chip and headshot URLs.
     /// </summary>
     public class DriverNumbers
     {
@@ -29,8 +28,8 @@ namespace Norvitro.Lorvolin.Common.Types
                 DisplayName = driver.DisplayName,
                 DisplayNameShort = driver.DisplayNameShort,
                 Filename = driver.Filename,
-                UrlChip = driver.FileChip,
-                UrlHeadshot = driver.FileHeadshot
+                UrlChip = driver.UrlChip,
+                UrlHeadshot = driver.UrlHeadshot
             };
         }
     }

@@ -124,10 +124,9 @@ namespace Norvitro.Lorvolin.Common.Types
                 // calculated finish and checkered when timing isn't providing them
                 if (this.LapsToGo != 9999 && this.LapsTotal != 9999)
                 {
-                    // Example: total 50, with LapsToGo 1 and LapCurrent 50, gives "checkered".
-                    // LapsToGo 0 gives LapCurrent equal to LapsTotal unless MLPLapCurrent
-                    // overrides it, so "finish" needs that override.
-                    if (this.LapsToGo == 0 && this.LapCurrent + 1 == this.LapsTotal)
+                    // Example: total 50, with LapsToGo 1 and LapCurrent 50, gives "checkered";
+                    // LapsToGo 0 and LapCurrent 50 give "finish".
+                    if (this.LapsToGo == 0 && this.LapCurrent == this.LapsTotal)
                     {
                         return "finish";
                     }

@@ -34,7 +34,7 @@ namespace Norvitro.Lorvolin.Protocols.Dorna
             if (Utils.HasValue(data))
             {
                 // Sometimes the messages are badly started/ended with STX/ETX
-                Data = data.TrimStart(new char[] { (char)2 }).TrimEnd(new char[] { (char)4 }).Trim();
+                Data = data.TrimStart(new char[] { (char)2 }).TrimEnd(new char[] { (char)3, (char)4 }).Trim();
                 // A cleaned string under two characters throws here.
                 MessageType = Data.Substring(0, 2);
             }

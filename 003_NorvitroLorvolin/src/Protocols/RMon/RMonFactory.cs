@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Text.RegularExpressions;
 using ServiceStack.Text;
 
 namespace Norvitro.Lorvolin.Protocols.RMon
@@ -59,10 +61,9 @@ namespace Norvitro.Lorvolin.Protocols.RMon
         return null;
 
       IRMonMessage msg = null;
-      // The whole line is unquoted before splitting, so a comma inside a quoted value creates an
-      // extra field.
-      string destring = Utils.Destringify(message);
-      string[] rawFields = destring.Split(',');
+      // Split on the commas outside quotes, then each field is unquoted, so a quoted comma stays
+      // in its value.
+      string[] rawFields = Regex.Split(message, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)").Select(Utils.Destringify).ToArray();
       switch (GetRmonType(rawFields[0]))
       {
         case RMonMessageType.F:

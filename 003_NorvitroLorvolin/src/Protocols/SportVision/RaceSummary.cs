@@ -16,12 +16,13 @@ namespace Norvitro.Lorvolin.Protocols.SportVision
     public string Flag { get; set; }
     [XmlElement("start_time")]
     public DateTime StartTime { get; set; }
+    [XmlIgnore]
+    public TimeSpan ElapsedTime { get; set; }
     /// <summary>
-    /// Elapsed time is a TimeSpan, so the element text must be in the form XmlSerializer accepts
-    /// for that type.
+    /// The elapsed_time element's text, such as "01:23:45", read into ElapsedTime.
     /// </summary>
     [XmlElement("elapsed_time")]
-    public TimeSpan ElapsedTime { get; set; }
+    public string ElapsedTimeText { get { return ElapsedTime.ToString(); } set { ElapsedTime = TimeSpan.Parse(value); } }
     [XmlElement("average_speed")]
     public float AverageSpeed { get; set; }
     [XmlElement("cars_running")]

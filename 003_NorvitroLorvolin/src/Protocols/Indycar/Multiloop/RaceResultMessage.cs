@@ -172,12 +172,12 @@ namespace Norvitro.Lorvolin.Protocols.Indycar.Multiloop
             }
         }
 
-        public static HeartbeatMessage FromString(string csv, char sep = '¦')
+        public static RaceResultMessage FromString(string csv, char sep = '¦')
         {
             string[] splitted = csv.Split(sep);
             if (splitted == null || splitted.Length < 5) return null;
 
-            return new HeartbeatMessage(splitted);
+            return new RaceResultMessage(splitted);
         }
 
         override public string GetId()

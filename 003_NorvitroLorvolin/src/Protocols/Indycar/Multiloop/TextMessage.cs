@@ -18,15 +18,14 @@ namespace Norvitro.Lorvolin.Protocols.Indycar.Multiloop
         }
 
         /// <summary>
-        /// Builds a HeartbeatMessage, not a TextMessage; lines with fewer than five parts give
-        /// null.
+        /// Builds a TextMessage; lines with fewer than five parts give null.
         /// </summary>
-        public static HeartbeatMessage FromString(string csv, char sep = '¦')
+        public static TextMessage FromString(string csv, char sep = '¦')
         {
             string[] splitted = csv.Split(sep);
             if (splitted == null || splitted.Length < 5) return null;
 
-            return new HeartbeatMessage(splitted);
+            return new TextMessage(splitted);
         }
 
         override public string GetId()

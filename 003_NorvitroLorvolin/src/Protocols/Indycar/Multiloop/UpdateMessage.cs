@@ -14,14 +14,14 @@ namespace Norvitro.Lorvolin.Protocols.Indycar.Multiloop
         }
 
         /// <summary>
-        /// Builds a HeartbeatMessage and returns null when the split yields fewer than five parts.
+        /// Builds an UpdateMessage and returns null when the split yields fewer than five parts.
         /// </summary>
-        public static HeartbeatMessage FromString(string csv, char sep = '¦')
+        public static UpdateMessage FromString(string csv, char sep = '¦')
         {
             string[] splitted = csv.Split(sep);
             if (splitted == null || splitted.Length < 5) return null;
 
-            return new HeartbeatMessage(splitted);
+            return new UpdateMessage(splitted);
         }
 
         override public string GetId()

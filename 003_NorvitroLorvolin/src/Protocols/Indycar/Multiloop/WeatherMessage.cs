@@ -58,12 +58,12 @@ namespace Norvitro.Lorvolin.Protocols.Indycar.Multiloop
             return arr[(val % 16)];
         }
 
-        public static HeartbeatMessage FromString(string csv, char sep = '¦')
+        public static WeatherMessage FromString(string csv, char sep = '¦')
         {
             string[] splitted = csv.Split(sep);
             if (splitted == null || splitted.Length < 5) return null;
 
-            return new HeartbeatMessage(splitted);
+            return new WeatherMessage(splitted);
         }
 
         override public string GetId()
