@@ -67,7 +67,7 @@ namespace Norvitro.Lorvolin.RaceSim
                 }
 
                 appHost.Init(); // Initialize ServiceStack
-                string listeningOn = StringExtensions.Fmt("http://*:{0}/{1}", portNum, rootPath);
+                string listeningOn = StringExtensions.Fmt("http://*:{0}/{1}", portNum, rootPath.TrimStart('/'));
                 appHost.Start(listeningOn);
                 
                 // Keeps the process alive, since the HTTP listener does not block the main thread.

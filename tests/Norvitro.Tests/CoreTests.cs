@@ -118,6 +118,12 @@ namespace Norvitro.Tests
                 Net.WaitFor(() => db.ExecuteScalar<long>("SELECT COUNT(*) FROM MonitorActivity") == 2, 10000);
                 Assert.True(db.Query<MonitorActivity>("SELECT * FROM MonitorActivity WHERE Message = 'queued'").Single().IsIgnored);
                 Assert.Equal(5, db.Query<MonitorTaskStatus>("SELECT * FROM MonitorTaskStatus").Single(r => r.Id == status.Id).SuccessCount);
+
+                var threads = Enumerable.Range(0, 4).Select(t => new Thread(() => { for (int i = 0; i < 2500; i++) logger.LogQ(1, ActivityLevelTypes.info, "many", "tag", i, 0); })).ToList();
+                threads.ForEach(t => t.Start());
+                threads.ForEach(t => t.Join());
+                Net.WaitFor(() => db.ExecuteScalar<long>("SELECT COUNT(*) FROM MonitorActivity WHERE Message = 'many'") == 10000, 30000);
+                Assert.Equal(10000, db.ExecuteScalar<long>("SELECT COUNT(*) FROM MonitorActivity WHERE Message = 'many'"));
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -19,7 +20,7 @@ namespace Norvitro.DataPlatform.Core.Monitoring
 	{
 		private string ip = "";
 		private Timer timer;
-		private Queue<MonitorActivity> activityQueue;
+		private ConcurrentQueue<MonitorActivity> activityQueue;
 
 		public string ConnectionString { get; set; }
 
@@ -44,7 +45,7 @@ namespace Norvitro.DataPlatform.Core.Monitoring
 			// the timer starts, so a tick before line 44 runs is caught and logged by the flush
 			// handler.
 			timer.Change(1000, 5000);
-			activityQueue = new Queue<MonitorActivity>();
+			activityQueue = new ConcurrentQueue<MonitorActivity>();
 		}
 
 		public ActivityLogger(string connectionString) : this()
@@ -64,11 +65,15 @@ namespace Norvitro.DataPlatform.Core.Monitoring
 				if (activityQueue.Count == 0)
 					return;
 
+				// Passes run one at a time, so a tick during a long pass never inserts the same head
+				// entry again.
+				lock (activityQueue)
 				while (activityQueue.Count > 0)
 				{
-					MonitorActivity activity = activityQueue.Peek();
+					MonitorActivity activity;
+					activityQueue.TryPeek(out activity);
 					if (this.Log(activity))
-						activityQueue.Dequeue();
+						activityQueue.TryDequeue(out activity);
 					else
 						break;
 				}
