@@ -188,6 +188,9 @@ namespace Norvitro.Tests
             Assert.Null("x".ToInt32OrNull());
             Assert.Equal(true, "true".ToBoolOrNull());
             Assert.Equal("", ((double?)null).RoundSafely(2));
+            Assert.Equal("0.004", 0.004.RoundSafely(null));
+            Assert.Equal("0.004", 0.004.RoundSafelyNoFormat(null));
+            Assert.Equal("0.00", 0.0004.RoundSafely(null));
             Assert.Equal(5, new XAttribute("a", "5").ToInt32());
             Assert.Equal(DBNull.Value, new XAttribute("a", "").ToInt32OrDbNull());
         }

@@ -8,13 +8,18 @@ namespace Norvitro.DataPlatform.Core.DB
     /// Checks whether databases and tables exist, through the Database wrapper.
     /// </summary>
     [Obsolete("Not used anymore")]
-    public class DBInfo
+    public class DBInfo : IDisposable
     {
         private Database _db;
 
         public DBInfo(string connectionString)
         {
             _db = new Database(connectionString);
+        }
+
+        public void Dispose()
+        {
+            _db.Dispose();
         }
 
         public bool DBExists(string dbName)

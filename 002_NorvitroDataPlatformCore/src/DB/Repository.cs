@@ -247,15 +247,15 @@ namespace Norvitro.DataPlatform.Core.DB
 
         protected K SetIdentity(IDbConnection connection, T objectToSetId)
         {
-            // IDENT_CURRENT gives the table's latest identity value; it is aliased to the key
-            // property name so it can be read back by that name.
+            // @@IDENTITY gives the last identity value this connection's session inserted; it is
+            // aliased to the key property name so it can be read back by that name.
             var dapperIdReturn = (IDictionary<string, object>)connection.Query
-                (string.Format("SELECT IDENT_CURRENT('{0}') as {1}", (_tableName.TableName), (_keyColumnProperty)))
+                (string.Format("SELECT @@IDENTITY as {0}", (_keyColumnProperty)))
             .First();
 
             var propValue = typeof(T);
 
-            // IDENT_CURRENT comes back as a decimal, so it is narrowed to the key property's type
+            // @@IDENTITY comes back as a decimal, so it is narrowed to the key property's type
             // before assignment, e.g. 42m becomes 42L for a long key.
             object id = ConvertKeyValue(dapperIdReturn[_keyColumnProperty]);
 

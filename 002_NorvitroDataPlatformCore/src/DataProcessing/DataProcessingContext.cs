@@ -44,8 +44,7 @@ namespace Norvitro.DataPlatform.Core.DataProcessing
 
         public void IncrementSuccessCount()
         {
-            // Interlocked and the lock in AddSuccess are two separate guards on SuccessItemCount,
-            // so neither makes the other's updates atomic.
+            // AddSuccess adds through Interlocked too, so neither loses the other's updates.
             Interlocked.Increment(ref SuccessItemCount);
         }
 
@@ -61,7 +60,7 @@ namespace Norvitro.DataPlatform.Core.DataProcessing
         {
             lock (_Lock)
             {
-                SuccessItemCount += number;
+                Interlocked.Add(ref SuccessItemCount, number);
             }
         }
 

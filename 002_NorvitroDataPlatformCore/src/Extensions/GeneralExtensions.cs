@@ -304,9 +304,9 @@ namespace Norvitro.DataPlatform.Core.Extensions
                 {
                     #region First fallback try
                     // i starts at currentPrecision, which already rounded to zero, so only the
-                    // values above it up to allowMoreIfZero-1 can succeed. Digits past 10 are
+                    // values above it up to allowMoreIfZero can succeed. Digits past 10 are
                     // never tried.
-                    for (int i = currentPrecision; i < allowMoreIfZero; i++)
+                    for (int i = currentPrecision; i <= allowMoreIfZero; i++)
                     {
                         if (i > 10)
                             break;
@@ -352,7 +352,7 @@ namespace Norvitro.DataPlatform.Core.Extensions
                 if (allowMoreIfZero != null)
                 {
                     #region First fallback try
-                    for (int i = currentPrecision; i < allowMoreIfZero; i++)
+                    for (int i = currentPrecision; i <= allowMoreIfZero; i++)
                     {
                         if (i > 10)
                             break;
