@@ -49,10 +49,9 @@ namespace Norvitro.Utils.TCP
 
         DateTime DataLogCurrentDay;
         /// <summary>
-        /// This event is static, so every instance in the process shares it. A record on any
-        /// instance wakes a caller that is waiting in SendMessageSync on any other instance.
+        /// Each instance has its own event, so only its own records wake its SendMessageSync.
         /// </summary>
-        static AutoResetEvent autoEvent = new AutoResetEvent(false);
+        AutoResetEvent autoEvent = new AutoResetEvent(false);
         List<byte> incoming = new List<byte>();
 
         private bool firstDiscarded = false;
@@ -260,6 +259,8 @@ namespace Norvitro.Utils.TCP
                 {
                     LogStatus("(" + port + ") Lost conenction, trigger reconnect.");
                     Reconnect();
+                    // the new connection has its own read pending
+                    return;
                 }
                 ns = tcp.GetStream();
                 read = ns.EndRead(result);
@@ -424,14 +425,14 @@ namespace Norvitro.Utils.TCP
         }
 
         /// <summary>
-        /// Waits with no timeout, so it returns only after the next text event on any instance.
-        /// Without a newline, a trailing zero byte ends the message.
+        /// Waits up to SendSyncTimeout ms for the next text event of this instance; with none it
+        /// returns "". Without a newline, a trailing zero byte ends the message.
         /// </summary>
         public string SendMessageSync(string message, bool appendNewline = true)
         {
             string send = (appendNewline) ? message + "\r\n" : message + '\0';
             SendMessage(System.Text.Encoding.ASCII.GetBytes(send));
-            autoEvent.WaitOne();
+            autoEvent.WaitOne(SendSyncTimeout);
             string ret = String.Copy(nextMessage);
             nextMessage = string.Empty;
             return ret;
@@ -633,10 +634,9 @@ namespace Norvitro.Utils.TCP
 
         DateTime DataLogCurrentDay;
         /// <summary>
-        /// This is static like its counterpart in TorrozaTCPB, so it is shared by all instances of
-        /// this class.
+        /// Each instance has its own event, like its counterpart in TorrozaTCPB.
         /// </summary>
-        static AutoResetEvent autoEvent = new AutoResetEvent(false);
+        AutoResetEvent autoEvent = new AutoResetEvent(false);
         static object locklog = new object();
         List<byte> incoming = new List<byte>();
 
@@ -843,6 +843,8 @@ namespace Norvitro.Utils.TCP
                 {
                     LogStatus("(" + port + ") Lost conenction, trigger reconnect.");
                     Reconnect();
+                    // the new connection has its own read pending
+                    return;
                 }
                 ns = tcp.GetStream();
                 read = ns.EndRead(result);
@@ -922,10 +924,10 @@ namespace Norvitro.Utils.TCP
                 // is then not added to the pending line.
                 firstBreak &= bytes[i] == 0x00;
 
-                // A terminator can never match at index 0. A byte only matches when it has a byte
-                // before it within the same chunk.
+                // A terminator matches at index 0 only when bytes of a line are pending; the byte
+                // before it may then be the last one of the previous chunk.
                 if (
-                        i > 0 &&
+                        (i > 0 || bufferIncoming.Count > 0) &&
                         (
                             (
                                 IsSingleByte &&
@@ -934,7 +936,7 @@ namespace Norvitro.Utils.TCP
                             ||
                             (
                                 bytes[i] == EndOfRecord[1] &&
-                                bytes[i - 1] == EndOfRecord[0]
+                                (i > 0 ? bytes[i - 1] : bufferIncoming.Last()) == EndOfRecord[0]
                             )
                             ||
                             (
@@ -1048,7 +1050,7 @@ namespace Norvitro.Utils.TCP
         {
             string send = (appendNewline) ? message + "\r\n" : message + '\0';
             SendMessage(System.Text.Encoding.ASCII.GetBytes(send));
-            autoEvent.WaitOne();
+            autoEvent.WaitOne(SendSyncTimeout);
             string ret = String.Copy(nextMessage);
             nextMessage = string.Empty;
             return ret;

@@ -186,10 +186,11 @@ namespace Norvitro.Utils.TCP
             {
             // get the listener from the async object
             TcpListener listener = (TcpListener)asyncResult.AsyncState;
+            TcpClient client = null;
             try
             {
 
-                TcpClient client = listener.EndAcceptTcpClient(asyncResult);
+                client = listener.EndAcceptTcpClient(asyncResult);
                 client.NoDelay = true; // Do not buffer packets. Send the packets directy whenever there is some data.
                 client.LingerState = new System.Net.Sockets.LingerOption(true, 250);
                 client.ReceiveBufferSize = this.bufferSize;
@@ -202,11 +203,14 @@ namespace Norvitro.Utils.TCP
                 client.Client.SendBufferSize = this.bufferSize;
 
                 int connectionIndex = -1;
+                int attempts = 0;
                 do
                 {
                     connectionIndex = GetConnectionIndex(connectionIndex);
                 }
-                while (tcpStates[connectionIndex].client != null && tcpStates[connectionIndex].client.Connected);
+                while (tcpStates[connectionIndex].client != null && tcpStates[connectionIndex].client.Connected && ++attempts < tcpStates.Length);
+                if (attempts == tcpStates.Length)
+                    throw new InvalidOperationException("every connection slot holds a connected client");
 
 
                 string remoteIP = client.Client.RemoteEndPoint.ToString();
@@ -235,6 +239,12 @@ namespace Norvitro.Utils.TCP
             catch (Exception e)
             {
                 log.Error("TorrozaTCPServer::ProcessAsyncCallback:  Exception:", e);
+                // the client that could not be set up is dropped, and a listener that still
+                // listens goes on accepting
+                if (client != null)
+                    client.Close();
+                if (listener.Server.IsBound)
+                    StartAccept(listener);
             }
         }
 
@@ -398,7 +408,8 @@ namespace Norvitro.Utils.TCP
                 //Check if it contains only \0
                 isTempStringEmpty = isTempStringEmpty && bytes[i] == 0;
 
-                if (i > 0 && bytes[i] == TerminatingChar[1] && bytes[i - 1] == TerminatingChar[0])
+                // the first byte of the terminator may have ended the previous read
+                if (bytes[i] == TerminatingChar[1] && (i > 0 ? bytes[i - 1] : state.bufferIncoming.LastOrDefault()) == TerminatingChar[0])
                     {
                     //Exclude the terminating characters !
                     try
@@ -409,8 +420,11 @@ namespace Norvitro.Utils.TCP
                         OnMessageArrived(state.client, state.jsonClient, this, new TorrozaTCPeventArgs() { text = incoming });
                         state.bufferIncoming.Clear();
                         }
-                    catch (Exception)
+                    catch (Exception e)
                         {
+                        // the failed message is dropped, so it does not prefix the next one
+                        log.Error("TorrozaTCPServer::FindMessage: Exception:", e);
+                        state.bufferIncoming.Clear();
                         if (SendErrorMessageOnError)
                         OnMessageArrived(state.client, state.jsonClient, this, new TorrozaTCPeventArgs() { isError = true, text = "Error converting TCP bytes to string" });
                         }

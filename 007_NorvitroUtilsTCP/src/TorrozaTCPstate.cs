@@ -64,8 +64,10 @@ namespace Norvitro.Utils.TCP
                         {
                         // close the client
                         client.GetStream().Close();
-                        client.Close();
                         }
+                    // a client whose peer already left is closed too
+                    client.Close();
+                    client = null;
                     // reset the empty buffer counter
                     emptyBufferReads = 0;
                     }

@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Runtime.Caching;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Norvitro.Lorvolin.RaceSim;
 using Norvitro.Utils.TCP;
 using Norvitro.Utils.TCP.SuperSocketServer;
@@ -43,7 +44,7 @@ namespace Norvitro.Tests
             int port = Net.FreePort();
             var server = new TorrozaTCPServer("/api", 4, 1024) { Port = port };
             var lines = new ConcurrentQueue<string>();
-            server.MessageArrived += (s, json, tcp, e) => lines.Enqueue(e.text);
+            server.MessageArrived += (s, json, tcp, e) => { lines.Enqueue(e.text); if (e.text == "boom") throw new InvalidOperationException(); };
             server.Start();
             try
             {
@@ -56,10 +57,45 @@ namespace Norvitro.Tests
                 }
                 using (var client = Net.Connect(port))
                 {
-                    Send(client, "again\r\n");
-                    Net.WaitFor(() => lines.Count == 3);
+                    Send(client, "boom\r\nagain\r");
+                    Send(client, "\n");
+                    Net.WaitFor(() => lines.Count == 4);
                 }
-                Assert.Equal(new[] { "hello", "world", "again" }, lines.ToArray());
+                Assert.Equal(new[] { "hello", "world", "boom", "again" }, lines.ToArray());
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void AFullServerDropsANewClientAndAcceptsOnceASlotIsFree()
+        {
+            int port = Net.FreePort();
+            var server = new TorrozaTCPServer("/api", 1, 1024) { Port = port };
+            var lines = new ConcurrentQueue<string>();
+            server.MessageArrived += (s, json, tcp, e) => lines.Enqueue(e.text);
+            server.Start();
+            try
+            {
+                using (var first = Net.Connect(port))
+                {
+                    using (var second = Net.Connect(port))
+                    {
+                        second.Client.ReceiveTimeout = 3000;
+                        Assert.Equal(0, second.Client.Receive(new byte[1]));
+                    }
+                    Send(first, "a\r\n");
+                    Net.WaitFor(() => lines.Count == 1);
+                }
+                Thread.Sleep(300);
+                using (var third = Net.Connect(port))
+                {
+                    Send(third, "c\r\n");
+                    Net.WaitFor(() => lines.Count == 2);
+                }
+                Assert.Equal(new[] { "a", "c" }, lines.ToArray());
             }
             finally
             {
@@ -181,11 +217,11 @@ namespace Norvitro.Tests
         [Fact]
         public void LineClientSplitsOnSingleBytesAndNul()
         {
-            foreach (var end in new[] { new byte[] { (byte)'|', 0 }, new byte[] { 0, 0 } })
+            foreach (var end in new[] { new byte[] { (byte)'|', 0 }, new byte[] { 0, 0 }, new byte[] { 13, 10 } })
             {
                 var feed = new TcpListener(IPAddress.Loopback, 0);
                 feed.Start();
-                var client = new TorrozaTCP { host = "127.0.0.1", port = ((IPEndPoint)feed.LocalEndpoint).Port, DataLogEnabled = false, discardFirst = false, IsSingleByte = end[0] != 0, EndOfRecord = end };
+                var client = new TorrozaTCP { host = "127.0.0.1", port = ((IPEndPoint)feed.LocalEndpoint).Port, DataLogEnabled = false, discardFirst = false, IsSingleByte = end[0] != 0 && end[1] == 0, EndOfRecord = end };
                 var lines = new ConcurrentQueue<string>();
                 client.MessageArrived += (s, e) => lines.Enqueue(e.text);
                 try
@@ -193,8 +229,12 @@ namespace Norvitro.Tests
                     client.StartReading(false);
                     using (var peer = feed.AcceptTcpClient())
                     {
-                        var bytes = new byte[] { (byte)'x', (byte)'a', (byte)'b', end[0], (byte)'c', (byte)'d', end[0] };
-                        peer.GetStream().Write(bytes, 0, bytes.Length);
+                        byte[] term = end[1] == 10 ? end : new[] { end[0] };
+                        var bytes = new byte[] { (byte)'x', (byte)'a', (byte)'b' }.Concat(term).Concat(new byte[] { (byte)'c', (byte)'d' }).Concat(term).ToArray();
+                        // the second read starts with the last byte of the first terminator
+                        peer.GetStream().Write(bytes, 0, 2 + term.Length);
+                        Thread.Sleep(100);
+                        peer.GetStream().Write(bytes, 2 + term.Length, bytes.Length - 2 - term.Length);
                         Net.WaitFor(() => lines.Count == 2);
                     }
                     Assert.Equal(new[] { "xab", "cd" }, lines.ToArray());
@@ -208,11 +248,45 @@ namespace Norvitro.Tests
         }
 
         [Fact]
+        public void SyncSendWaitsForItsOwnReplyOrItsTimeout()
+        {
+            var feeds = new[] { new TcpListener(IPAddress.Loopback, 0), new TcpListener(IPAddress.Loopback, 0) };
+            var clients = feeds.Select(f => { f.Start(); return new TorrozaTCP { host = "127.0.0.1", port = ((IPEndPoint)f.LocalEndpoint).Port, DataLogEnabled = false, discardFirst = false, SendSyncTimeout = 2000 }; }).ToArray();
+            try
+            {
+                foreach (var client in clients)
+                    client.StartReading(false);
+                using (var peer = feeds[0].AcceptTcpClient())
+                using (var other = feeds[1].AcceptTcpClient())
+                {
+                    var reply = Task.Run(() => clients[0].SendMessageSync("ask"));
+                    Net.ReadUntil(peer, "ask\r\n");
+                    Send(other, "theirs\r\n");
+                    Send(peer, "mine\r\n");
+                    Assert.True(reply.Wait(5000));
+                    Assert.Equal("mine", reply.Result);
+
+                    clients[0].SendSyncTimeout = 300;
+                    reply = Task.Run(() => clients[0].SendMessageSync("again"));
+                    Assert.True(reply.Wait(5000));
+                    Assert.Equal("", reply.Result);
+                }
+            }
+            finally
+            {
+                foreach (var client in clients)
+                    client.Kill();
+                foreach (var feed in feeds)
+                    feed.Stop();
+            }
+        }
+
+        [Fact]
         public void SocketAsyncServerAnswersCompleteLinesOnly()
         {
             int port = Net.FreePort();
             var processor = new Upper();
-            var server = new Norvitro.Utils.TCP.SocketAsyncTcpServer.SocketAsyncTcpServer(4, 64, Encoding.ASCII, processor, MemoryCache.Default, 0);
+            var server = new Norvitro.Utils.TCP.SocketAsyncTcpServer.SocketAsyncTcpServer(4, 64, Encoding.UTF8, processor, MemoryCache.Default, 0);
             server.Start(port);
             using (var client = Net.Connect(port))
             {
@@ -222,6 +296,11 @@ namespace Norvitro.Tests
                 string longer = new string('x', 40) + "\r\n";
                 Send(client, longer);
                 Assert.Equal(longer.ToUpperInvariant(), Net.ReadUntil(client, "\r\n"));
+                var reply = Encoding.UTF8.GetBytes("été\r\n");
+                client.GetStream().Write(reply, 0, reply.Length);
+                reply = new byte[64];
+                client.ReceiveTimeout = 5000;
+                Assert.Equal("ÉTÉ\r\n", Encoding.UTF8.GetString(reply, 0, client.GetStream().Read(reply, 0, reply.Length)));
             }
             var lineClient = new TorrozaTCP { host = "127.0.0.1", port = port, DataLogEnabled = false, discardFirst = false };
             var answers = new ConcurrentQueue<string>();
@@ -231,6 +310,7 @@ namespace Norvitro.Tests
             Net.WaitFor(() => answers.Count == 1);
             lineClient.Kill();
             Assert.Equal(new[] { "HELLO-LINE" }, answers.ToArray());
+            Task.Run(() => server.Stop()).Wait();
         }
 
         [Fact]
@@ -264,14 +344,20 @@ namespace Norvitro.Tests
         {
             int port = Net.FreePort();
             var server = new TorrozaSynchronizedTCPServer(port, Encoding.ASCII);
-            new Thread(() => server.Start(new Upper())) { IsBackground = true }.Start();
+            var running = new Thread(() => server.Start(new Upper())) { IsBackground = true };
+            running.Start();
             using (var client = Net.Connect(port))
             {
                 Send(client, "one\r\ntw");
-                Send(client, "o\r\n");
-                Assert.Equal("ONE\r\nTWO\r\n", Net.ReadUntil(client, "TWO\r\n"));
+                Send(client, "o\r");
+                Send(client, "\nthree\r\n");
+                Assert.Equal("ONE\r\nTWO\r\nTHREE\r\n", Net.ReadUntil(client, "THREE\r\n"));
+                client.Client.Shutdown(SocketShutdown.Send);
+                client.Client.ReceiveTimeout = 3000;
+                Assert.Equal(0, client.Client.Receive(new byte[1]));
             }
             server.Stop();
+            Assert.True(running.Join(5000));
         }
     }
 }

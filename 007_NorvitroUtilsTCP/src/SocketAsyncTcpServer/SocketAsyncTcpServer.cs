@@ -160,8 +160,7 @@ namespace Norvitro.Utils.TCP.SocketAsyncTcpServer
             }
             if (answers.Length == 0)
                 return false;
-            // Answers are encoded with the configured encoding, while SetData decodes
-            // incoming bytes as ASCII.
+            // Answers are encoded with the configured encoding, the one SetData decodes with.
             byte[] outgoingBytes = _encoding.GetBytes(answers.ToString());
             args.SetBuffer(outgoingBytes, 0, outgoingBytes.Length);
             return true;
@@ -178,7 +177,8 @@ namespace Norvitro.Utils.TCP.SocketAsyncTcpServer
         
         private void CacheItemRemoved(CacheEntryUpdateArguments e)
         {
-            if (e.RemovedReason == CacheEntryRemovedReason.Expired || e.RemovedReason == CacheEntryRemovedReason.Removed)
+            // Once the client has left, the entry is not refreshed and drops out of the cache.
+            if ((e.RemovedReason == CacheEntryRemovedReason.Expired || e.RemovedReason == CacheEntryRemovedReason.Removed) && _connection.Connected)
             {
                 string key = e.Key;
                 string data = _processor.ProcessMessage(key);
@@ -196,8 +196,8 @@ namespace Norvitro.Utils.TCP.SocketAsyncTcpServer
         public void SetData(SocketAsyncEventArgs args)
         {
             int bytesTransferred = args.BytesTransferred;
-            // Incoming bytes are always decoded as ASCII, whatever encoding the token was given.
-            _sb.Append(Encoding.ASCII.GetString(args.Buffer, args.Offset, bytesTransferred));
+            // Incoming bytes are decoded with the encoding the token was given.
+            _sb.Append(_encoding.GetString(args.Buffer, args.Offset, bytesTransferred));
             _currentIndex += bytesTransferred;
         }
 
@@ -286,9 +286,9 @@ namespace Norvitro.Utils.TCP.SocketAsyncTcpServer
     public class SocketAsyncTcpServer
     {
         /// <summary>
-        /// Mutex taken when the server starts and released when it stops.
+        /// Taken when the server starts and released when it stops, from any thread.
         /// </summary>
-        private static Mutex _mutex = new Mutex();
+        private static Semaphore _mutex = new Semaphore(1, 1);
 
         /// <summary>
         /// Listener socket
@@ -408,7 +408,7 @@ namespace Norvitro.Utils.TCP.SocketAsyncTcpServer
             // post accepts on the listening socket
             StartAccept(null);
             
-            // Blocks the starting thread on the static mutex after listening begins.
+            // Blocks the starting thread on the static semaphore after listening begins.
             _mutex.WaitOne();
         }
 
@@ -443,7 +443,7 @@ namespace Norvitro.Utils.TCP.SocketAsyncTcpServer
         internal void Stop()
         {
             _listenSocket.Close();
-            _mutex.ReleaseMutex();
+            _mutex.Release();
         }
 
         /// <summary>
@@ -509,14 +509,11 @@ namespace Norvitro.Utils.TCP.SocketAsyncTcpServer
         /// <param name="e">The context object describing the accept operation that completed.</param>
         private void ProcessAccept(SocketAsyncEventArgs e)
         {
-            // The accept args carry no token, so the catch blocks below act on a null token.
-            SocketAsyncToken token = e.UserToken as SocketAsyncToken;
-
+            // Retrieve the socket for the accepted client.
+            Socket socket = e.AcceptSocket;
             try
             {
-                // Retrieve the socket for the accepted client.
-                Socket socket = e.AcceptSocket;
-                if (socket.Connected)    // Check is probably unnecessary.
+                if (e.SocketError == SocketError.Success && socket.Connected)
                 {
                     SocketAsyncEventArgs readWriteEventArgs = _readWritePool.Pop();
 
@@ -543,18 +540,35 @@ namespace Norvitro.Utils.TCP.SocketAsyncTcpServer
                     // Accept the next incoming connection
                     StartAccept(e);
                 }
+                else if (e.SocketError != SocketError.OperationAborted)
+                {
+                    // A failed accept gives its slot back and the next accept is posted; after
+                    // Stop (OperationAborted) none is.
+                    CloseAcceptedSocket(socket);
+                    StartAccept(e);
+                }
             }
             catch (SocketException ex)
             {
-                this.CloseClientSocket(token, e);
-                Console.WriteLine("Error when processing data received from {0}:\r\n{1}", token.Connection.RemoteEndPoint, ex.ToString());
+                Console.WriteLine("Error when processing data received from {0}:\r\n{1}", socket?.RemoteEndPoint, ex.ToString());
+                CloseAcceptedSocket(socket);
             }
             catch (Exception ex)
             {
-                this.CloseClientSocket(token, e);
+                CloseAcceptedSocket(socket);
                 Console.WriteLine(ex.ToString());
                 throw ex;
             }
+        }
+
+        /// <summary>
+        /// Closes a socket the accept args hold, which has no token, and gives its slot back.
+        /// </summary>
+        private void CloseAcceptedSocket(Socket socket)
+        {
+            if (socket != null)
+                socket.Close();
+            _semaphoreAcceptedClients.Release();
         }
 
         /// <summary>

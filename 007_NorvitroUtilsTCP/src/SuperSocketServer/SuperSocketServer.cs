@@ -59,8 +59,9 @@ namespace Norvitro.Utils.TCP.SuperSocketServer
             if (CacheIsEnabled)
             {
                 // The thread is stored in a static field, so a second server instance overwrites
-                // the reference held by the first.
-                _cacheUpdateThread = new Thread(new ThreadStart(() => Do_UpdateCache(_cacheDuration)));
+                // the reference held by the first. It runs in the background, so it does not keep
+                // the process alive.
+                _cacheUpdateThread = new Thread(new ThreadStart(() => Do_UpdateCache(_cacheDuration))) { IsBackground = true };
                 _cacheUpdateThread.Start();
             }
         }

@@ -67,7 +67,7 @@ namespace  Norvitro.Utils.TCP.SynchronizedTCPServer
         #endregion
 
         private int _connectedClientsCount = 0;
-        private bool _isRunning = true;
+        private volatile bool _isRunning = true;
 
         #region Methods
 
@@ -115,18 +115,27 @@ namespace  Norvitro.Utils.TCP.SynchronizedTCPServer
                     Console.WriteLine("TorrozaSynchronizedTCPServer::Start: Client connected. IP={1}. Total Connections={0}",clientPool.Count,clientSocket.Client.RemoteEndPoint.ToString());
                     }
                 }
-                _listener.Stop();
-                tcpTasksProcessor.Stop();
             } 
             catch (Exception e)
             {
                 Console.WriteLine("TorrozaSynchronizedTCPServer::Start: error: {0}", e.Message);
+                // an error while running ends the server and is the caller's to see; the one
+                // Stop causes in the waiting accept is not
+                if (_isRunning)
+                    throw;
+            }
+            finally
+            {
+                _listener.Stop();
+                tcpTasksProcessor.Stop();
             }
         }
 
         public void Stop()
         {
             _isRunning = false;
+            // wakes the accept the loop waits in
+            _listener.Stop();
 
         }
         #endregion

@@ -121,7 +121,8 @@ namespace Norvitro.Utils.TCP.SynchronizedTCPServer
 
                     for (int i = 0; i < numberOfBytesRead; i++)
                         {
-                        if (i > 0 && _bufferTemp[i] == _terminatingCharacters[1] && _bufferTemp[i - 1] == _terminatingCharacters[0])
+                        // the first byte of the terminator may have ended the previous read
+                        if (_bufferTemp[i] == _terminatingCharacters[1] && (i > 0 ? _bufferTemp[i - 1] : _bufferIncoming.LastOrDefault()) == _terminatingCharacters[0])
                             {
                             _bufferIncoming.AddRange(_bufferTemp.Skip(pos).Take(i - pos));
 
@@ -143,6 +144,11 @@ namespace Norvitro.Utils.TCP.SynchronizedTCPServer
                         }
 
                     _bufferTemp = new byte[_bufferTemp.Length];
+                    }
+                else
+                    {
+                    // the client closed its side of the connection
+                    Close();
                     }
             }
             catch (IOException)
