@@ -7,7 +7,7 @@ namespace Funq
     public class Container
     {
         readonly Dictionary<Type, Func<Container, object>> factories = new Dictionary<Type, Func<Container, object>>();
-        readonly Dictionary<Tuple<Type, string>, object> named = new Dictionary<Tuple<Type, string>, object>();
+        readonly Dictionary<Tuple<Type, string>, Func<Container, object>> named = new Dictionary<Tuple<Type, string>, Func<Container, object>>();
 
         public void Register<T>(T instance)
         {
@@ -16,13 +16,19 @@ namespace Funq
 
         public void Register<T>(string name, T instance)
         {
-            named[Tuple.Create(typeof(T), name)] = instance;
+            named[Tuple.Create(typeof(T), name)] = c => instance;
+        }
+
+        /// <summary>Each named resolve calls the factory.</summary>
+        public void Register<T>(string name, Func<Container, T> factory)
+        {
+            named[Tuple.Create(typeof(T), name)] = c => factory(c);
         }
 
         public T TryResolveNamed<T>(string name)
         {
-            object instance;
-            return named.TryGetValue(Tuple.Create(typeof(T), name), out instance) ? (T)instance : default(T);
+            Func<Container, object> factory;
+            return named.TryGetValue(Tuple.Create(typeof(T), name), out factory) ? (T)factory(this) : default(T);
         }
 
         /// <summary>Each Resolve of the type gives a new instance with its properties autowired.</summary>

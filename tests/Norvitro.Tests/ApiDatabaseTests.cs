@@ -152,6 +152,9 @@ namespace Norvitro.Tests
             Assert.Equal(8, service.Db.FromSql("[PLATFORM_MODULE]").Count);
             Assert.Equal("finance", service.Db.FromSql("select Name from PLATFORM_MODULE where Id = 1").Single()["Name"]);
             Assert.Empty(service.Db.FromSql("delete from PLATFORM_MODULE"));
+            Assert.Empty(service.Db.FromSql("delete\tfrom PLATFORM_MODULE"));
+            Assert.Empty(service.Db.FromSql("insert into PLATFORM_MODULE (Name) values ('x')"));
+            Assert.Equal(8, service.Db.FromSql("[PLATFORM_MODULE]").Count);
         }
     }
 }

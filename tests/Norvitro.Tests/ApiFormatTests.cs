@@ -69,6 +69,10 @@ namespace Norvitro.Tests
             Assert.Contains(feed.Root.Elements(Atom + "link"), l => (string)l.Attribute("rel") == "related" && (string)l.Attribute("href") == api.BaseUrl + "/api/quotes.atom");
             Assert.Contains(feed.Root.Elements(Atom + "link"), l => (string)l.Attribute("rel") == "next");
             Assert.Equal("250", feed.Root.Element(XName.Get("totalResults", AtomFormatter.OpenSearchNamespace)).Value);
+            stream = new MemoryStream();
+            AtomFormatter.SerializeToStream(new FakeRequest(api.BaseUrl + "/api/quotes") { Dto = new BrowseApiRequest() }, response, stream);
+            Assert.Contains(XDocument.Parse(System.Text.Encoding.UTF8.GetString(stream.ToArray()).TrimStart('\uFEFF')).Root.Elements(Atom + "link"),
+                l => (string)l.Attribute("rel") == "next" && (string)l.Attribute("href") == api.BaseUrl + "/api/quotes?s=1&c=100");
             Assert.Equal(100, JsonSerializer.DeserializeFromString<DefaultResponse>(JsonSerializer.SerializeToString(response)).metadata.Version);
         }
 
@@ -133,12 +137,17 @@ namespace Norvitro.Tests
             service.AddRowsToDataTable(table, new List<TimezoneGeography> { new TimezoneGeography { Id = 1, TimezoneNameOlson = "Europe/Paris" } });
             Assert.Equal("TimezoneGeography", table.TableName);
             Assert.Equal("Europe/Paris", table.Rows[0]["TIMEZONENAMEOLSON"]);
+            Assert.ThrowsAny<ArgumentException>(() => service.AddRowsToDataTable(new System.Data.DataTable(), new List<TimezoneGeography> { new TimezoneGeography { Id = 1 } }));
+            Assert.False(service.BulkInsert(typeof(TimezoneGeography), new List<TimezoneGeography> { new TimezoneGeography { Id = 2 } }, "TimezoneGeography"));
             string bulk = service.CreateBulkTableFromDataTable(typeof(TimezoneGeography));
             Assert.True(service.Db.TableExists(bulk));
             service.TruncateTable(bulk);
             service.DropBulkTableFromDataTable(bulk);
             Assert.False(service.Db.TableExists(bulk));
             Assert.NotNull(TorrozaService.TorrozaResolve<IDbConnectionFactory>());
+            var help = TorrozaService.TorrozaResolve<HelpService>("help", true);
+            Assert.NotNull(help);
+            Assert.NotSame(help, TorrozaService.TorrozaResolve<HelpService>("help", true));
 
             var page = new PagedResult<int>(new List<int>()) { PageNumber = 1, LastPage = 5 };
             var links = page.BuildPaginationLinks(new ItemsRequest());
@@ -164,12 +173,14 @@ namespace Norvitro.Tests
             var payload = VizPayload.Build(new { id = 7, name = "x" });
             Assert.Equal("7", payload.GetField("id"));
             Assert.Equal("", payload.GetField("missing"));
+            Assert.Equal("\"a\",\"b\"", VizPayload.Build(new { tags = (IList<string>)new List<string> { "a", "b" } }).GetField("tags"));
 
             Assert.Equal("see now", Norvitro.DataPlatform.API.Types.Utils.RemoveURL("see http://x.example now"));
             Assert.True(Norvitro.DataPlatform.API.Types.Utils.HasArabicCharacters("سلام"));
             var today = Norvitro.DataPlatform.API.Types.Utils.GetTimeInterval("today");
             Assert.Equal(DateTime.UtcNow.Date.ToString(), today.Key);
             Assert.Equal("ab", XmlHelper.CleanInvalidXmlChars("a\u0001b"));
+            Assert.Equal("a\U0001F600b", XmlHelper.CleanInvalidXmlChars("a\U0001F600b\uD800"));
         }
     }
 }

@@ -51,7 +51,7 @@ namespace Norvitro.Tests
         {
             int port = Net.FreePort();
             var listener = new HttpListener();
-            listener.Prefixes.Add("http://localhost:" + port + "/");
+            listener.Prefixes.Add("http://*:" + port + "/");
             listener.Start();
             new Thread(() =>
             {
@@ -132,19 +132,26 @@ namespace Norvitro.Tests
             File.WriteAllBytes(tall, Png(20, 40));
             Assert.Equal(new Size(20, 10), SizeOf(client.GetByteArrayAsync("/api/images/?filename=" + Uri.EscapeDataString(wide) + "&resize={w:20,h:20}").Result));
             Assert.Equal(new Size(10, 20), SizeOf(client.GetByteArrayAsync("/api/images/?filename=" + Uri.EscapeDataString(tall) + "&resize={w:20,h:20}").Result));
+            string outside = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
+            File.WriteAllBytes(outside, Png(40, 20));
+            Assert.Equal(new Size(64, 64), SizeOf(client.GetByteArrayAsync("/api/images/?filename=" + Uri.EscapeDataString(outside) + "&resize={w:20,h:20}").Result));
         }
 
         [Fact]
         public void RemoteImagesAndVideosAreFetchedAndLocalVideosServed()
         {
             var client = api.Client();
+            api.Host.GetCacheClient().Set("media:allowedhosts", "localhost");
             string imageHost = Serve(Png(40, 20), "image/png");
             var image = client.GetAsync("/api/images/url/" + imageHost + "/pic.png?resize={w:10,h:10}").Result;
             Assert.Equal("image/png", image.Content.Headers.ContentType.MediaType);
             Assert.Equal(new Size(10, 5), SizeOf(image.Content.ReadAsByteArrayAsync().Result));
+            Assert.Equal(new Size(10, 10), SizeOf(client.GetByteArrayAsync("/api/images/url/" + imageHost.Replace("localhost", "127.0.0.1") + "/pic.png?resize={w:10,h:10}").Result));
 
             var video = new byte[] { 0, 0, 0, 24, 102, 116, 121, 112 };
-            Assert.Equal(video, client.GetByteArrayAsync("/api/video/url/" + Serve(video, "video/mp4") + "/clip.mp4").Result);
+            string videoHost = Serve(video, "video/mp4");
+            Assert.Equal(video, client.GetByteArrayAsync("/api/video/url/" + videoHost + "/clip.mp4").Result);
+            Assert.Equal(File.ReadAllBytes(DefaultFiles.DEFAULT_VIDEO), client.GetByteArrayAsync("/api/video/url/" + videoHost.Replace("localhost", "127.0.0.1") + "/clip.mp4").Result);
 
             Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "media"));
             File.WriteAllBytes(Path.Combine(AppContext.BaseDirectory, "media", "local.mp4"), video);
@@ -164,6 +171,8 @@ namespace Norvitro.Tests
             var client = api.Client();
             var xml = client.GetStringAsync("/api/opensearch/help?options=x").Result;
             Assert.Contains("template=\"" + api.BaseUrl + "/api/help/{searchTerms}?options=x&amp;q={searchTerms}\"", xml);
+            xml = client.GetStringAsync("/api/opensearch/help?options=" + Uri.EscapeDataString("\"/><b>")).Result;
+            Assert.Equal(api.BaseUrl + "/api/help/{searchTerms}?options=\"/><b>&q={searchTerms}", (string)System.Xml.Linq.XDocument.Parse(xml).Root.Elements().Last().Attribute("template"));
             Assert.Equal(HttpStatusCode.NotFound, client.GetAsync("/api/opensearch/..%2F..%2Fsecret").Result.StatusCode);
         }
 
@@ -177,6 +186,7 @@ namespace Norvitro.Tests
             Assert.Equal(TimeSpan.FromHours(9), now.Offset);
             Assert.Contains("\"Id\":\"Eastern Standard Time\"", client.GetStringAsync("/api/timezone/Eastern%20Standard%20Time/microsoft/").Result);
             Assert.Equal("\"CET\"", client.GetStringAsync("/json/reply/TimezoneAbreviationRequest?TimezoneName=Europe%2FBerlin").Result);
+            Assert.Equal("\"CET\"", client.GetStringAsync("/api/timezone/W.%20Europe%20Standard%20Time/abbreviation/").Result);
             Assert.Equal("EST", TimezoneService.GetTimezoneAbbreFromName("Eastern Standard Time"));
             Assert.Equal("Eastern Standard Time", TimezoneService.GetTimezoneInfoFromName("Eastern Standard Time").Id);
         }

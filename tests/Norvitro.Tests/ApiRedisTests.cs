@@ -145,8 +145,12 @@ namespace Norvitro.Tests
             }
             finally
             {
-                dispatcher.cancelSource.Cancel();
+                dispatcher.Dispose();
             }
+            Thread.Sleep(100);
+            dispatcher.Dispatch(channel, "late");
+            Thread.Sleep(300);
+            Assert.Equal(1, dispatcher.GetQueueCount());
         }
 
         [Fact]
@@ -194,6 +198,11 @@ namespace Norvitro.Tests
                 subscriber.Send(new { id = 3 });
                 Assert.True(bodies.TryTake(out body, 5000));
                 Assert.Equal("{\"id\":3}", body);
+
+                var unreachable = new HttpSubscriber { ip = "localhost", port = Net.FreePort().ToString(), path = "none/" };
+                unreachable.Send("lost");
+                unreachable.Send(new { id = 4 });
+                Thread.Sleep(1000);
             }
             finally
             {

@@ -11,7 +11,7 @@ namespace Norvitro.DataPlatform.API.Services
     [Route("/api/activity/logs/{module}")]
     [Route("/api/activity/logs/{module}/{scope}")]
     [Route("/api/activity/logs/{module}/{scope}/{item}")]
-    public class RequestActivities : IReturn<List<ActivityLogService>>
+    public class RequestActivities : IReturn<List<ActivityLogEntry>>
     {
         public string keyword { get; set; }
         public string module { get; set; }
@@ -162,12 +162,12 @@ namespace Norvitro.DataPlatform.API.Services
             else if (request.DaysBeforeNow.HasValue)
             {
                 _SQL.Where(x => x.Timestamp < DateTime.UtcNow.AddDays(-request.DaysBeforeNow.Value).Date);
-                Db.Delete(_SQL);
+                deleted = Db.Delete(_SQL);
             }
             else if (request.BeforeDateTime.HasValue)
             {
                 _SQL.Where(x => x.Timestamp < request.BeforeDateTime.Value);
-                Db.Delete(_SQL);
+                deleted = Db.Delete(_SQL);
             }
 
             return deleted;

@@ -119,10 +119,13 @@ namespace Norvitro.DataPlatform.API.Services
             return result;
         }
 
+        /// <summary>
+        /// Refuses SQL holding a statement that changes data or schema, whatever white space
+        /// follows the keyword.
+        /// </summary>
         private static bool IsSafe(string sql)
         {
-            var lowered = sql.ToLowerInvariant();
-            return lowered.Contains("drop ") || lowered.Contains("delete ") || lowered.Contains("update ") ? false : true;
+            return !System.Text.RegularExpressions.Regex.IsMatch(sql, @"\b(drop|delete|update|insert|truncate|exec|execute|alter|create|merge)\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         }
     }
 }

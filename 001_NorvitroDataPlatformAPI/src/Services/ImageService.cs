@@ -9,6 +9,7 @@ using System.Text;
 using ServiceStack;
 using Norvitro.DataPlatform.API.Types;
 using ServiceStack.Configuration;
+using ServiceStack.OrmLite;
 
 // -----------------------
 // ---- Data Services ---
@@ -31,7 +32,7 @@ namespace Norvitro.DataPlatform.API.Services
 
         public object Post(Upload request)
         {
-            if (request.Url != null)
+            if (request.Url != null && MayFetch(request.Url))
             {
                 using (var ms = new MemoryStream(request.Url.GetBytesFromUrl()))
                 {
@@ -259,11 +260,13 @@ namespace Norvitro.DataPlatform.API.Services
                 // ACTUAL FILE NAME
                 else if (request.filename.HasValue())
                 {
-                    // actual file name
-                    if (!File.Exists(request.filename))
+                    // actual file name, inside the asset root folder only
+                    var root = Cache.Get<string>("asset_rootpath") ?? Db.SingleWhere<AssetConfig>("parameter", "rootpath").Value;
+                    var filename = Path.GetFullPath(Path.Combine(root, request.filename));
+                    if (!IsInsideFolder(root, filename) || !File.Exists(filename))
                         return DefaultImage();
 
-                    Image img = Image.FromFile(request.filename);
+                    Image img = Image.FromFile(filename);
                     if (img != null)
                     {
                         return ResizeImage(img, request.resize);
@@ -329,6 +332,8 @@ namespace Norvitro.DataPlatform.API.Services
                 else
                     url = prefix + "//" + url;
             }
+            if (!MayFetch(url))
+                return DefaultImage();
 
             var maxTries = 3;
             var i = 0;
@@ -338,10 +343,14 @@ namespace Norvitro.DataPlatform.API.Services
                 try
                 {
                     var httpRequest = (HttpWebRequest)WebRequest.Create(url);
-                    var httpResponse = httpRequest.GetResponse();
-
-                    // this will cache the image into this app but url's are generally pretty expensvie to go grab
-                    return Image.FromStream(httpResponse.GetResponseStream(), true);
+                    using (var httpResponse = httpRequest.GetResponse())
+                    {
+                        // the image keeps a copy of the body, so the response can be closed
+                        var body = new MemoryStream();
+                        httpResponse.GetResponseStream().CopyTo(body);
+                        // this will cache the image into this app but url's are generally pretty expensvie to go grab
+                        return Image.FromStream(body, true);
+                    }
                 }
                 catch (ArgumentException ex)
                 {

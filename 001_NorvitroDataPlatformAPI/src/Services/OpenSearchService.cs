@@ -28,6 +28,9 @@ namespace Norvitro.DataPlatform.API.Services
         {
 
             var type = request.what.Replace(".atom", "");
+            // the values go into XML, so their markup characters are escaped
+            request.options = System.Security.SecurityElement.Escape(request.options);
+            request.option2 = System.Security.SecurityElement.Escape(request.option2);
 
             var baseDir = Path.GetFullPath("./opensearchdescriptions").TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             var filePath = Path.GetFullPath(ServiceStack.StringExtensions.Fmt("./opensearchdescriptions/{0}.xml", type));

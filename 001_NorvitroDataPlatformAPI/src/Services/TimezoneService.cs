@@ -37,7 +37,7 @@ namespace Norvitro.DataPlatform.API.Services
     /// <summary>
     /// get timezone abreviation for id
     /// </summary>
-    [Route("/api/timezone/{TimezoneName}/microsoft/")]
+    [Route("/api/timezone/{TimezoneName}/abbreviation/")]
     public class TimezoneAbreviationRequest
     {
         /// <summary>

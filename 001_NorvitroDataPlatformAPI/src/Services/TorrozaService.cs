@@ -316,8 +316,9 @@ namespace Norvitro.DataPlatform.API.Services
             }
             catch (Exception Ex)
             {
-                // Errors are only printed. Rows added before the failure stay in the table.
+                // Errors are printed and passed on, so a bulk insert of a partial table fails.
                 TypeSerializer.Print("ERROR: AddRowsToDataTable : {0}: {1}", new object[] { Ex.GetType().Name, Ex.Message });
+                throw;
             }
         }
 
@@ -368,7 +369,7 @@ namespace Norvitro.DataPlatform.API.Services
                 // Add row to it
                 AddRowsToDataTable<T>(DataTableToInsert, ListToInsert);
                                 
-                BulkInsertDatatableDataTable(DataTableToInsert);
+                IsSuccessfull = BulkInsertDatatableDataTable(DataTableToInsert);
                
             }
             catch (Exception Ex)
@@ -469,7 +470,7 @@ namespace Norvitro.DataPlatform.API.Services
                     CreateSql = CreateSql + "\n [" + DataTableToInsert.Columns[i].ColumnName + "] ";
 
                     // Types are matched by name. Strings always become nvarchar(50), and any other
-                    // type becomes nvarchar(MaxLength).
+                    // type becomes nvarchar(MaxLength), or nvarchar(max) when no length is set.
                     if (DataTableToInsert.Columns[i].DataType.ToString().Contains("System.Int32"))
                         CreateSql = CreateSql + " int ";
 
@@ -489,7 +490,7 @@ namespace Norvitro.DataPlatform.API.Services
                         CreateSql = CreateSql + " nvarchar(50) ";
 
                     else
-                        CreateSql = CreateSql + " nvarchar(" + DataTableToInsert.Columns[i].MaxLength.ToString() + ") ";
+                        CreateSql = CreateSql + " nvarchar(" + (DataTableToInsert.Columns[i].MaxLength < 0 ? "max" : DataTableToInsert.Columns[i].MaxLength.ToString()) + ") ";
 
                     if (DataTableToInsert.Columns[i].AutoIncrement)
                         CreateSql = CreateSql + " IDENTITY(" + DataTableToInsert.Columns[i].AutoIncrementSeed.ToString() + "," + DataTableToInsert.Columns[i].AutoIncrementStep.ToString() + ") ";
@@ -894,11 +895,11 @@ namespace Norvitro.DataPlatform.API.Services
             if (null != service) return service;
             
             service = ServiceStack.ServiceStackHost.Instance.Container.TryResolve<T>();
-            // Only TorrozaService instances are registered under the name, so later named lookups
-            // for them resolve on the first try.
+            // Only TorrozaService types are registered under the name, so later named lookups
+            // for them resolve on the first try, each to a new instance.
             if (null != service && service is TorrozaService)
             {
-                ServiceStack.ServiceStackHost.Instance.Container.Register<T>(synonyms, service);
+                ServiceStack.ServiceStackHost.Instance.Container.Register<T>(synonyms, c => c.TryResolve<T>());
             }
 
             return service;

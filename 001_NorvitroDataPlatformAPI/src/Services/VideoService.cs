@@ -87,7 +87,12 @@ namespace Norvitro.DataPlatform.API.Services
                     }
                     return new HttpResult(_file);
                 }
-                var webRequest = (HttpWebRequest)WebRequest.Create(url.Replace("~", Request.GetBaseUrl()).UrlDecode());
+                string target = url.Replace("~", Request.GetBaseUrl()).UrlDecode();
+                if (!MayFetch(target))
+                {
+                    return new HttpResult(new FileInfo(DefaultFiles.DEFAULT_VIDEO));
+                }
+                var webRequest = (HttpWebRequest)WebRequest.Create(target);
                 webRequest.Method = "GET";
                 WebResponse webResponse = webRequest.GetResponse();
                 using (var responseStream = webResponse.GetResponseStream())
@@ -115,14 +120,6 @@ namespace Norvitro.DataPlatform.API.Services
             }
 
             return new HttpResult(new FileInfo(DefaultFiles.DEFAULT_VIDEO));
-        }
-
-        private static bool IsInsideFolder(string basePath, string fullPath)
-        {
-            var root = Path.GetFullPath(string.IsNullOrEmpty(basePath) ? "." : basePath);
-            if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
-                root += Path.DirectorySeparatorChar;
-            return fullPath.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -52,7 +52,8 @@ namespace Norvitro.DataPlatform.API.Types
                     var ping = url.PostStringToUrl("hello world", "text/json", "*/*");
                     var response = url.PostStringToUrl(message, "text/json", "*/*");
                 }
-                catch (Exception ex) { throw ex; }
+                // a failed post is logged: thrown on this thread it would end the process
+                catch (Exception ex) { ServiceStack.Logging.LogManager.GetLogger(GetType()).Error("error posting to " + url, ex); }
 
             }).Start();
         }
@@ -77,7 +78,7 @@ namespace Norvitro.DataPlatform.API.Types
                     // preceding test post.
                     var response = url.PostJsonToUrl(message);
                 }
-                catch (Exception ex) { throw ex; }
+                catch (Exception ex) { ServiceStack.Logging.LogManager.GetLogger(GetType()).Error("error posting to " + url, ex); }
 
             }).Start();
         }

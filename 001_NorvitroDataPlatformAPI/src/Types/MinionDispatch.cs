@@ -63,8 +63,7 @@ namespace Norvitro.DataPlatform.API.Types
         }
 
         /// <summary>
-        /// Starts the worker thread; it stops only when cancelSource is cancelled. Dispose does not
-        /// cancel it.
+        /// Starts the worker thread; it stops when cancelSource is cancelled, which Dispose does.
         /// </summary>
         public bool Init()
         {
@@ -127,10 +126,14 @@ namespace Norvitro.DataPlatform.API.Types
                                         }
                                     }
                                 }
-                                // Redis errors are swallowed and the request is lost.
                                 minionlist = null;
                             }
-                            catch(Exception) {
+                            catch(Exception ex) {
+                                // The error is logged and the client dropped, so the next request
+                                // connects again; this request is not retried.
+                                LogManager.GetLogger(GetType()).Error("error dispatching " + request, ex);
+                                redis.Dispose();
+                                redis = null;
                             }
                         }
                     }
@@ -145,6 +148,7 @@ namespace Norvitro.DataPlatform.API.Types
 
         public void Dispose()
         {
+            cancelSource.Cancel();
             if(redis!=null)redis.Dispose();
         }
 

@@ -39,11 +39,11 @@ namespace Norvitro.DataPlatform.API.Types
         /// </summary>
         static SerialPair()
         {
-            if (!typeof(K).IsSerializable && !(typeof(K) is ISerializable))
+            if (!typeof(K).IsSerializable && !typeof(ISerializable).IsAssignableFrom(typeof(K)))
             {
                 throw new InvalidOperationException("A serializable Type is required");
             }
-            if (!typeof(V).IsSerializable && !(typeof(V) is ISerializable))
+            if (!typeof(V).IsSerializable && !typeof(ISerializable).IsAssignableFrom(typeof(V)))
             {
                 throw new InvalidOperationException("A serializable Type is required");
             }

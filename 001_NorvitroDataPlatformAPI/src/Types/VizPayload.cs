@@ -139,11 +139,12 @@ namespace Norvitro.DataPlatform.API.Types
             {
                 // A generic collection becomes one string through FlatDictionary or FlatList,
                 // using the first matching interface; other collections become "".
-                if (p.PropertyType.IsGenericType && p.PropertyType.GetInterface("ICollection") != null)
+                // A property declared as a collection interface is matched by its own type too.
+                if (p.PropertyType.IsGenericType && (p.PropertyType.GetInterface("ICollection") != null || p.PropertyType.GetInterface("ICollection`1") != null))
                 {
                     var value = p.GetValue(item, null);
                     object conversion = "";
-                    foreach (var interfaceType in p.PropertyType.GetInterfaces())
+                    foreach (var interfaceType in new[] { p.PropertyType }.Concat(p.PropertyType.GetInterfaces()))
                     {
                         if (interfaceType.IsGenericType && interfaceType.GetGenericTypeDefinition() == typeof(IDictionary<,>))
                         {

@@ -284,8 +284,8 @@ namespace Norvitro.DataPlatform.API.CustomFormats.Syndication
           else
           {
             var indeOfQuestionMark = u.IndexOf("?");
-            // This branch assumes a "?" is present, since Substring fails when IndexOf returns -1.
-            u = u.Substring(0, indeOfQuestionMark) + "?s={0}";
+            // A URL with no "?" keeps its whole path.
+            u = (indeOfQuestionMark < 0 ? u : u.Substring(0, indeOfQuestionMark)) + "?s={0}";
             // An itemsPerPage of 0 is treated as 100 for the page-size argument.
             if (br.metadata.OpenSearch.itemsPerPage == 0) br.metadata.OpenSearch.itemsPerPage = 100;
             u += "&c={1}";
