@@ -14,12 +14,7 @@ namespace Norvitro.DataPlatform.API.Services
         public string GetAssetPath(string id, ASSET_TYPES assetType, bool fromDB = true)
         {
             string result = "";
-            var assetRootpath = Cache.Get<string>("asset_rootpath");
-            if (assetRootpath.IsNullOrEmpty())
-            {
-                assetRootpath=Db.SingleWhere<AssetConfig>("parameter", "rootpath").Value;
-                Cache.Set<string>("asset_rootpath", assetRootpath);
-            }
+            var assetRootpath = GetAssetRootPath();
             result = System.IO.Path.Combine(assetRootpath, assetType.ToString(), id.ToString().Substring(0, 3), id.ToString())
                     + System.IO.Path.DirectorySeparatorChar;
 
@@ -43,6 +38,18 @@ namespace Norvitro.DataPlatform.API.Services
                 result += id.ToString() + ext;
             }
             return result;
+        }
+
+        /// <summary>The asset root folder: the AssetConfig "rootpath" row, kept in the cache.</summary>
+        protected string GetAssetRootPath()
+        {
+            var assetRootpath = Cache.Get<string>("asset_rootpath");
+            if (assetRootpath.IsNullOrEmpty())
+            {
+                assetRootpath=Db.SingleWhere<AssetConfig>("parameter", "rootpath").Value;
+                Cache.Set<string>("asset_rootpath", assetRootpath);
+            }
+            return assetRootpath;
         }
 
         protected static bool IsInsideFolder(string basePath, string fullPath)

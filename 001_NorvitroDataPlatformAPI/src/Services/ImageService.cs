@@ -9,7 +9,6 @@ using System.Text;
 using ServiceStack;
 using Norvitro.DataPlatform.API.Types;
 using ServiceStack.Configuration;
-using ServiceStack.OrmLite;
 
 // -----------------------
 // ---- Data Services ---
@@ -261,7 +260,7 @@ namespace Norvitro.DataPlatform.API.Services
                 else if (request.filename.HasValue())
                 {
                     // actual file name, inside the asset root folder only
-                    var root = Cache.Get<string>("asset_rootpath") ?? Db.SingleWhere<AssetConfig>("parameter", "rootpath").Value;
+                    var root = GetAssetRootPath();
                     var filename = Path.GetFullPath(Path.Combine(root, request.filename));
                     if (!IsInsideFolder(root, filename) || !File.Exists(filename))
                         return DefaultImage();
