@@ -71,7 +71,7 @@ namespace Norvitro.Lorvolin.RaceSim
                 appHost.Start(listeningOn);
                 
                 // Keeps the process alive, since the HTTP listener does not block the main thread.
-                System.Threading.Thread.Sleep(Timeout.Infinite);
+                Thread.Sleep(Timeout.Infinite);
 
             }
             catch (Exception ex)

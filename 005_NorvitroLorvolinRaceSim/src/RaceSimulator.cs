@@ -50,7 +50,6 @@ namespace Norvitro.Lorvolin.RaceSim
             string filePath = RaceFile;
             if (string.IsNullOrEmpty(RaceFile))
             {
-                string datalogPath = DatalogPath;
                 if (string.IsNullOrEmpty(DatalogPath))
                 {
                     if (Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "datalog_cosworth"))
@@ -137,11 +136,10 @@ namespace Norvitro.Lorvolin.RaceSim
                                 & buffer[count - 2] == endByteMatch[2]
                                 & buffer[count - 1] == endByteMatch[3])
                                 {
-                                    Byte[] tmp = new Byte[count - 4];
-                                    tmp = buffer.Take(count - 4).ToArray();
+                                    Byte[] frame = buffer.Take(count - 4).ToArray();
 
-                                    server.SendMessage(tmp);
-                                    OnSend(msDelay, BitConverter.ToString(tmp));
+                                    server.SendMessage(frame);
+                                    OnSend(msDelay, BitConverter.ToString(frame));
 
                                     // The marker is copied to the start of the new buffer and
                                     // count set to 4, so each sent frame after the first begins
@@ -182,7 +180,7 @@ namespace Norvitro.Lorvolin.RaceSim
             if (PlaybackRate == 0)
                 PlaybackRate = 1;
 
-            System.Threading.Thread.Sleep(TimeSpan.FromMilliseconds(interval / PlaybackRate));
+            Thread.Sleep(TimeSpan.FromMilliseconds(interval / PlaybackRate));
         }
 
 
@@ -287,7 +285,6 @@ namespace Norvitro.Lorvolin.RaceSim
             // the first *.race, else the first datalog.* under the base directory or DatalogPath.
             if (string.IsNullOrEmpty(RaceFile))
             {
-                string datalogPath = DatalogPath;
                 if (string.IsNullOrEmpty(DatalogPath))
                 {
                     if (Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "datalog"))
@@ -375,24 +372,23 @@ namespace Norvitro.Lorvolin.RaceSim
         /// </summary>
         public void StartRunFile(string path)
         {
-            bool isAllSkipped = false;
+            bool played = false;
             runningFile = path;
             running = true;
             do
             {
                 OnSend(0, "--------------- Start Race File -----------------");
-                OnSend(0, (path));
+                OnSend(0, path);
                 OnSend(0, (IgnoreUntil > 0 ? "    IgnoreUntil has a value of " + IgnoreUntil : "    IgnoreUntil has no value set"));
                 OnSend(0, (IgnoreUntilFirst.HasValue() ? "    IgnoreUntilFirst has a value of " + IgnoreUntilFirst : "    IgnoreUntilFirst has no value set"));
                 OnSend(0, "-------------------------------------------------");
-                // RunFile returns true when at least one line was not skipped, although the
-                // variable here is named isAllSkipped.
-                isAllSkipped = RunFile(path);
-                if (!isAllSkipped)
+                // RunFile returns true when at least one line was not skipped.
+                played = RunFile(path);
+                if (!played)
                 {
                     break;
                 }
-            } while (LoopFile & isAllSkipped);
+            } while (LoopFile & played);
             running = false;
             // A restart asked for while the last line was played is not lost.
             if (restart)
@@ -686,7 +682,7 @@ namespace Norvitro.Lorvolin.RaceSim
 
             double d = (interval / PlaybackRate);
             if (interval > 5)
-                System.Threading.Thread.Sleep(TimeSpan.FromMilliseconds(d));
+                Thread.Sleep(TimeSpan.FromMilliseconds(d));
         }
 
         public static string FindFile()
