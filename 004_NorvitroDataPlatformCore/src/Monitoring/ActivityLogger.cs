@@ -29,8 +29,7 @@ namespace Norvitro.DataPlatform.Core.Monitoring
 			get
 			{
 				repo = repo ?? new ServiceStackRepo(ConnectionString);
-				return repo
-;
+				return repo;
 			}
 		}
 
@@ -39,10 +38,9 @@ namespace Norvitro.DataPlatform.Core.Monitoring
 
 		public ActivityLogger()
 		{
-			var setTimer = new TimerCallback(FlushLogQueue);
-			timer = new Timer(setTimer);
+			timer = new Timer(FlushLogQueue);
 			// First flush after one second, then every five seconds; the queue is created after
-			// the timer starts, so a tick before line 44 runs is caught and logged by the flush
+			// the timer starts, so a tick before the queue exists is caught and logged by the flush
 			// handler.
 			timer.Change(1000, 5000);
 			activityQueue = new ConcurrentQueue<MonitorActivity>();
@@ -94,7 +92,7 @@ namespace Norvitro.DataPlatform.Core.Monitoring
 					MonitorId = monitorID,
 					ItemCount = itemCount,
 					Progress = progress,
-					IsIgnored = (level == ActivityLevelTypes.critical || level == ActivityLevelTypes.error) ? false : true
+					IsIgnored = level != ActivityLevelTypes.critical && level != ActivityLevelTypes.error
 				};
 				activity.Timestamp = DateTime.UtcNow;
 				activity.MachineName = Environment.MachineName;
@@ -124,7 +122,7 @@ namespace Norvitro.DataPlatform.Core.Monitoring
 					MonitorId = monitorID,
 					ItemCount = itemCount,
 					Progress = progress,
-					IsIgnored = (level == ActivityLevelTypes.critical || level == ActivityLevelTypes.error) ? false : true
+					IsIgnored = level != ActivityLevelTypes.critical && level != ActivityLevelTypes.error
 				};
 				activity.Timestamp = DateTime.UtcNow;
 				activity.MachineName = Environment.MachineName;
@@ -174,8 +172,6 @@ namespace Norvitro.DataPlatform.Core.Monitoring
 		/// </summary>
 		public long TaskStatus(MonitorTaskStatus status, bool update = false)
 		{
-			long returnid = -1;
-
 			try
 			{
 				// Creates the table on first use, so the first call on a fresh database also runs
@@ -195,7 +191,7 @@ namespace Norvitro.DataPlatform.Core.Monitoring
 			{
 				LogManager.GetLogger(GetType()).Error("Error persisting task status", e);
 			}
-			return returnid;
+			return -1;
 		}
 
 
@@ -217,7 +213,7 @@ namespace Norvitro.DataPlatform.Core.Monitoring
 				return null;
 			}
 
-			IPHostEntry host = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName());
+			IPHostEntry host = Dns.GetHostEntry(Dns.GetHostName());
 			// Picks the first IPv4 address that is not link-local (169.254.x.x) and does not end
 			// in ".1".
 			IPAddress address = host.AddressList

@@ -32,14 +32,14 @@ namespace Norvitro.DataPlatform.Core.Monitoring.Types
 		public static void SaveToRedis<T>(IRedisClient myRedisClient, string alarmType, T alarmListDetails)
 		{
 			// This method's T shadows the class's T; the stored type is Alarm of the method's T.
-			Alarm<T> myTestAlarm = new Alarm<T>(alarmType, alarmListDetails);
+			Alarm<T> alarm = new Alarm<T>(alarmType, alarmListDetails);
 			using (var redis = myRedisClient)
 			{
 				var client = redis.As<Alarm<T>>();
 				// Store goes through ServiceStack.Redis typed-client storage of Alarm values.
-				client.Store(myTestAlarm);
+				client.Store(alarm);
 				//Get the stored alarms back from redis
-				IList<Alarm<T>> keys = client.GetAll();
+				client.GetAll();
 			}
 		}
 	}

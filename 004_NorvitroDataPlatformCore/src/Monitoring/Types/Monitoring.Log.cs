@@ -278,8 +278,7 @@ namespace Norvitro.DataPlatform.Core.Monitoring.Types
 		[DataMember]
 		public string CurrentLevel_name
 		{
-			// Same as CurrentLevel.ToString(); both computed members are read-only.
-			get { return ((ActivityLevelTypes)(int)CurrentLevel).ToString(); }
+			get { return CurrentLevel.ToString(); }
 		}
 
 	}

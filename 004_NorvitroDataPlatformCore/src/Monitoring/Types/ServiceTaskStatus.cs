@@ -48,7 +48,7 @@ namespace Norvitro.DataPlatform.Core.Monitoring.Types
 			get { return _errors.ToString(); }
 			set
 			{
-				_errors = new System.Text.StringBuilder(value);
+				_errors = new StringBuilder(value);
 			}
 		}
 
@@ -117,7 +117,7 @@ namespace Norvitro.DataPlatform.Core.Monitoring.Types
 		{
 			get
 			{
-				if(_timer != null && _timer.Elapsed != null)
+				if(_timer != null)
 				{
 					return _timer.Elapsed;
 				}
@@ -131,7 +131,7 @@ namespace Norvitro.DataPlatform.Core.Monitoring.Types
 		{
 			get
 			{
-				if(_timer != null && _timer.Elapsed != null)
+				if(_timer != null)
 				{
 					return _timer.Elapsed.ToString();
 				}
@@ -146,27 +146,27 @@ namespace Norvitro.DataPlatform.Core.Monitoring.Types
 
 		public void IncrementUpdatedRecords()
 		{
-			System.Threading.Interlocked.Increment(ref _updatedRecordCount);
+			Interlocked.Increment(ref _updatedRecordCount);
 		}
 		
 		public void IncrementUpdatedRecords(int nbUpdated)
 		{
-			System.Threading.Interlocked.Add(ref _updatedRecordCount,nbUpdated);
+			Interlocked.Add(ref _updatedRecordCount,nbUpdated);
 		}
 
 		public void IncrementProcessedRecords()
 		{
-			System.Threading.Interlocked.Increment(ref _processedRecordCount);
+			Interlocked.Increment(ref _processedRecordCount);
 		}
 
-		public void IncrementProcessedRecords(int nbUpdated)
+		public void IncrementProcessedRecords(int nbProcessed)
 		{
-			System.Threading.Interlocked.Add(ref _processedRecordCount,nbUpdated);
+			Interlocked.Add(ref _processedRecordCount,nbProcessed);
 		}
 		
 		public void IncrementErrorCount()
 		{
-			System.Threading.Interlocked.Increment(ref _errorCount);
+			Interlocked.Increment(ref _errorCount);
 		}
 		
 		public void AddError(string error)
