@@ -88,7 +88,7 @@ namespace Norvitro.DataPlatform.Core
             {
                 // Unlike the others, this uses the invariant culture and throws on unparsable text
                 // instead of returning DBNull.
-                return Convert.ToDouble(double.Parse(element.Value, CultureInfo.InvariantCulture));
+                return double.Parse(element.Value, CultureInfo.InvariantCulture);
             }
             catch (Exception ex)
             {

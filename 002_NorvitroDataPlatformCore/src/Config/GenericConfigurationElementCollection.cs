@@ -25,14 +25,14 @@ namespace Norvitro.DataPlatform.Core.Config
         /// BaseAdd on a collection typed BasicMap or AddRemoveClearMap follows that type's rules
         /// for a key that is already present.
         /// </summary>
-        public void Add(V path)
+        public void Add(V element)
         {
-            BaseAdd((ConfigurationElement)path);
+            BaseAdd(element);
         }
 
         public void Remove(K key)
         {
-            BaseRemove((object)key);
+            BaseRemove(key);
         }
 
         /// <summary>
@@ -40,7 +40,7 @@ namespace Norvitro.DataPlatform.Core.Config
         /// </summary>
         public V this[K key]
         {
-            get { return (V)BaseGet((object)key); }
+            get { return (V)BaseGet(key); }
         }
 
         public V this[int index]

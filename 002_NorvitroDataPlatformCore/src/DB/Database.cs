@@ -38,7 +38,7 @@ namespace Norvitro.DataPlatform.Core.DB
                     catch(Exception ex)
                     {
                         Console.WriteLine("Failed to open a connection to the database (" + _Connection.DataSource + "): " + ex.Message);
-                        Thread.Sleep((int)TimeSpan.FromSeconds(5).TotalMilliseconds);
+                        Thread.Sleep(TimeSpan.FromSeconds(5));
                     }
                 }
 

@@ -39,7 +39,7 @@ namespace Norvitro.DataPlatform.Core.DB
         private string _baseSelectStringWithPKAndIdentity;
         private string _baseInsertString;
         private string _baseUpdateString;
-        private string _BaseDeleteString;
+        private string _baseDeleteString;
 
         /// <summary>
         /// Reads the connection string named "babelfish_main_db" from configuration; if that entry
@@ -128,11 +128,11 @@ namespace Norvitro.DataPlatform.Core.DB
         {
             get
             {
-                if (string.IsNullOrEmpty(_BaseDeleteString))
+                if (string.IsNullOrEmpty(_baseDeleteString))
                 {
-                    _BaseDeleteString = GenerateDeleteString();
+                    _baseDeleteString = GenerateDeleteString();
                 }
-                return _BaseDeleteString;
+                return _baseDeleteString;
             }
         }
 
@@ -202,7 +202,7 @@ namespace Norvitro.DataPlatform.Core.DB
                 {
                     // The lock and the shared connection keep the insert and the identity
                     // read-back paired for this instance.
-                    var rowsAffected = connection.Execute(BaseInsertString, newObject);
+                    connection.Execute(BaseInsertString, newObject);
                     // The generated key is written back into newObject and also returned.
                     return SetIdentity(connection, newObject);
                 }
@@ -215,7 +215,7 @@ namespace Norvitro.DataPlatform.Core.DB
             {
                 using (var connection = OpenConnection())
                 {
-                    var rowsAffected = connection.Execute(BaseInsertStringWithPK, newObject);
+                    connection.Execute(BaseInsertStringWithPK, newObject);
                     return newObject;
                 }
             }
@@ -229,7 +229,7 @@ namespace Norvitro.DataPlatform.Core.DB
                 {
                     // The statement turns IDENTITY_INSERT on and off around the insert, so the key
                     // value supplied in newObject is stored as given.
-                    var rowsAffected = connection.Execute(BaseInsertStringWithPKAndIdentity, newObject);
+                    connection.Execute(BaseInsertStringWithPKAndIdentity, newObject);
                     return newObject;
                 }
             }
@@ -239,9 +239,7 @@ namespace Norvitro.DataPlatform.Core.DB
         {
             using (var connection = OpenConnection())
             {
-                var rowsAffected = connection.Execute(BaseUpdateString, updatedObject);
-
-                return rowsAffected;
+                return connection.Execute(BaseUpdateString, updatedObject);
             }
         }
 
@@ -250,16 +248,14 @@ namespace Norvitro.DataPlatform.Core.DB
             // @@IDENTITY gives the last identity value this connection's session inserted; it is
             // aliased to the key property name so it can be read back by that name.
             var dapperIdReturn = (IDictionary<string, object>)connection.Query
-                (string.Format("SELECT @@IDENTITY as {0}", (_keyColumnProperty)))
+                (string.Format("SELECT @@IDENTITY as {0}", _keyColumnProperty))
             .First();
-
-            var propValue = typeof(T);
 
             // @@IDENTITY comes back as a decimal, so it is narrowed to the key property's type
             // before assignment, e.g. 42m becomes 42L for a long key.
             object id = ConvertKeyValue(dapperIdReturn[_keyColumnProperty]);
 
-            propValue.GetProperty(_keyColumnProperty)
+            typeof(T).GetProperty(_keyColumnProperty)
                 .SetValue(objectToSetId, id, BindingFlags.SetProperty, null, null, CultureInfo.InvariantCulture);
 
             return (K)id;
@@ -326,102 +322,102 @@ namespace Norvitro.DataPlatform.Core.DB
         private string GenerateSelectString()
         {
             // Each column is aliased to its property name so Dapper can map result rows onto T.
-            string _selectString = "SELECT ";
+            string selectString = "SELECT ";
 
-            _selectString += string.Join(",", _columnPropertyAssociation.Select(x =>
+            selectString += string.Join(",", _columnPropertyAssociation.Select(x =>
                string.Format("{0} AS {1}", x.Value.TableColumnName, x.Key)));
 
-            _selectString += " FROM " + _tableName.TableName;
+            selectString += " FROM " + _tableName.TableName;
 
-            return _selectString;
+            return selectString;
         }
 
         private string GenerateInsertString()
         {
-            string _insertString = string.Format("INSERT INTO {0} (", _tableName.TableName);
+            string insertString = string.Format("INSERT INTO {0} (", _tableName.TableName);
 
             // The key column is left out so the database can generate it. Parameters are named
             // after columns, so T needs properties with those names.
-            _insertString += string.Join(",", _columnPropertyAssociation.Where(x => x.Value.TableColumnName != _keyColumnName)
+            insertString += string.Join(",", _columnPropertyAssociation.Where(x => x.Value.TableColumnName != _keyColumnName)
                 .Select(x => x.Value.TableColumnName));
 
-            _insertString += ") VALUES (";
+            insertString += ") VALUES (";
 
-            _insertString += string.Join(",", _columnPropertyAssociation.Where(x => x.Value.TableColumnName != _keyColumnName)
+            insertString += string.Join(",", _columnPropertyAssociation.Where(x => x.Value.TableColumnName != _keyColumnName)
                 .Select(x => string.Format("@{0}", x.Value.TableColumnName)));
 
-            _insertString += ")";
+            insertString += ")";
 
-            return _insertString;
+            return insertString;
         }
 
         private string GenerateInsertStringWithPK()
         {
-            string _insertString = string.Format("INSERT INTO {0} (", _tableName.TableName);
+            string insertString = string.Format("INSERT INTO {0} (", _tableName.TableName);
 
-            _insertString += string.Join(",", _columnPropertyAssociation.Where(x => x.Value.TableColumnName != _keyColumnName)
+            insertString += string.Join(",", _columnPropertyAssociation.Where(x => x.Value.TableColumnName != _keyColumnName)
                 .Select(x => x.Value.TableColumnName));
             // The key column is appended last, and its parameter goes in the same position in the
             // VALUES list.
-            _insertString += "," + _keyColumnName;
+            insertString += "," + _keyColumnName;
 
-            _insertString += ") VALUES (";
+            insertString += ") VALUES (";
 
-            _insertString += string.Join(",", _columnPropertyAssociation.Where(x => x.Value.TableColumnName != _keyColumnName)
+            insertString += string.Join(",", _columnPropertyAssociation.Where(x => x.Value.TableColumnName != _keyColumnName)
                 .Select(x => string.Format("@{0}", x.Value.TableColumnName)));
-            _insertString += "," + string.Format("@{0}", _keyColumnName);
+            insertString += "," + string.Format("@{0}", _keyColumnName);
 
-            _insertString += ")";
+            insertString += ")";
 
-            return _insertString;
+            return insertString;
         }
 
         private string GenerateInsertStringWithPKAndSetIdentity()
         {
             // The ON and OFF settings go in the same batch as the insert because IDENTITY_INSERT
             // applies only to the session that sets it.
-            string _insertString = string.Format("SET IDENTITY_INSERT {0} ON  ", _tableName.TableName);
+            string insertString = string.Format("SET IDENTITY_INSERT {0} ON  ", _tableName.TableName);
 
-            _insertString += string.Format("INSERT INTO {0} (", _tableName.TableName);
+            insertString += string.Format("INSERT INTO {0} (", _tableName.TableName);
 
-            _insertString += string.Join(",", _columnPropertyAssociation.Where(x => x.Value.TableColumnName != _keyColumnName)
+            insertString += string.Join(",", _columnPropertyAssociation.Where(x => x.Value.TableColumnName != _keyColumnName)
                 .Select(x => x.Value.TableColumnName));
-            _insertString += "," + _keyColumnName;
+            insertString += "," + _keyColumnName;
 
-            _insertString += ") VALUES (";
+            insertString += ") VALUES (";
 
-            _insertString += string.Join(",", _columnPropertyAssociation.Where(x => x.Value.TableColumnName != _keyColumnName)
+            insertString += string.Join(",", _columnPropertyAssociation.Where(x => x.Value.TableColumnName != _keyColumnName)
                 .Select(x => string.Format("@{0}", x.Value.TableColumnName)));
-            _insertString += "," + string.Format("@{0}", _keyColumnName);
+            insertString += "," + string.Format("@{0}", _keyColumnName);
 
-            _insertString += ")";
+            insertString += ")";
 
-            _insertString += string.Format("  SET IDENTITY_INSERT {0} OFF  ", _tableName.TableName);
+            insertString += string.Format("  SET IDENTITY_INSERT {0} OFF  ", _tableName.TableName);
 
-            return _insertString;
+            return insertString;
         }
 
 
         private string GenerateUpdateString()
         {
-            string _insertString = string.Format("UPDATE {0} SET ", _tableName.TableName);
+            string updateString = string.Format("UPDATE {0} SET ", _tableName.TableName);
 
             // The key column is never assigned; it only selects the row in the WHERE clause.
-            _insertString += string.Join(",", _columnPropertyAssociation.Where(x => x.Value.TableColumnName != _keyColumnName)
+            updateString += string.Join(",", _columnPropertyAssociation.Where(x => x.Value.TableColumnName != _keyColumnName)
                 .Select(x => string.Format(" {0} = @{1}", x.Value.TableColumnName, x.Value.TableColumnName)));
 
-            _insertString += string.Format(" WHERE {0} = @{1}", _keyColumnName, _keyColumnName);
+            updateString += string.Format(" WHERE {0} = @{1}", _keyColumnName, _keyColumnName);
 
-            return _insertString;
+            return updateString;
         }
 
         private string GenerateDeleteString()
         {
-            string _insertString = string.Format("DELETE FROM {0} ", _tableName.TableName);
+            string deleteString = string.Format("DELETE FROM {0} ", _tableName.TableName);
 
-            _insertString += string.Format(" WHERE {0} = @{1}", _keyColumnName, _keyColumnName);
+            deleteString += string.Format(" WHERE {0} = @{1}", _keyColumnName, _keyColumnName);
 
-            return _insertString;
+            return deleteString;
         }
 
         /// <summary>

@@ -42,7 +42,7 @@ namespace Norvitro.DataPlatform.Core.DataProcessing
                 }
 
                 // One reporter is shared by every task created below.
-                var _taskReporter = new TaskResultReporter(connectionString.ConnectionString);
+                var taskReporter = new TaskResultReporter(connectionString.ConnectionString);
 
                 // Find all processors:
                 var processorTypes = LoadProcessingTasks();
@@ -66,7 +66,7 @@ namespace Norvitro.DataPlatform.Core.DataProcessing
                     {
                         processors.Add(ingestProvider);
                         LogHelper.For(this).Info(string.Format("Loaded processor: {0}", ingestProvider.GetType().Name));
-                        System.Threading.Thread.Sleep(100);
+                        Thread.Sleep(100);
                     }
                 });
 
@@ -80,7 +80,7 @@ namespace Norvitro.DataPlatform.Core.DataProcessing
                     // The connection string is set before the task is built, so the processor has
                     // it from its first run.
                     p.ConnectionString = connectionString.ConnectionString;
-                    _tasks.Add(new DataProcessingTask(p.GetType().Name, connectionString.ConnectionString, _taskReporter, p, p.InitialStartDelay + initialDelayOffsets));
+                    _tasks.Add(new DataProcessingTask(p.GetType().Name, connectionString.ConnectionString, taskReporter, p, p.InitialStartDelay + initialDelayOffsets));
                     initialDelayOffsets++;
                 });
 

@@ -204,9 +204,9 @@ namespace Norvitro.DataPlatform.Core.Extensions
            
             // The offset is taken for the UTC instant, so daylight saving is applied to the moment
             // itself. For example, 12:00 UTC in a +02:00 zone gives 14:00 with offset +02:00.
-            var offerset = timeZoneInfo.GetUtcOffset(utcDateTime);
-            var convertedTime = DateTime.SpecifyKind(utcDateTime.Add(offerset), DateTimeKind.Unspecified);
-            return new DateTimeOffset(convertedTime, offerset);
+            var offset = timeZoneInfo.GetUtcOffset(utcDateTime);
+            var convertedTime = DateTime.SpecifyKind(utcDateTime.Add(offset), DateTimeKind.Unspecified);
+            return new DateTimeOffset(convertedTime, offset);
         }
 
         public static DateTimeOffset ConvertLocalTimeToUtc(this DateTime dateTime, string fromTimeZoneId)
@@ -226,9 +226,9 @@ namespace Norvitro.DataPlatform.Core.Extensions
                 timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById("UTC");
             }
            
-            var offerset = timeZoneInfo.GetUtcOffset(dateTime);
+            var offset = timeZoneInfo.GetUtcOffset(dateTime);
             // The UTC clock time with offset zero, e.g. 14:00 at +02:00 becomes 12:00 +00:00.
-            var convertedTime = DateTime.SpecifyKind(dateTime.Add(-offerset), DateTimeKind.Unspecified);
+            var convertedTime = DateTime.SpecifyKind(dateTime.Add(-offset), DateTimeKind.Unspecified);
             return new DateTimeOffset(convertedTime, TimeSpan.Zero);
         }
 
