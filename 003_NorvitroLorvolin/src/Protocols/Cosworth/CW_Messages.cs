@@ -64,7 +64,7 @@ namespace Norvitro.Lorvolin.Protocols.Cosworth
     /// <summary>
     /// Values above 100 are capped at 100.
     /// </summary>
-    public int throttle { get { int val = SafeArray()[0]; return val <= 100 ? val : (int)100; } }
+    public int throttle { get { int val = SafeArray()[0]; return val <= 100 ? val : 100; } }
     /// <summary>
     /// Read as a signed byte, so raw 0xFF gives -1.
     /// </summary>

@@ -57,29 +57,24 @@ namespace Norvitro.Lorvolin.Protocols.Cosworth
 
         // Header layout: 4-byte delimiter, 2-byte length, 1-byte type and 2-byte car number, all
         // big-endian.
-        int number1 = (int)bytes.GetUInt32BigE(0);
-        ushort number2 = bytes.GetUInt16BigE(4);
-        byte number3 = bytes[6];
-        ushort number4 = bytes.GetUInt16BigE(7);
-
-        header.delimiter = number1;
-        header.length = number2;
-        header.packetType = number3;
-        header.carNumber = number4;
+        header.delimiter = (int)bytes.GetUInt32BigE(0);
+        header.length = bytes.GetUInt16BigE(4);
+        header.packetType = bytes[6];
+        header.carNumber = bytes.GetUInt16BigE(7);
 
         // The record area is the length minus three, and must be a whole number of records, e.g.
         // length 43 gives 40, which is two records.
-        int num1 = header.length - 3;
-        if (num1 > 3 && num1 % CosworthData.DefaultDataSize == 0)
+        int recordBytes = header.length - 3;
+        if (recordBytes > 3 && recordBytes % CosworthData.DefaultDataSize == 0)
         {
-          for (int index = 0; index < num1; index += CosworthData.DefaultDataSize)
+          for (int index = 0; index < recordBytes; index += CosworthData.DefaultDataSize)
           {
             try
             {
               CosworthData message = null;
               // The CAN id sits 8 bytes into each record, and records start at byte 9, so its
               // offset is 17 plus the record offset.
-              CosworthMessageCodes messageCode = (CosworthMessageCodes)((int)bytes.GetUInt32BigE(17 + index));
+              CosworthMessageCodes messageCode = (CosworthMessageCodes)bytes.GetUInt32BigE(17 + index);
 
               if (messageCode == CosworthMessageCodes.x7C0)
                 message = new CW_7C0();

@@ -41,8 +41,8 @@ namespace Norvitro.Lorvolin.Protocols.Cosworth
     public uint canID { get; set; }
 
     public int carNumber { get; set; }
-    public CosworthMessageTypes MessageType { get { return (CosworthMessageTypes)(int)this.canID; } }
-    public CosworthMessageCodes MessageCode { get { return (CosworthMessageCodes)(int)this.canID; } }
+    public CosworthMessageTypes MessageType { get { return (CosworthMessageTypes)this.canID; } }
+    public CosworthMessageCodes MessageCode { get { return (CosworthMessageCodes)this.canID; } }
     public byte[] data { get; set; }
     public string timestamp { get; set; }
     public long timestamp_ticks { get; set; }

@@ -38,7 +38,7 @@ namespace Norvitro.Lorvolin.Protocols.Dorna
                     DriverName = data.Substring(17).Trim().Replace(".", ". ")
                 };
             }
-            catch (Exception x) { 
+            catch (Exception) { 
                 // no op
             }
 

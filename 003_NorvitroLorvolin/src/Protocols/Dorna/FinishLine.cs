@@ -47,7 +47,7 @@ namespace Norvitro.Lorvolin.Protocols.Dorna
                     , DriverName = data.Substring(24).Trim().Replace(".", ". ")
                 };
             }
-            catch (Exception x) { 
+            catch (Exception) { 
                 // no op
             }
 

@@ -36,7 +36,7 @@ namespace Norvitro.Lorvolin.Protocols.Dorna
                     , DriverName = data.Substring(12).Trim().Replace(".", ". ")
                 };
             }
-            catch (Exception x) {
+            catch (Exception) {
                 // no op
             }
 

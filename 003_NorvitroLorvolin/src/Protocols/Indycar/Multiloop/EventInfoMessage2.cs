@@ -85,7 +85,7 @@ namespace Norvitro.Lorvolin.Protocols.Indycar.Multiloop
                 Group1TimeToGo = Utils.FromHexSecToTimeSpanString(Data[10]);
                 Group2TimeToGo = Utils.FromHexSecToTimeSpanString(Data[11]);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }

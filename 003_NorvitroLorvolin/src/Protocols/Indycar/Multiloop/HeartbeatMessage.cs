@@ -71,7 +71,7 @@ namespace Norvitro.Lorvolin.Protocols.Indycar.Multiloop
                     lapsToGo = "9999";
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }

@@ -101,7 +101,7 @@ namespace Norvitro.Lorvolin.Protocols.Indycar.Multiloop
 
                 return result;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }

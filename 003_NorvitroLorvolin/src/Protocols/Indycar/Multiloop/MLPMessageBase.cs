@@ -74,7 +74,7 @@ namespace Norvitro.Lorvolin.Protocols.Indycar.Multiloop
                 this.SequenceNumber = Utils.FromHexToNumber(fields[2]).ToString("00000000");
                 this.Preamble = fields[3];
                 // Data starts at the fifth raw field; subclasses index from here.
-                this.Data = fields.ToList().Skip(4).ToList();
+                this.Data = fields.Skip(4).ToList();
             }
         }
 

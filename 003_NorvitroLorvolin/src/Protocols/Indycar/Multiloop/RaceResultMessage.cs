@@ -167,7 +167,7 @@ namespace Norvitro.Lorvolin.Protocols.Indycar.Multiloop
                 RawAvg = RawTotal / RawQualCount;
                 UrlChip = "/" + Class + "/" + CarNumber;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
