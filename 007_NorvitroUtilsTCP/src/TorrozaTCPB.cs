@@ -60,9 +60,6 @@ namespace Norvitro.Utils.TCP
         private char[] trimZero = new char[] { '\0' };
         string nextMessage = "";
         Stopwatch watch;
-        int lineCount = 0;
-        int maxLines = 2000;
-        int skipCount = 0;
         public event MessageArrivedHandler MessageArrived;
 
         private const byte CR = 0x0D;
@@ -281,8 +278,6 @@ namespace Norvitro.Utils.TCP
             //incoming bytes 
             byte[] buffer = result.AsyncState as byte[];
             bufferIncoming.AddRange(buffer.Take(read));
-
-            bool empty = true;
 
             DataLogWrite(buffer.Take(read).ToArray());
             FindMessage();
@@ -866,10 +861,8 @@ namespace Norvitro.Utils.TCP
             byte[] buffer = result.AsyncState as byte[];
             byte[] bytes = buffer.Take(read).ToArray();
 
-            bool empty = true;
-
             // A chunk of zeros only is neither logged nor parsed.
-            if (true && Encoding.ASCII.GetString(bytes).Trim('\0') == String.Empty)
+            if (Encoding.ASCII.GetString(bytes).Trim('\0') == String.Empty)
             {
             }
             else {
@@ -1157,7 +1150,6 @@ namespace Norvitro.Utils.TCP
 
                     }
 
-                    bool datalogNew = false;
                     // Each entry is headed by the milliseconds since the previous entry, shaped by
                     // TimeIntervalSyntax. For example, with the default syntax this gives "~: 250
                     // :~". This needs watch to be started, which happens in DoStartReading.

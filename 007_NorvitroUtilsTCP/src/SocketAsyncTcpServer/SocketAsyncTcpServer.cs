@@ -52,11 +52,6 @@ namespace Norvitro.Utils.TCP.SocketAsyncTcpServer
         /// </summary>
         private string _searchPattern;
 
-        /// <summary>
-        /// The characters to trim when capturing incoming strings from clients.
-        /// </summary>
-        private char[] _charsToTrim;
-
         // caching
         MemoryCache _cache;
         int _cacheDuration;

@@ -18,10 +18,9 @@ namespace Norvitro.Utils.TCP.SuperSocketServer {
     {
         public object Clone()
             {
-            CachedRequest cr = new CachedRequest(){Key = this.Key,
+            return new CachedRequest(){Key = this.Key,
                                                    Requests = new Dictionary<string,string>(this.Requests)
                                                    };
-            return cr;
             }
 
         public string Key { get; set; }

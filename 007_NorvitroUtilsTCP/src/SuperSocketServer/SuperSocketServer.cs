@@ -176,9 +176,9 @@ namespace Norvitro.Utils.TCP.SuperSocketServer
             if (_isUpdating)
                 return; 
             _isUpdating = true;
-            var grps = _cachedRequests.Keys;
-            DateTime temp = DateTime.Now;
-            foreach (string s in grps)
+            var groups = _cachedRequests.Keys;
+            DateTime lastTimed = DateTime.Now;
+            foreach (string s in groups)
             {
                 // Only the refresh thread removes groups, so a key read from the snapshot is still
                 // present here.
@@ -189,9 +189,9 @@ namespace Norvitro.Utils.TCP.SuperSocketServer
                 {
                     // Requests with no timing entry are neither refreshed nor kept, so they drop
                     // out of the group.
-                    if (_cachedRequestTimings.TryGetValue(req, out temp))
+                    if (_cachedRequestTimings.TryGetValue(req, out lastTimed))
                     {
-                        if (DateTime.Now <= temp.AddMilliseconds(_cacheMaxDurationWithoutActivity))
+                        if (DateTime.Now <= lastTimed.AddMilliseconds(_cacheMaxDurationWithoutActivity))
                         {
                             // Refreshes are processed with an empty requestor, since no client is
                             // attached.
@@ -199,7 +199,7 @@ namespace Norvitro.Utils.TCP.SuperSocketServer
                         }
                         else
                         {
-                            _cachedRequestTimings.TryRemove(req, out temp);
+                            _cachedRequestTimings.TryRemove(req, out lastTimed);
                         }
                     }
                 }
@@ -251,7 +251,7 @@ namespace Norvitro.Utils.TCP.SuperSocketServer
 
 
         // caching
-        System.Runtime.Caching.MemoryCache _cache;
+        MemoryCache _cache;
         static Thread _cacheUpdateThread;
 
         int _cacheDuration;

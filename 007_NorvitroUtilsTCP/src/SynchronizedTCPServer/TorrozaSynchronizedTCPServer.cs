@@ -66,7 +66,6 @@ namespace  Norvitro.Utils.TCP.SynchronizedTCPServer
         }
         #endregion
 
-        private int _connectedClientsCount = 0;
         private volatile bool _isRunning = true;
 
         #region Methods
