@@ -49,7 +49,7 @@ namespace Norvitro.DataPlatform.API.Razor
         // the page render ends without an error.
         base.RedirectIfNotAuthenticated(redirectUrl);
       }
-      catch (StopExecutionException ex) { }
+      catch (StopExecutionException) { }
     }
 
     const string LANGUAGE_CODE_EN = "en";

@@ -49,7 +49,7 @@ namespace Norvitro.DataPlatform.API.Services
                         WriteImage(ms, uploadedFile.FileName);
                     }
                 }
-                catch (Exception ex) { }
+                catch (Exception) { }
             }
 
             object result = HttpResult.Redirect("/");
@@ -73,7 +73,7 @@ namespace Norvitro.DataPlatform.API.Services
                 {
                     img.Save(AssertDir(UploadsDir).CombineLocalPath(fname));
                 }
-                catch (Exception ex) { }
+                catch (Exception) { }
 
                 try
                 {
@@ -84,7 +84,7 @@ namespace Norvitro.DataPlatform.API.Services
                         Get(new ResizeRequest { Id = Path.GetFileNameWithoutExtension(fname), Size = x}).ReadFully()));
                 }
 
-                catch (Exception ex) { }
+                catch (Exception) { }
             }
         }
 
@@ -356,7 +356,7 @@ namespace Norvitro.DataPlatform.API.Services
                     ServiceStack.Logging.LogManager.LogFactory.GetLogger(GetType()).Error("error fetching " + url, ex);
                     continue;
                 }
-                catch (WebException ex)
+                catch (WebException)
                 {
                     ServiceStack.Logging.LogManager.LogFactory.GetLogger(GetType()).Error("error fetching " + url);
                     continue;

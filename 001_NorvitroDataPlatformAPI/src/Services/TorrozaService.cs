@@ -708,13 +708,13 @@ namespace Norvitro.DataPlatform.API.Services
                                 T result = rc.GetFromHash<T>(id1);
                                 // A hit counts only when the stored object's id equals the key, so
                                 // an object stored under another id is treated as a miss.
-                                if (null != result && ((Object)IdUtils.GetId<T>(result)).ToStringNotnull().ToLowerInvariant() == id1)
+                                if (null != result && IdUtils.GetId<T>(result).ToStringNotnull().ToLowerInvariant() == id1)
                                     return result;
                             }
                             else if (keyType == RedisKeyType.String)
                             {
                                 T result = rc.GetById<T>(id1);
-                                if (null != result && ((Object)IdUtils.GetId<T>(result)).ToStringNotnull().HasValue() && ((Object)IdUtils.GetId<T>(result)).ToString() == id1)
+                                if (null != result && IdUtils.GetId<T>(result).ToStringNotnull().HasValue() && IdUtils.GetId<T>(result).ToString() == id1)
                                     return result;
                             }
                             return default(T);   // miss
@@ -727,13 +727,13 @@ namespace Norvitro.DataPlatform.API.Services
                             if (keyType == RedisKeyType.Hash)
                             {
                                 T result = rc.GetFromHash<T>(id2);
-                                if (null != result && ((Object)IdUtils.GetId<T>(result)).ToStringNotnull().ToLowerInvariant() == id2)
+                                if (null != result && IdUtils.GetId<T>(result).ToStringNotnull().ToLowerInvariant() == id2)
                                     return result;
                             }
                             else if (keyType == RedisKeyType.String)
                             {
                                 T result = rc.GetById<T>(id2);
-                                if (null != result && ((Object)IdUtils.GetId<T>(result)).ToStringNotnull().HasValue() && ((Object)IdUtils.GetId<T>(result)).ToString() == id2)
+                                if (null != result && IdUtils.GetId<T>(result).ToStringNotnull().HasValue() && IdUtils.GetId<T>(result).ToString() == id2)
                                     return result;
                             }
                             return default(T);   // miss

@@ -5,7 +5,7 @@ namespace Norvitro.DataPlatform.API.Types
     /// <summary>
     /// Adds nothing to the framework serializer.
     /// </summary>
-    public class MyXMLSerializer : System.Xml.Serialization.XmlSerializer
+    public class MyXMLSerializer : XmlSerializer
     {
     }
 }

@@ -101,7 +101,7 @@ namespace Norvitro.DataPlatform.API.CustomFormats.Syndication
           feed.AttributeExtensions.Add(
                 new XmlQualifiedName("opensearch", "http://www.w3.org/2000/xmlns/"), OpenSearchNamespace);
 
-          var rawUrl = "application/vnd.vizrt.payload+xml";
+          var payloadContentType = "application/vnd.vizrt.payload+xml";
           XmlSerializer xs = new XmlSerializer(typeof(VizPayload), "http://www.vizrt.com/types");
 
           // Result objects are added after the items built from relation links.
@@ -114,23 +114,23 @@ namespace Norvitro.DataPlatform.API.CustomFormats.Syndication
               foreach (var obj in response as IEnumerable)
               {
                 var item = new SyndicationItem();
-                var t = VizPayload.Build(obj);
+                var payload = VizPayload.Build(obj);
 
                 if(obj is ISyndicatableObject)
                 {
-                  var obj2 = obj as ISyndicatableObject;
+                  var syndicatable = obj as ISyndicatableObject;
 
                   // The item URL puts the object id before ".atom", so "/x.atom" becomes
                   // "/x/42.atom".
-                  var itemUrl = requestContext.AbsoluteUri.Replace(".atom", "/" + obj2.GetId() + ".atom");
+                  var itemUrl = requestContext.AbsoluteUri.Replace(".atom", "/" + syndicatable.GetId() + ".atom");
                  
                   item.Id = itemUrl;
-                  item.Title = new TextSyndicationContent(obj2.GetTitle());
-                  item.Summary = new TextSyndicationContent(obj2.GetSummary());
+                  item.Title = new TextSyndicationContent(syndicatable.GetTitle());
+                  item.Summary = new TextSyndicationContent(syndicatable.GetSummary());
                   item.Links.Add(SyndicationLink.CreateSelfLink(new Uri(itemUrl),  ContentTypeSELF));
-                  if (obj2.GetThumbnailURL().HasValue())
+                  if (syndicatable.GetThumbnailURL().HasValue())
                   {
-                    item.Links.Add(new SyndicationLink(new Uri(BuildURL(requestContext, obj2.GetThumbnailURL())),
+                    item.Links.Add(new SyndicationLink(new Uri(BuildURL(requestContext, syndicatable.GetThumbnailURL())),
                       "enclosure", "my title", "image/jpg", 0));
                   }
                   else
@@ -143,7 +143,7 @@ namespace Norvitro.DataPlatform.API.CustomFormats.Syndication
                 {
                   // Objects without ISyndicatableObject get an id and self link only when their
                   // payload has an "id" field.
-                  var id = t.GetField("id");
+                  var id = payload.GetField("id");
                   if (id.HasValue())
                   {
                     var itemUrl = requestContext.AbsoluteUri.Replace(".atom", "/" + id + ".atom");
@@ -153,7 +153,7 @@ namespace Norvitro.DataPlatform.API.CustomFormats.Syndication
                   }
 
                 }
-                item.Content = new XmlSyndicationContent(rawUrl, t, xs);
+                item.Content = new XmlSyndicationContent(payloadContentType, payload, xs);
                 items.Add(item);
               }
             }
@@ -161,8 +161,8 @@ namespace Norvitro.DataPlatform.API.CustomFormats.Syndication
             {
               // A single response object becomes one item that uses the request URL as its id.
               var item = new SyndicationItem();
-              var t = VizPayload.Build(response);
-              var id = t.GetField("id");
+              var payload = VizPayload.Build(response);
+              var id = payload.GetField("id");
               if (id.HasValue())
               {
                 var itemUrl = requestContext.AbsoluteUri;
@@ -172,7 +172,7 @@ namespace Norvitro.DataPlatform.API.CustomFormats.Syndication
                 item.Links.Add(SyndicationLink.CreateSelfLink(new Uri(itemUrl), ContentTypeSELF));
               }
 
-              item.Content = new XmlSyndicationContent(rawUrl, t, xs);
+              item.Content = new XmlSyndicationContent(payloadContentType, payload, xs);
               items.Add(item);
             }
 
@@ -235,17 +235,17 @@ namespace Norvitro.DataPlatform.API.CustomFormats.Syndication
       var baseUri = new UriBuilder(requestContext.AbsoluteUri);
       var baseHost = string.Format("{0}://{1}:{2}", baseUri.Scheme, baseUri.Host, baseUri.Port);
 
-      var response2 = new SyndicationFeed(FEED_TITLE, FEED_SUBTITLE, new Uri(requestContext.AbsoluteUri), NORVITRO_WEBSITE_URL, DateTime.Now);
-      requestDto.openSearch.UpdateSyndicationFeed(ref response2);
+      var searchFeed = new SyndicationFeed(FEED_TITLE, FEED_SUBTITLE, new Uri(requestContext.AbsoluteUri), NORVITRO_WEBSITE_URL, DateTime.Now);
+      requestDto.openSearch.UpdateSyndicationFeed(ref searchFeed);
 
-      response2.Items = requestDto.openSearch.syndItems;
+      searchFeed.Items = requestDto.openSearch.syndItems;
 
-        response2.Links.Add(SyndicationLink.CreateSelfLink(new Uri(requestContext.AbsoluteUri), ContentTypeATOM));
+        searchFeed.Links.Add(SyndicationLink.CreateSelfLink(new Uri(requestContext.AbsoluteUri), ContentTypeATOM));
 
-        response2.AttributeExtensions.Add(
+        searchFeed.AttributeExtensions.Add(
           new XmlQualifiedName("opensearch", "http://www.w3.org/2000/xmlns/"), OpenSearchNamespace);
 
-        response2.Authors.Add(new SyndicationPerson(AUTHOR_EMAIL, AUTHOR_NAME, NORVITRO_WEBSITE_URL));
+        searchFeed.Authors.Add(new SyndicationPerson(AUTHOR_EMAIL, AUTHOR_NAME, NORVITRO_WEBSITE_URL));
 
         var br = response as BDOresponse;
         if (br != null)
@@ -260,15 +260,15 @@ namespace Norvitro.DataPlatform.API.CustomFormats.Syndication
             XmlParserContext ctx = new XmlParserContext(null, manager, null, XmlSpace.None);
 
             var reader = XmlReader.Create(new StringReader(xml), new XmlReaderSettings() { ConformanceLevel = ConformanceLevel.Fragment }, ctx);
-            response2.ElementExtensions.Add(new SyndicationElementExtension(reader));
+            searchFeed.ElementExtensions.Add(new SyndicationElementExtension(reader));
 
-            response2.ElementExtensions.Add(new SyndicationElementExtension("startIndex", OpenSearchNamespace,
+            searchFeed.ElementExtensions.Add(new SyndicationElementExtension("startIndex", OpenSearchNamespace,
                                                                            br.metadata.OpenSearch.startIndex));
-            response2.ElementExtensions.Add(new SyndicationElementExtension("totalResults", OpenSearchNamespace,
+            searchFeed.ElementExtensions.Add(new SyndicationElementExtension("totalResults", OpenSearchNamespace,
                                                                            br.metadata.OpenSearch.totalResults));
-            response2.ElementExtensions.Add(new SyndicationElementExtension("itemsPerPage", OpenSearchNamespace,
+            searchFeed.ElementExtensions.Add(new SyndicationElementExtension("itemsPerPage", OpenSearchNamespace,
                                                                            br.metadata.OpenSearch.itemsPerPage));
-            response2.ElementExtensions.Add(new SyndicationElementExtension("itemsThisPage", OpenSearchNamespace,
+            searchFeed.ElementExtensions.Add(new SyndicationElementExtension("itemsThisPage", OpenSearchNamespace,
                                                                            br.metadata.OpenSearch.itemsThisPage));
           }
 
@@ -283,9 +283,9 @@ namespace Norvitro.DataPlatform.API.CustomFormats.Syndication
           }
           else
           {
-            var indeOfQuestionMark = u.IndexOf("?");
+            var indexOfQuestionMark = u.IndexOf("?");
             // A URL with no "?" keeps its whole path.
-            u = (indeOfQuestionMark < 0 ? u : u.Substring(0, indeOfQuestionMark)) + "?s={0}";
+            u = (indexOfQuestionMark < 0 ? u : u.Substring(0, indexOfQuestionMark)) + "?s={0}";
             // An itemsPerPage of 0 is treated as 100 for the page-size argument.
             if (br.metadata.OpenSearch.itemsPerPage == 0) br.metadata.OpenSearch.itemsPerPage = 100;
             u += "&c={1}";
@@ -295,9 +295,9 @@ namespace Norvitro.DataPlatform.API.CustomFormats.Syndication
           if (br.metadata.OpenSearch.itemsThisPage == br.metadata.OpenSearch.itemsPerPage && br.metadata.OpenSearch.totalResults > br.metadata.OpenSearch.itemsPerPage)
           {
             if (br.metadata.OpenSearch.startIndex > 0)
-              response2.Links.Add(new SyndicationLink(new Uri(u.FormatWith(br.metadata.OpenSearch.startIndex - 1, br.metadata.OpenSearch.itemsPerPage), UriKind.Absolute), "prev", title, ContentTypeATOM, 0)); // prev
+              searchFeed.Links.Add(new SyndicationLink(new Uri(u.FormatWith(br.metadata.OpenSearch.startIndex - 1, br.metadata.OpenSearch.itemsPerPage), UriKind.Absolute), "prev", title, ContentTypeATOM, 0)); // prev
 
-            response2.Links.Add(new SyndicationLink(new Uri(u.FormatWith(br.metadata.OpenSearch.startIndex + 1, br.metadata.OpenSearch.itemsPerPage), UriKind.Absolute), "next", title, ContentTypeATOM, 0)); // next
+            searchFeed.Links.Add(new SyndicationLink(new Uri(u.FormatWith(br.metadata.OpenSearch.startIndex + 1, br.metadata.OpenSearch.itemsPerPage), UriKind.Absolute), "next", title, ContentTypeATOM, 0)); // next
           }
         }
 
@@ -308,16 +308,16 @@ namespace Norvitro.DataPlatform.API.CustomFormats.Syndication
            url = url.Substring(0, 10) + url.Substring(10).Replace("/.", ".").Replace("//", "/");
             if (link.relation == "search")
             {
-              response2.Links.Add(new SyndicationLink(new Uri(url.Replace(".atom",""), UriKind.Absolute), link.relation, link.title, ContentTypeSEARCH, 0));
+              searchFeed.Links.Add(new SyndicationLink(new Uri(url.Replace(".atom",""), UriKind.Absolute), link.relation, link.title, ContentTypeSEARCH, 0));
             }
             else
             {
-              response2.Links.Add(new SyndicationLink(new Uri(url, UriKind.Absolute), link.relation, link.title, ContentTypeATOM, 0));
+              searchFeed.Links.Add(new SyndicationLink(new Uri(url, UriKind.Absolute), link.relation, link.title, ContentTypeATOM, 0));
             }
         }
 
 
-        foreach (var syndicationItem in response2.Items)
+        foreach (var syndicationItem in searchFeed.Items)
         {
           foreach (var link in syndicationItem.Links.Where(a => a.RelationshipType == "down" || a.RelationshipType == "up"))
           {
@@ -364,7 +364,7 @@ namespace Norvitro.DataPlatform.API.CustomFormats.Syndication
         {
           using (XmlWriter writer = XmlWriter.Create(stream))
           {
-            Atom10FeedFormatter formatter = new Atom10FeedFormatter(response2);
+            Atom10FeedFormatter formatter = new Atom10FeedFormatter(searchFeed);
             formatter.WriteTo(writer);
           }
         }
