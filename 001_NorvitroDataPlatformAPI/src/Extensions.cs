@@ -212,7 +212,6 @@ namespace Norvitro.DataPlatform.API
         /// </returns>
         public static DateTimeOffset ConvertLocalTimeToUtc(this DateTime dateTime, string fromTimeZoneId)
         {
-            var zone = fromTimeZoneId != null && fromTimeZoneId.HasValue() ? fromTimeZoneId : "UTC";
             TimeZoneInfo fromTimeZone = null;
             try
             {
@@ -322,16 +321,16 @@ namespace Norvitro.DataPlatform.API
 
             // A fresh culture built without user overrides, so it can be changed here without
             // touching any shared culture and is unaffected by machine settings.
-            var culture = new CultureInfo("en-US", false).NumberFormat;
-            culture.NumberDecimalDigits = p;
+            var format = new CultureInfo("en-US", false).NumberFormat;
+            format.NumberDecimalDigits = p;
             // Example: 1234.567 with p 2 gives "1,234.57", or "+1,234.57" with addPositiveSign.
-            var x = rounded.ToString("N", culture);
+            var result = rounded.ToString("N", format);
             if (rounded > 0 & addPositiveSign)
             {
-                x = "+" + x;
+                result = "+" + result;
             }
 
-            return x;
+            return result;
         }
 
         /// <summary>

@@ -42,8 +42,8 @@ namespace Norvitro.DataPlatform.API.Razor
         }
         
         Db.CreateTableIfNotExists<TorrozaAuthPageTrack>();
-        var track2 = TorrozaAuthPageTrack.FromSession(session, base.Request.PathInfo);
-        Db.Insert(track2);
+        var pageTrack = TorrozaAuthPageTrack.FromSession(session, base.Request.PathInfo);
+        Db.Insert(pageTrack);
 
         // The redirect stops the page by throwing StopExecutionException, which is caught here so
         // the page render ends without an error.

@@ -26,7 +26,6 @@ using System.Xml.Serialization;
 using System.ServiceModel.Syndication;
 using System.CodeDom;
 using System.Security.Cryptography;
-using System.Text.RegularExpressions;
 using System.Drawing;
 using ServiceStack.Razor;
 using ServiceStack.Text.Json;
@@ -35,7 +34,6 @@ using System.Linq.Expressions;
 using System.Net.NetworkInformation;
 using ServiceStack.Data;
 using System.Resources;
-using System.ServiceModel.Syndication;
 
 using System.Web;
 using System.Xml.Schema;
@@ -115,13 +113,13 @@ namespace Norvitro.DataPlatform.API.Services
                 IDbConnection conn= null;
                 try
                 {
-                    IDbConnection conn1 = base.Db;
+                    IDbConnection baseConn = base.Db;
                     // The base connection is reused only while it is open. A null or closed one is
                     // replaced by a fresh connection from NewDbConn.
-                    if (conn1 == null || conn1.State != ConnectionState.Open)
+                    if (baseConn == null || baseConn.State != ConnectionState.Open)
                         conn = this.NewDbConn();
                     else
-                        conn = conn1;
+                        conn = baseConn;
                 }
                 catch (Exception Ex)
                 {
@@ -699,41 +697,40 @@ namespace Norvitro.DataPlatform.API.Services
                         // The lower-cased key is tried first and then the id as given. If the
                         // lower-cased key exists but its content does not match, the method
                         // returns a miss without trying the original casing.
-                        string id1 = id.ToLowerInvariant();
-                        if (rc.ContainsKey(IdUtils.CreateUrn<T>(id1)))
+                        string lowerId = id.ToLowerInvariant();
+                        if (rc.ContainsKey(IdUtils.CreateUrn<T>(lowerId)))
                         {
-                            RedisKeyType keyType = rc.GetEntryType(IdUtils.CreateUrn<T>(id1));
+                            RedisKeyType keyType = rc.GetEntryType(IdUtils.CreateUrn<T>(lowerId));
                             if (keyType == RedisKeyType.Hash)
                             {
-                                T result = rc.GetFromHash<T>(id1);
+                                T result = rc.GetFromHash<T>(lowerId);
                                 // A hit counts only when the stored object's id equals the key, so
                                 // an object stored under another id is treated as a miss.
-                                if (null != result && IdUtils.GetId<T>(result).ToStringNotnull().ToLowerInvariant() == id1)
+                                if (null != result && IdUtils.GetId<T>(result).ToStringNotnull().ToLowerInvariant() == lowerId)
                                     return result;
                             }
                             else if (keyType == RedisKeyType.String)
                             {
-                                T result = rc.GetById<T>(id1);
-                                if (null != result && IdUtils.GetId<T>(result).ToStringNotnull().HasValue() && IdUtils.GetId<T>(result).ToString() == id1)
+                                T result = rc.GetById<T>(lowerId);
+                                if (null != result && IdUtils.GetId<T>(result).ToStringNotnull().HasValue() && IdUtils.GetId<T>(result).ToString() == lowerId)
                                     return result;
                             }
                             return default(T);   // miss
                         }
 
-                        string id2 = id;
-                        if (rc.ContainsKey(IdUtils.CreateUrn<T>(id2)))
+                        if (rc.ContainsKey(IdUtils.CreateUrn<T>(id)))
                         {
-                            RedisKeyType keyType = rc.GetEntryType(IdUtils.CreateUrn<T>(id2));
+                            RedisKeyType keyType = rc.GetEntryType(IdUtils.CreateUrn<T>(id));
                             if (keyType == RedisKeyType.Hash)
                             {
-                                T result = rc.GetFromHash<T>(id2);
-                                if (null != result && IdUtils.GetId<T>(result).ToStringNotnull().ToLowerInvariant() == id2)
+                                T result = rc.GetFromHash<T>(id);
+                                if (null != result && IdUtils.GetId<T>(result).ToStringNotnull().ToLowerInvariant() == id)
                                     return result;
                             }
                             else if (keyType == RedisKeyType.String)
                             {
-                                T result = rc.GetById<T>(id2);
-                                if (null != result && IdUtils.GetId<T>(result).ToStringNotnull().HasValue() && IdUtils.GetId<T>(result).ToString() == id2)
+                                T result = rc.GetById<T>(id);
+                                if (null != result && IdUtils.GetId<T>(result).ToStringNotnull().HasValue() && IdUtils.GetId<T>(result).ToString() == id)
                                     return result;
                             }
                             return default(T);   // miss

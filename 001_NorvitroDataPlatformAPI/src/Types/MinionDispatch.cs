@@ -101,10 +101,10 @@ namespace Norvitro.DataPlatform.API.Types
                                     {
                                         foreach (var minionId in minionlist)
                                         {
-                                            var tableId2 = "minions:{0}:{1}".Fmt(request.channel, minionId);
-                                            if (redis.Lists[tableId2] == null || (redis.Lists[tableId2] != null
-                                                                                 && !redis.Lists[tableId2].Contains(request.data)))
-                                                redis.PushItemToList(tableId2, request.data);
+                                            var queueId = "minions:{0}:{1}".Fmt(request.channel, minionId);
+                                            if (redis.Lists[queueId] == null || (redis.Lists[queueId] != null
+                                                                                 && !redis.Lists[queueId].Contains(request.data)))
+                                                redis.PushItemToList(queueId, request.data);
                                         }
                                     }
                                     else

@@ -87,14 +87,14 @@ namespace Norvitro.DataPlatform.API.Types
             if (ContainsKey(key)) return this[key].ToStringNotnull();
             if (key.Contains('.'))
             {
-                string[] tst = key.Split('.');
-                if (ContainsKey(tst[0]))
+                string[] parts = key.Split('.');
+                if (ContainsKey(parts[0]))
                 {
-                    Object o = this[tst[0]];
+                    Object o = this[parts[0]];
                     if (o is TorrozaExpando)
                     {
                         TorrozaExpando e = o as TorrozaExpando;
-                        if (e.ContainsKey(tst[1])) return e[tst[1]].ToStringNotnull();
+                        if (e.ContainsKey(parts[1])) return e[parts[1]].ToStringNotnull();
                     }
                 }
 

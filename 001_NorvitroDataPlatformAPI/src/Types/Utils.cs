@@ -69,7 +69,7 @@ namespace Norvitro.DataPlatform.API.Types
             }
             // The strings use the current culture's date format, so callers parsing them need the
             // same culture.
-            return new KeyValuePair<string, string>(start.ToString().Substring(0, start.ToString().Length), end.ToString().Substring(0, end.ToString().Length));
+            return new KeyValuePair<string, string>(start.ToString(), end.ToString());
         }
 
         public static string RemoveURL(string text)
