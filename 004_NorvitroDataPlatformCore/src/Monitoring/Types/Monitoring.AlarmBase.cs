@@ -29,13 +29,12 @@ namespace Norvitro.DataPlatform.Core.Monitoring.Types
 		/// <summary>
 		/// The using block disposes the passed client, so the caller must not use it afterwards.
 		/// </summary>
-		public static void SaveToRedis<T>(IRedisClient myRedisClient, string alarmType, T alarmListDetails)
+		public static void SaveToRedis<TDetails>(IRedisClient redisClient, string alarmType, TDetails alarmListDetails)
 		{
-			// This method's T shadows the class's T; the stored type is Alarm of the method's T.
-			Alarm<T> alarm = new Alarm<T>(alarmType, alarmListDetails);
-			using (var redis = myRedisClient)
+			Alarm<TDetails> alarm = new Alarm<TDetails>(alarmType, alarmListDetails);
+			using (var redis = redisClient)
 			{
-				var client = redis.As<Alarm<T>>();
+				var client = redis.As<Alarm<TDetails>>();
 				// Store goes through ServiceStack.Redis typed-client storage of Alarm values.
 				client.Store(alarm);
 				//Get the stored alarms back from redis
