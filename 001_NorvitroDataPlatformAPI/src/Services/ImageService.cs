@@ -394,9 +394,9 @@ namespace Norvitro.DataPlatform.API.Services
             else if (w > 0 && h > 0)
             {
                 // width and height defined already
-                var rD = (float)w / image.Width;
+                var rW = (float)w / image.Width;
                 var rH = (float)h / image.Height;
-                ratio = (resize.mode == ResizeMode.stretch) ? 0 : Math.Min(rD, rH);
+                ratio = (resize.mode == ResizeMode.stretch) ? 0 : Math.Min(rW, rH);
             }
 
             else  // one of them is defined

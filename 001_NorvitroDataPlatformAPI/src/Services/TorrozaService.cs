@@ -609,7 +609,7 @@ namespace Norvitro.DataPlatform.API.Services
                         }
                         // Subscribers are notified on a channel named after the lower-cased type
                         // name, and they receive only the lower-cased id, not the content.
-                        NotifyCacheUpdate(rc, new MinionDispatchRequest {  idOnly = true, channel = typeof(T).Name.ToLowerInvariant(), data = ((Object) IdUtils.GetId<T>(cacheThis)).ToStringNotnull().ToLowerInvariant() });
+                        NotifyCacheUpdate(rc, new MinionDispatchRequest {  idOnly = true, channel = typeof(T).Name.ToLowerInvariant(), data = IdUtils.GetId<T>(cacheThis).ToStringNotnull().ToLowerInvariant() });
                     }
                 }
                
@@ -969,7 +969,7 @@ namespace Norvitro.DataPlatform.API.Services
         {
             if (url.HasValue())
             {
-                string mUrl = HostContext.Config.WebHostUrl + ((int)media == (int) MediaType.Image ? imgapi : vidapi) 
+                string mUrl = HostContext.Config.WebHostUrl + (media == MediaType.Image ? imgapi : vidapi) 
                              + url.Replace("http://", "").Replace("https://", "https:/").UrlEncode();
                 
                 if (media == MediaType.Video) // replace /url/ with /wrap/ for Youtube iframe and Facebook cdn / others oembed card embed compatibility
