@@ -56,8 +56,6 @@ namespace Norvitro.Utils.TCP
 
         private bool firstDiscarded = false;
         private List<byte> bufferIncoming = new List<byte>();
-        private char[] trim = new char[] { '\0', '\r', '\n' };
-        private char[] trimZero = new char[] { '\0' };
         string nextMessage = "";
         Stopwatch watch;
         public event MessageArrivedHandler MessageArrived;

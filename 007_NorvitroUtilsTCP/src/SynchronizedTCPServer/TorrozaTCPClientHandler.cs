@@ -31,7 +31,6 @@ namespace Norvitro.Utils.TCP.SynchronizedTCPServer
         public byte[] _bufferTemp;
 
         private char[] _charsToTrim = new char[] { '\0', '\r', '\n' };
-        private char[] _charZeroToTrim = "\0".ToCharArray();
         #endregion
 
         #region Properties
@@ -115,7 +114,7 @@ namespace Norvitro.Utils.TCP.SynchronizedTCPServer
                 int numberOfBytesRead = _networkStream.Read(_bufferTemp, 0, _bufferTemp.Length);
                 if (numberOfBytesRead > 0)
                     {
-                    bool isTempStringEmpty = false;
+                    bool allConsumed = false;
 
                     int pos = 0;
 
@@ -133,12 +132,12 @@ namespace Norvitro.Utils.TCP.SynchronizedTCPServer
                             ProcessReceivedMessage(message);
 
                             if (pos == numberOfBytesRead)
-                                isTempStringEmpty = true;
+                                allConsumed = true;
                             else
-                                isTempStringEmpty = false;
+                                allConsumed = false;
                             }
                        }
-                    if (!isTempStringEmpty)
+                    if (!allConsumed)
                         {
                         _bufferIncoming.AddRange(_bufferTemp.Skip(pos).Take(numberOfBytesRead - pos));
                         }
