@@ -143,7 +143,7 @@ namespace Norvitro.Utils.TCP.SocketAsyncTcpServer
                         }
 
                         Console.WriteLine("Received: \"{0}\". The server has read {1} bytes.",
-                                splits[i].ToString(), splits[i].Length);
+                                splits[i], splits[i].Length);
 
                         answers.Append(outgoing);
                     }
